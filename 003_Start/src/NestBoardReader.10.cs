@@ -1,0 +1,6 @@
+namespace Start
+{
+    internal static partial class NestBoardReader
+    {
+    }
+}
