@@ -1,4 +1,3 @@
-using Start.Models;
 using System;
 using System.Collections.Generic;
 using D = System.Drawing;

@@ -7,7 +7,7 @@ namespace Start
     /// Stores and retrieves advanced props on CDR shapes.
     /// Round-trips through a marker embedded in the shape name.
     /// </summary>
-    public class AdvancedPropsService
+    public partial class AdvancedPropsService
     {
         private readonly dynamic _app;
         private readonly ICdrAdapter _cdr;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using Corel.Interop.VGCore;   // 官方类型库（右键 > 添加引用 > COM > Corel VGCore）
 using SkiaSharp;              // 官方 NuGet 包
 using Shape = Corel.Interop.VGCore.Shape; // 解决与 System.Drawing.Shape 的歧义
-using static Start.winAlignDistribute;   // AlignReference
 
 namespace Start
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using CCAutomationAPI;
 using Corel.Interop.VGCore;
 using Rectangle = Corel.Interop.VGCore.Rectangle;
 using System.Drawing;
@@ -24,7 +23,6 @@ using Point = System.Windows.Point;
 using Clipboard = System.Windows.Clipboard;
 using Microsoft.Web.WebView2.Core;
 using WF = System.Windows.Forms;
-using BMPConverter;
 using Start;
 
 namespace Start

@@ -28,7 +28,6 @@ using System.Drawing;
 
 
 
-using static Start.Functions;
 using static System.Windows.Forms.AxHost;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;

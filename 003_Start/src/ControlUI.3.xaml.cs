@@ -11,11 +11,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
-using Start.Properties;
-using CdrScriptTests;
 using Corel.Interop.VGCore;
-using Start.lib;
-using CustomsStarter.lib;
 
 namespace Start
 {

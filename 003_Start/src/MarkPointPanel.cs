@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using Corel.Interop.VGCore;
-using ApplicationHelp;
 
 namespace Start
 {

@@ -2,7 +2,7 @@ using System;
 
 namespace Start
 {
-    internal static class NestBoardReader
+    internal static partial class NestBoardReader
     {
         private static bool SameShape(object a, object b)
         {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Start
 {
-    internal static class NestBoardReader
+    internal static partial class NestBoardReader
     {
         private static void AddPart(NestSelectionData data, object source, string name, NestRingGroup group, List<NestRing> preview, int splitIndex, bool approximate)
         {

@@ -11,8 +11,6 @@ namespace Start
 {
     internal sealed partial class NestService
     {
-        private static readonly object EngineGate = new object();
-
         private static void FlattenPieces(dynamic obj, List<dynamic> dst, int depth)
         {
             // Past depth six, objects are dropped, not added.

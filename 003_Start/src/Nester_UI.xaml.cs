@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -11,10 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
 using Paths = System.Collections.Generic.List<System.Collections.Generic.List<System.Drawing.PointF>>;
 using Path = System.Collections.Generic.List<System.Drawing.PointF>;
-using static Start.FF;
 using System.Web.Script.Serialization;
 
 namespace Start

@@ -3,8 +3,6 @@ using System.Windows.Forms;
 using System.Windows;
 using System.Collections.Concurrent;
 using System.Resources;
-using Start.OCR;
-using Start.Services;
 using winsRect = System.Windows.Rect;
 
 namespace Start

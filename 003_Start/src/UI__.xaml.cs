@@ -1,5 +1,4 @@
 using Corel.Interop.VGCore;
-using CCAutomationAPI;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using CorelDRAW.BaseInterface;
 using Wf = System.Windows.Forms;
 using Gd = System.Drawing;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using Corel.Interop.VGCore;
-using Start.Plugin;
 
 namespace Start.Core.Cdr
 {

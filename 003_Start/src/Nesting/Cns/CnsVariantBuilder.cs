@@ -2,30 +2,6 @@ using Clipper2Lib;
 
 namespace Start.Nesting.Cns
 {
-    /// <summary>
-    /// 每种方向的零件形状：旋转后平移到原点，并提取凸包。
-    /// </summary>
-    internal sealed class CnsVariant
-    {
-        public CnsPart Part;
-        public double Angle;
-        public Paths64 Local;       // 平移到 (0,0) 后的轮廓
-        public Path64 Hull;         // 凸包
-        public Paths64 Inflated;    // 四周外扩 gap/2 后的平移形状
-        public long BoundsW, BoundsH;
-        public long InflatedW, InflatedH;
-        /// <summary>
-        /// Offset of the rotated bounding box, which is removed when translating to (0,0).
-        /// </summary>
-        public long MinX, MinY;     // 原形状包围盒偏移
-
-        public double AreaMm2;
-        /// <summary>
-        /// Unique across all parts and angles, starting at 1.
-        /// </summary>
-        public int Key;             // 方向编号（用于缓存键）
-    }
-
     internal static class CnsVariantBuilder
     {
         /// <summary>
