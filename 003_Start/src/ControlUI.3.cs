@@ -52,5 +52,9 @@ namespace Start
                     : "插件布局已保存；CDR 工作区保存失败：" + cdrErr);
             MessageBox.Show(suffix, "Start");
         }
+
+        // 关于菜单的布局 A/B/C 按钮：左键切换，右键保存
+        private void Layout_Click(object sender, RoutedEventArgs e) => ApplyLayout(((string)((FrameworkElement)sender).Tag)[0]);
+        private void Layout_RightClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => SaveLayout(((string)((FrameworkElement)sender).Tag)[0]);
     }
 }

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Corel.Interop.VGCore;
+using Color = System.Windows.Media.Color;
 
 namespace Start
 {

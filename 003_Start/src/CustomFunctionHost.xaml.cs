@@ -134,7 +134,7 @@ namespace Start
             {
                 dynamic dyn = app;
                 // Called through dynamic on the host app object; any failure is ignored.
-                dyn.FrameWork.ShowDocker("CustomFunctionHost", dockerGuid);
+                dyn.FrameWork.ShowDocker(dockerGuid);
             }
             catch
             {
@@ -160,7 +160,7 @@ namespace Start
             try
             {
                 dynamic dyn = app;
-                dyn.FrameWork.ShowDocker("CustomFunctionHost", dockerGuid);
+                dyn.FrameWork.ShowDocker(dockerGuid);
             }
             catch
             {

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Corel.Interop.VGCore;
 using Application = Corel.Interop.VGCore.Application;
+using Color = System.Windows.Media.Color;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
