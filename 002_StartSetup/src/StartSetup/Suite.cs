@@ -15,6 +15,7 @@ namespace StartSetup
         public string Version;
         public string Product;
         public string Source;
+        public string Sha256;
         public override string ToString()
         {
             // A null Version shows as "?"; a null Dir or Addons adds no text.
