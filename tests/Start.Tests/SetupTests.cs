@@ -72,6 +72,7 @@ namespace Start.Tests
             Assert.True(rows[1].Selected);
 
             string log = Program.Install(rows, exe);
+            Assert.Equal("installed", rows[1].Badge);
             foreach (string suite in new[] { "suite97", "suite98" })
             {
                 string start = Path.Combine(_dir, suite, "Programs64", "Addons", "Start");

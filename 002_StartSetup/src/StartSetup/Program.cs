@@ -81,11 +81,13 @@ namespace StartSetup
                     string addons;
                     if (row.Badge == "installed")
                         addons = Path.Combine(row.Path, "Addons");
-                    else if (row.Selected)
-                        addons = Download(row.Suite, sb);
+                    else if (row.Selected && (addons = Download(row.Suite, sb)) != null)
+                    {
+                        row.Badge = "installed";
+                        row.Path = Path.GetDirectoryName(addons);
+                    }
                     else
                         continue;
-                    if (addons == null) continue;
                     string dst = Path.Combine(addons, "Start");
                     CopyAddin(baseDir, dst);
                     Log(sb, row.Name + "：已安装到 " + dst);

@@ -56,6 +56,7 @@ namespace StartSetup
             _install.Enabled = false;
             string result = await Task.Run(() => Program.Install(_rows, _baseDir));
             _install.Enabled = true;
+            Invalidate();
             MessageBox.Show(this, result + "\n日志：" + Program.LogPath, "Start 安装程序");
         }
     }
