@@ -1,6 +1,7 @@
 // Stand-in for CorelDRAW's UI frame work (CUI): command bars, dockers and the frame window's
-// view hosts, as the add-in's shell (ControlUI, AddBar, docker opening) calls them. Kept in memory:
-// a shown docker is one view host holding one view with the docker's id.
+// view hosts, as the add-in's shell (ControlUI, AddBar, docker opening) calls them, and the
+// workspaces the layout slots switch. Kept in memory: a shown docker is one view host holding one
+// view with the docker's id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,8 +76,46 @@ namespace Corel.Interop.VGCore
     public partial class Application
     {
         private FrameWork _frameWork;
+        private Workspaces _workspaces;
+        private Workspace _activeWorkspace;
         public FrameWork FrameWork => _frameWork ?? (_frameWork = new FrameWork());
         public AppWindow AppWindow { get; } = new AppWindow();
+        public string UserWorkspacePath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Corel", "Draw", "Workspace");
+        public string SetupPath { get; set; } = "";
+
+        // Workspaces are the *.cdws files of the workspace folders, read once as CorelDRAW reads
+        // them at start; the first one is active.
+        public Workspaces Workspaces
+        {
+            get
+            {
+                if (_workspaces != null) return _workspaces;
+                _workspaces = new Workspaces();
+                foreach (var dir in new[] { System.IO.Path.Combine(SetupPath ?? "", "Draw", "Workspace"), UserWorkspacePath })
+                    if (System.IO.Directory.Exists(dir))
+                        foreach (var f in System.IO.Directory.GetFiles(dir, "*.cdws"))
+                            _workspaces.Items.Add(new Workspace(this, System.IO.Path.GetFileNameWithoutExtension(f)));
+                _activeWorkspace = _workspaces.Items.FirstOrDefault() ?? new Workspace(this, "Default");
+                return _workspaces;
+            }
+        }
+
+        public Workspace ActiveWorkspace { get { var _ = Workspaces; return _activeWorkspace; } internal set { _activeWorkspace = value; } }
+    }
+
+    public class Workspaces : System.Collections.IEnumerable
+    {
+        internal readonly List<Workspace> Items = new List<Workspace>();
+        public int Count => Items.Count;
+        public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public class Workspace
+    {
+        private readonly Application _app;
+        public Workspace(Application app, string name) { _app = app; Name = name; }
+        public string Name { get; }
+        public void Activate() { _app.ActiveWorkspace = this; }
     }
 
     public class AppWindow

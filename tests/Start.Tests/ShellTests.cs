@@ -23,6 +23,15 @@ namespace Start.Tests
             return dir;
         }
 
+        // The stores and the layout log live in %APPDATA%\Start (XDG_CONFIG_HOME under Mono): keep them in a temp folder.
+        static void WithAppData(Action body)
+        {
+            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir("start-appdata"));
+            try { body(); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
+        }
+
         static string Region(string text, string begin, string end)
         {
             int b = text.IndexOf(begin, StringComparison.Ordinal) + begin.Length;
@@ -126,40 +135,68 @@ namespace Demo
         }
 
         [Fact]
-        public void Menu_customisation_quick_bar_and_favourites_survive_a_reload_of_their_stores()
+        public void Menu_customisation_quick_bar_and_favourites_survive_a_reload_of_their_stores() => WithAppData(() =>
         {
-            // The stores live in %APPDATA%\Start (XDG_CONFIG_HOME under Mono).
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir("start-appdata"));
-            try
-            {
-                var cat = FunctionCatalog.Categories.First(c => c.Title == "矢量工具");
-                FunctionCatalog.RenameCategory(cat, "  路径  ");
-                PanelSettingsStore.Save("菜单栏删除", new Dictionary<string, string> { { "通用工具", "quote,browser" } });
-                PanelSettingsStore.Save("菜单栏顺序", new Dictionary<string, string> { { "形位变换", "advanced_rotate,align_distribute" } });
-                PanelSettingsStore.Save("工具栏快捷栏", new Dictionary<string, string> { { "order", "select_same,qops_color" } });
-                var groups = FavoritesStore.Load();
-                groups[0].Tags.Add("uniform_size");
-                groups.Add(new FavGroup("g1", "排版"));
-                groups[1].Tags.Add("nestfab");
-                FavoritesStore.Save(groups);
+            var cat = FunctionCatalog.Categories.First(c => c.Title == "矢量工具");
+            FunctionCatalog.RenameCategory(cat, "  路径  ");
+            PanelSettingsStore.Save("菜单栏删除", new Dictionary<string, string> { { "通用工具", "quote,browser" } });
+            PanelSettingsStore.Save("菜单栏顺序", new Dictionary<string, string> { { "形位变换", "advanced_rotate,align_distribute" } });
+            PanelSettingsStore.Save("工具栏快捷栏", new Dictionary<string, string> { { "order", "select_same,qops_color" } });
+            var groups = FavoritesStore.Load();
+            groups[0].Tags.Add("uniform_size");
+            groups.Add(new FavGroup("g1", "排版"));
+            groups[1].Tags.Add("nestfab");
+            FavoritesStore.Save(groups);
 
-                Assert.Equal("路径", FunctionCatalog.DisplayTitle(cat));
-                Assert.Equal("quote,browser", PanelSettingsStore.Get("菜单栏删除", "通用工具"));
-                Assert.Equal("advanced_rotate,align_distribute", PanelSettingsStore.Get("菜单栏顺序", "形位变换"));
-                Assert.Equal("select_same,qops_color", PanelSettingsStore.Get("工具栏快捷栏", "order"));
-                var again = FavoritesStore.Load();
-                Assert.Equal(new[] { "default", "g1" }, again.Select(g => g.Id));
-                Assert.Equal(new[] { "uniform_size" }, again[0].Tags);
-                Assert.Equal("排版", again[1].Name);
-                Assert.Equal(new[] { "nestfab" }, again[1].Tags);
+            Assert.Equal("路径", FunctionCatalog.DisplayTitle(cat));
+            Assert.Equal("quote,browser", PanelSettingsStore.Get("菜单栏删除", "通用工具"));
+            Assert.Equal("advanced_rotate,align_distribute", PanelSettingsStore.Get("菜单栏顺序", "形位变换"));
+            Assert.Equal("select_same,qops_color", PanelSettingsStore.Get("工具栏快捷栏", "order"));
+            var again = FavoritesStore.Load();
+            Assert.Equal(new[] { "default", "g1" }, again.Select(g => g.Id));
+            Assert.Equal(new[] { "uniform_size" }, again[0].Tags);
+            Assert.Equal("排版", again[1].Name);
+            Assert.Equal(new[] { "nestfab" }, again[1].Tags);
 
-                // Renaming back to the internal title drops the override.
-                FunctionCatalog.RenameCategory(cat, "矢量工具");
-                Assert.Equal("矢量工具", FunctionCatalog.DisplayTitle(cat));
-                Assert.Equal("quote,browser", PanelSettingsStore.Get("菜单栏删除", "通用工具"));
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
-        }
+            // Renaming back to the internal title drops the override.
+            FunctionCatalog.RenameCategory(cat, "矢量工具");
+            Assert.Equal("矢量工具", FunctionCatalog.DisplayTitle(cat));
+            Assert.Equal("quote,browser", PanelSettingsStore.Get("菜单栏删除", "通用工具"));
+        });
+
+        [Fact]
+        public void Layout_slot_saves_the_workspace_and_switches_to_it_after_a_restart() => WithAppData(() =>
+        {
+            string setup = TempDir("cdr-setup"), user = TempDir("cdr-user");
+            string shipped = Path.Combine(setup, "Draw", "Workspace");
+            Directory.CreateDirectory(shipped);
+            File.WriteAllText(Path.Combine(shipped, "Lite.cdws"), "workspace");
+            Func<Corel.Interop.VGCore.Application> start = () => new Corel.Interop.VGCore.Application { SetupPath = setup, UserWorkspacePath = user };
+
+            // The slot also keeps the tool groups (ApplyLayout/SaveLayout).
+            var g = new FavGroup("g1", "排版"); g.Tags.Add("nestfab");
+            LayoutStore.Save('b', new List<FavGroup> { g });
+            Assert.Null(LayoutStore.Load('A'));
+            Assert.Equal(new[] { "default", "g1" }, LayoutStore.Load('B').Select(x => x.Id));
+
+            var app = start();
+            Assert.Equal("布局 B 尚未保存（请先右键该字母保存当前布局）。", WorkspaceSnapshot.Apply(app, 'b', out bool restart));
+            // First save of a slot: written beside the user's workspaces, usable after a restart.
+            Assert.Equal("__NEED_RESTART__", WorkspaceSnapshot.Save(app, 'b'));
+            Assert.Equal("workspace", File.ReadAllText(Path.Combine(user, "Start_B.cdws")));
+            Assert.Contains("请重启一次 CDR", WorkspaceSnapshot.Apply(app, 'b', out restart));
+            Assert.True(restart);
+
+            app = start();
+            // Saving over a slot that is loaded can be switched to at once.
+            Assert.Null(WorkspaceSnapshot.Save(app, 'B'));
+            Assert.Null(WorkspaceSnapshot.Apply(app, 'b', out restart));
+            Assert.False(restart);
+            Assert.Equal("Start_B", app.ActiveWorkspace.Name);
+
+            // No workspace file for the active workspace: refused with its name.
+            var bare = new Corel.Interop.VGCore.Application { SetupPath = TempDir("cdr-empty"), UserWorkspacePath = TempDir("cdr-empty-user") };
+            Assert.Equal("找不到当前工作区「Default」的 .cdws 文件，无法保存。", WorkspaceSnapshot.Save(bare, 'C'));
+        });
     }
 }
