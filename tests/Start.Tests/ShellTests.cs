@@ -198,5 +198,21 @@ namespace Demo
             var bare = new Corel.Interop.VGCore.Application { SetupPath = TempDir("cdr-empty"), UserWorkspacePath = TempDir("cdr-empty-user") };
             Assert.Equal("找不到当前工作区「Default」的 .cdws 文件，无法保存。", WorkspaceSnapshot.Save(bare, 'C'));
         });
+        [Fact]
+        public void Diagnostics_export_packs_the_summary_the_trail_and_the_logs() => WithAppData(() =>
+        {
+            AppGuard.Breadcrumb("打开功能 demo_fn");
+            AppGuard.Report("ShellTests", new InvalidOperationException("演示异常"));
+            string zip = AppGuard.ExportDiagnostics("测试导出");
+            Assert.StartsWith(AppGuard.DiagnosticsDirectory, zip);
+            using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
+            {
+                string summary = new StreamReader(z.GetEntry("summary.txt").Open(), Encoding.UTF8).ReadToEnd();
+                Assert.Contains("导出原因: 测试导出", summary);
+                Assert.Contains("打开功能 demo_fn", summary);
+                Assert.Contains("演示异常", summary);
+                Assert.Contains(z.Entries, e => e.FullName.StartsWith("plugin-logs/"));
+            }
+        });
     }
 }
