@@ -846,7 +846,7 @@ namespace Start.Nesting.Cns
                     // These are the 64-bit FNV offset basis and prime. unchecked lets the multiply
                     // wrap instead of throwing. The hash depends on piece order, so the same
                     // placements listed in another order give another KeyLong.
-                    h = (h ^ ((p.X * 31L + p.Y * 17L + p.Variant.Angle * 1000003L + p.SheetId))) * 1099511628211L;
+                    h = (h ^ ((p.X * 31L + p.Y * 17L + (long)(p.Variant.Angle * 1000003L) + p.SheetId))) * 1099511628211L;
                 }
             }
             sol.KeyLong = h;
