@@ -68,7 +68,7 @@ namespace Start
                 return r;
             };
 
-            if (pieces.Count == 0) return toResult(new CNSCore.Solution());
+            if (pieces.Count == 0) throw new InvalidOperationException("所有零件都超出可用板材范围");
             if (status != null) status("正在排料…");
             Action<CNSCore.Solution> onSheet = null;
             if (progress != null) onSheet = sol => progress(toResult(sol));
