@@ -42,10 +42,9 @@ namespace Start
             }
             if (oversize > 0) warnings.Add(oversize + " 件超出板材，未参与排版");
 
-            // 旋转：Rotations 个角度，按 AngleStep 递增，不超过一整圈
             var angles = new List<double>();
-            double step = Math.Max(1.0, options.AngleStep);
-            for (int k = 0; k < Math.Max(1, options.Rotations) && k * step < 360.0 - 1e-9; k++) angles.Add(k * step);
+            double step = NestCore.AngleStep(options);
+            for (int k = 0; k * step < 360.0 - 1e-9; k++) angles.Add(k * step);
 
             var sheet = new NestSheetSpec
             {

@@ -32,8 +32,8 @@ namespace Start
                 Origin = (CnsOrigin)options.OriginMode,
                 Objective = (CnsObjective)options.ObjectiveMode,
                 BestResult = (CnsBestResult)options.BestResultMode,
-                RotationMode = options.Rotations <= 1 ? 0 : -1,
-                AngleStep = options.AngleStep,
+                RotationMode = -1,
+                AngleStep = AngleStep(options),
                 AllowFlip = options.AllowMirror,
                 RunDurationSeconds = options.RunDurationSeconds,
                 MaximumIterations = options.MaximumIterations,
@@ -85,6 +85,14 @@ namespace Start
             if (progress != null) partial = sol => progress(ToResult(sol, parts, sheets, options, watch, cancel));
             CnsEngineResult run = CnsEngine.Run(problem, settings, new CnsParameters(), cancel, partial);
             return ToResult(run.Best, parts, sheets, options, watch, cancel);
+        }
+
+        /// <summary>
+        /// 角度步长：Rotations 个方向均分一圈（4 → 90°，24 → 15°），AngleStep 更大时取 AngleStep。
+        /// </summary>
+        internal static double AngleStep(NestRunOptions o)
+        {
+            return Math.Max(o.AngleStep, 360.0 / Math.Max(1, o.Rotations));
         }
 
         private static NestResult ToResult(CnsSolution sol, List<NestPart> parts, int sheets, NestRunOptions o, Stopwatch watch, Func<bool> cancel)
