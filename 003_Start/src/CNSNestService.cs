@@ -49,7 +49,8 @@ namespace Start
             var sheet = new NestSheetSpec
             {
                 Width = options.SheetWidth, Height = options.SheetHeight,
-                Margin = options.Margin, Spacing = options.Spacing
+                Margin = options.Margin, Spacing = options.Spacing,
+                Outline = options.SheetOutline, Holes = options.SheetHoles ?? new List<List<NestPoint>>(), SourceShape = options.SheetSource
             };
             Func<CNSCore.Solution, NestResult> toResult = sol =>
             {

@@ -102,7 +102,11 @@ namespace Start
                 Parts = parts,
                 RequestedSheets = sheets,
                 TotalInstances = parts.Count,
-                Sheet = new NestSheetSpec { Width = o.SheetWidth, Height = o.SheetHeight, Margin = o.Margin, Spacing = o.Spacing }
+                Sheet = new NestSheetSpec
+                {
+                    Width = o.SheetWidth, Height = o.SheetHeight, Margin = o.Margin, Spacing = o.Spacing,
+                    Outline = o.SheetOutline, Holes = o.SheetHoles ?? new List<List<NestPoint>>(), SourceShape = o.SheetSource
+                }
             };
             if (sol != null)
             {
