@@ -198,4 +198,46 @@ namespace Corel.Interop.VGCore
         public bool IsActive { get; private set; }
         public void Activate() { IsActive = true; }
     }
+
+    // Text split (ControlUI's 文字拆单): break curves apart and ungroup everything.
+    public partial class Shape
+    {
+        /// <summary>One curve shape per subpath, in the original's place; returns the pieces.</summary>
+        public ShapeRange BreakApartEx()
+        {
+            var pieces = new List<Shape>();
+            foreach (var s in Members.ToList())
+            {
+                var c = s.CurveData();
+                if (c.SubPathList.Count < 2) { pieces.Add(s); continue; }
+                foreach (var sp in c.SubPathList)
+                {
+                    var one = new Curve { Doc = c.Doc };
+                    one.SubPathList.Add(sp.CopyTo(one));
+                    var p = s.Duplicate();
+                    p.SetCurveData(one, cdrShapeType.cdrCurveShape);
+                    pieces.Add(p);
+                }
+                s.Delete();
+            }
+            return new ShapeRange(pieces);
+        }
+    }
+
+    public partial class ShapeRange
+    {
+        /// <summary>Ungroups every group, nested ones too; returns the shapes left.</summary>
+        public ShapeRange UngroupAllEx()
+        {
+            var leaves = new List<Shape>();
+            foreach (var s in Items.ToList()) Leaves(s, leaves);
+            return new ShapeRange(leaves);
+        }
+
+        private static void Leaves(Shape s, List<Shape> into)
+        {
+            if (s.Type != cdrShapeType.cdrGroupShape) { into.Add(s); return; }
+            foreach (var k in s.Ungroup().Items) Leaves(k, into);
+        }
+    }
 }
