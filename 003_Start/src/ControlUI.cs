@@ -127,6 +127,7 @@ namespace Start
             try { UpdateService.CleanOldBackups(); } catch {}
             InitializeComponent();try{if(TxtVersion!=null)TxtVersion.Text="版本："+UpdateService.DisplayVersion;}catch{}
             try { Dpi.ApplyCrisp(this); } catch { }
+            try { UiRefresh.Install(); } catch { }
             try {
                 // _floatingNow is static, so a new instance starts with the docked or floating
                 // width last seen by any instance.
