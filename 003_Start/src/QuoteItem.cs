@@ -26,7 +26,7 @@ namespace Start
         private static string _displayUnit = "mm";
 
         // 关联图元（用于高亮等功能）
-        public object ShapeRef { get; set; }
+        public dynamic ShapeRef { get; set; }
         public List<object> ShapeRefs { get; set; } = new List<object>();
         public bool HasProps { get; set; }
         public int Seq        { get; set; }   // 图纸序号
