@@ -54,6 +54,12 @@ namespace Corel.Interop.VGCore
             if (Height <= 0) Height = Math.Max(1, (int)Math.Round(hMm / 25.4 * ResolutionY));
             return new ExportFilter { FileName = FileName, Filter = Filter, Width = Width, Height = Height, Transparent = Transparent };
         }
+
+        /// <summary>COM takes the enums as plain numbers from late-bound callers.</summary>
+        public ExportFilter ExportBitmap(string FileName, int Filter, int Range, int ImageType, int Width, int Height, int ResolutionX, int ResolutionY,
+            int AntiAliasingType, bool Dithered, bool Transparent, bool UseColorProfile, bool MaintainLayers, int Compression, object PaletteOptions = null, object ExportArea = null) =>
+            ExportBitmap(FileName, (cdrFilter)Filter, (cdrExportRange)Range, (cdrImageType)ImageType, Width, Height, ResolutionX, ResolutionY,
+                (cdrAntiAliasingType)AntiAliasingType, Dithered, Transparent, UseColorProfile, MaintainLayers, (cdrCompressionType)Compression, PaletteOptions, ExportArea);
     }
 
     public partial class Shape
