@@ -4,19 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace System.Runtime.InteropServices
-{
-    // Takes the place of the framework's attribute while Automation.cs compiles here: with the real one
-    // the compiler sees its enums and interfaces as embedded interop types and hides them from the add-in.
-    // The constructors' signatures differ from the framework's on purpose.
-    [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Enum | AttributeTargets.Struct | AttributeTargets.Delegate, Inherited = false)]
-    internal sealed class TypeIdentifierAttribute : Attribute
-    {
-        public TypeIdentifierAttribute(int unused = 0) { }
-        public TypeIdentifierAttribute(string scope, string identifier, int unused = 0) { }
-    }
-}
-
 namespace Corel.Interop.VGCore
 {
     public partial class Application
@@ -37,7 +24,6 @@ namespace Corel.Interop.VGCore
         /// <summary>COM takes the unit as a plain number from late-bound callers.</summary>
         public double FromUnits(double Value, int ToUnit) => FromUnits(Value, (cdrUnit)ToUnit);
 
-        public ShapeRange CreateShapeRangeFromArray(ref object[] ShapeArray) => new ShapeRange(ShapeArray.OfType<Shape>());
         public ShapeRange CreateShapeRangeFromArray(params object[] ShapeArray) => new ShapeRange(ShapeArray.OfType<Shape>());
 
         /// <summary>No renderer here: Finish writes a blank bitmap of the export's size.</summary>
