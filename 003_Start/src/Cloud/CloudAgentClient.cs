@@ -100,9 +100,7 @@ namespace Start.Cloud
 
         private static bool Launch()
         {
-            var dir = Path.GetDirectoryName(typeof(CloudAgentClient).Assembly.Location);
-            var exe = Path.Combine(dir, AgentName + ".exe");
-            if (!File.Exists(exe)) exe = Path.Combine(dir, "agent", AgentName + ".exe");
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(CloudAgentClient).Assembly.Location), AgentName + ".exe");
             if (!File.Exists(exe)) return false;
             Process.Start(new ProcessStartInfo
             {

@@ -183,14 +183,11 @@ namespace Start.Cloud
             return list;
         }
 
-        /// <summary>本机记录的投票；没有时取服务端 myVote；都没有返回 -1。</summary>
+        /// <summary>本机记录的投票；没有返回 -1。</summary>
         public static int MyVote(Dictionary<string, object> d)
         {
             int v;
-            lock (_lock) if (S.Votes.TryGetValue(Id(d).ToString(), out v)) return v;
-            object o;
-            try { return d != null && d.TryGetValue("myVote", out o) && o != null ? Convert.ToInt32(o) : -1; }
-            catch { return -1; }
+            lock (_lock) return S.Votes.TryGetValue(Id(d).ToString(), out v) ? v : -1;
         }
 
         public static void SetVote(int id, int choice)
