@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Corel.Interop.VGCore;
 using Application = Corel.Interop.VGCore.Application;
+using Color = System.Windows.Media.Color;
 
 namespace Start
 {

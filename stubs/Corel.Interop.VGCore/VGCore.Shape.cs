@@ -32,7 +32,8 @@ namespace Corel.Interop.VGCore
         public Fill Fill { get; } = new Fill();
         public Outline Outline { get; } = new Outline();
         public Text Text { get; internal set; }
-        public double RotationAngle { get; internal set; }
+        internal double RotationData;
+        public double RotationAngle { get => RotationData; set => Rotate(value - RotationData); }
         public Layer Layer { get => LayerData ?? _selectionOf?.ActiveLayer; set => MoveToLayer(value); }
         public Page Page => Layer?.Page;
         public Document Document => _selectionOf ?? LayerData?.Doc;
@@ -113,8 +114,8 @@ namespace Corel.Interop.VGCore
         public double BottomY => Box(1);
         public double RightX => Box(2);
         public double TopY => Box(3);
-        public double CenterX => (LeftX + RightX) / 2;
-        public double CenterY => (BottomY + TopY) / 2;
+        public double CenterX { get => (LeftX + RightX) / 2; set => Move(value - CenterX, 0); }
+        public double CenterY { get => (BottomY + TopY) / 2; set => Move(0, value - CenterY); }
         public double RotationCenterX => CenterX;
         public double RotationCenterY => CenterY;
         public double SizeWidth { get => RightX - LeftX; set => SetSize(value, SizeHeight); }
@@ -188,7 +189,7 @@ namespace Corel.Interop.VGCore
         {
             double r = angle * Math.PI / 180, cos = Math.Cos(r), sin = Math.Sin(r);
             Transform(p => (cx + (p.x - cx) * cos - (p.y - cy) * sin, cy + (p.x - cx) * sin + (p.y - cy) * cos));
-            foreach (var s in Members) s.RotationAngle = ((s.RotationAngle + angle) % 360 + 360) % 360;
+            foreach (var s in Members) s.RotationData = ((s.RotationData + angle) % 360 + 360) % 360;
         }
 
         public void Flip(cdrFlipAxes Axes)
@@ -211,7 +212,7 @@ namespace Corel.Interop.VGCore
 
         internal Shape Clone()
         {
-            var copy = new Shape(Type, CurveStore?.CopyTo(CurveStore.Doc)) { Name = Name, RotationAngle = RotationAngle };
+            var copy = new Shape(Type, CurveStore?.CopyTo(CurveStore.Doc)) { Name = Name, RotationData = RotationData };
             copy.Fill.CopyAssign(Fill);
             copy.Outline.CopyAssign(Outline);
             if (Text != null) copy.Text = Text.CloneFor(copy);
