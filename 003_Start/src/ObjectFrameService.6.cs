@@ -14,13 +14,13 @@ namespace Start
         #region CDR 专用工具
         static void ApplyContour(dynamic app, dynamic sel, FrameOptions o)
         {
-            dynamic outline = app.MakeColor(o.Outline, o.OutlineIsCmyk, o.OutlineC, o.OutlineM, o.OutlineY, o.OutlineK);
-            dynamic fill = app.MakeColor(o.Fill, o.FillIsCmyk, o.FillC, o.FillM, o.FillY, o.FillK);
+            dynamic outline = MakeColor(app, o.Outline, o.OutlineIsCmyk, o.OutlineC, o.OutlineM, o.OutlineY, o.OutlineK);
+            dynamic fill = MakeColor(app, o.Fill, o.FillIsCmyk, o.FillC, o.FillM, o.FillY, o.FillK);
             // 按所选尖角方式设置轮廓角类型。
             object contourCorner = (cdrContourCornerType)(o.ContourCorner == 1 ? 2 : o.ContourCorner == 2 ? 0 : 3);
             // A negative offset means outward and its magnitude becomes the step distance. For
             // example, -2 gives outward with steps 2, and 3 gives inward with steps 3.
-            double steps = (double)app.ToDoc(o.ContourOffset);
+            double steps = (double)ToDoc(app, o.ContourOffset);
             bool outward = steps < 0;
             if (steps < 0) steps = -steps;
             object direction = outward ? (object)cdrContourDirection.cdrContourToCenter : (object)cdrContourDirection.cdrContourInside;

@@ -8,6 +8,8 @@ namespace Corel.Interop.VGCore
 {
     public enum cdrTools { cdrToolPick = 1, cdrToolEyeDropper = 31 }
 
+    public enum cdrPositionOfPointOverShape { cdrOutsideShape = 0, cdrOnMarginOfShape = 1, cdrInsideShape = 2 }
+
     public interface IVGShape
     {
         void GetBoundingBox(out double x, out double y, out double Width, out double Height, bool UseOutline = false);
@@ -31,6 +33,9 @@ namespace Corel.Interop.VGCore
         Window _window;
         public Window ActiveWindow => _window ?? (_window = new Window(this));
         public Curve CreateCurve() => Application.CreateCurve(this);
+        // Late-bound callers pass the unit as its number (cdrMillimeter = 3).
+        public double ToUnits(double Value, int FromUnit) => ToUnits(Value, (cdrUnit)FromUnit);
+        public double FromUnits(double Value, int ToUnit) => FromUnits(Value, (cdrUnit)ToUnit);
         public ShapeRange CreateShapeRangeFromArray(ref object[] ShapeArray) => new ShapeRange(ShapeArray.OfType<Shape>());
 
         /// <summary>The stand-in keeps no undo history.</summary>
@@ -106,14 +111,109 @@ namespace Corel.Interop.VGCore
             CreateEllipse(Left, Top, Right, Bottom);
     }
 
+    public partial class Layer
+    {
+        /// <summary>Corner radii are not kept by the stand-in.</summary>
+        public Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL) =>
+            CreateRectangle2(x, y, Width, Height);
+    }
+
     public partial class Shape : IVGShape
     {
         internal bool Contains(double x, double y) => x >= LeftX && x <= RightX && y >= BottomY && y <= TopY;
+
+        List<Shape> Siblings => ParentData != null ? ParentData.Children : LayerData.ShapeList;
+        public void OrderToBack() { var l = Siblings; l.Remove(this); l.Insert(0, this); }
+        public void OrderBackOf(Shape Shape) { var l = Siblings; if (!l.Contains(Shape)) return; l.Remove(this); l.Insert(l.IndexOf(Shape), this); }
+
+        /// <summary>
+        /// The contour is the outline scaled about its centre so that its box grows (or shrinks) by
+        /// Offset on each side, exact for rectangles. Direction as CorelDRAW numbers it: 2 outside,
+        /// others inside. It is held in a group placed behind the shape.
+        /// </summary>
+        public Effect CreateContour(object Direction, double Offset, int Steps, object BlendType, Color OutlineColor, Color FillColor, Color FillColor2,
+            int SpacingAccel, int ColorAccel, object EndCapType, object CornerType, double MiterLimit)
+        {
+            double d = Document.Mm(Convert.ToInt32(Direction) == 2 ? Offset : -Offset);
+            BoundsMm(out double a, out double b, out double c, out double e);
+            double cx = (a + c) / 2, cy = (b + e) / 2, sx = c > a ? (c - a + 2 * d) / (c - a) : 1, sy = e > b ? (e - b + 2 * d) / (e - b) : 1;
+            var curve = CurveData().CopyTo(Document);
+            curve.Transform(p => (cx + (p.x - cx) * sx, cy + (p.y - cy) * sy));
+            var contour = new Shape(cdrShapeType.cdrCurveShape, curve);
+            if (FillColor != null) contour.Fill.ApplyUniformFill(FillColor);
+            if (OutlineColor != null) contour.Outline.SetProperties(-1, null, OutlineColor);
+            var g = new Shape(cdrShapeType.cdrContourGroupShape, null);
+            var l = Siblings;
+            l.Insert(l.IndexOf(this), g);
+            g.SetOwner(LayerData, ParentData);
+            contour.ParentData = g; contour.LayerData = LayerData; g.Children.Add(contour);
+            return new Effect { Contour = new EffectContour { ContourGroup = g } };
+        }
+
+        /// <summary>Splits a contour group: its shape takes the group's place and name.</summary>
+        public ShapeRange Separate()
+        {
+            var kids = Ungroup();
+            foreach (var k in kids.Items) k.Name = Name;
+            return kids;
+        }
     }
+
+    public partial class Effect { public EffectContour Contour { get; internal set; } }
+    public partial class EffectContour { public Shape ContourGroup { get; internal set; } }
 
     public partial class Curve
     {
         public SubPaths Subpaths => SubPaths;
+
+        public bool IsPointInside(double x, double y) => SubPathList.Count(sp => sp.Closed && sp.Inside(Mm(x), Mm(y))) % 2 == 1;
+
+        /// <summary>True when the outlines cross or one lies inside the other.</summary>
+        public bool IntersectsWith(Curve Curve)
+        {
+            var a = SubPathList.Select(sp => sp.Sample(16).ToList()).ToList();
+            var b = Curve.SubPathList.Select(sp => sp.Sample(16).ToList()).ToList();
+            foreach (var p in a) foreach (var q in b)
+                for (int i = 1; i < p.Count; i++) for (int j = 1; j < q.Count; j++)
+                    if (Cross(p[i - 1], p[i], q[j - 1], q[j])) return true;
+            return a.Any(p => p.Count > 0 && Curve.IsPointInside(D(p[0].x), D(p[0].y))) || b.Any(q => q.Count > 0 && IsPointInside(Curve.D(q[0].x), Curve.D(q[0].y)));
+        }
+
+        static bool Cross((double x, double y) p1, (double x, double y) p2, (double x, double y) q1, (double x, double y) q2)
+        {
+            double Side((double x, double y) o, (double x, double y) u, (double x, double y) v) => (u.x - o.x) * (v.y - o.y) - (u.y - o.y) * (v.x - o.x);
+            return Side(p1, p2, q1) * Side(p1, p2, q2) < 0 && Side(q1, q2, p1) * Side(q1, q2, p2) < 0;
+        }
+    }
+
+    public partial class SubPath
+    {
+        /// <summary>Even-odd test on the sampled outline (millimetres).</summary>
+        internal bool Inside(double x, double y)
+        {
+            var p = Sample(16).ToList();
+            bool inside = false;
+            for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
+                if ((p[i].y > y) != (p[j].y > y) && x < p[j].x + (y - p[j].y) * (p[i].x - p[j].x) / (p[i].y - p[j].y)) inside = !inside;
+            return inside;
+        }
+
+        public cdrPositionOfPointOverShape IsOnSubPath(double x, double y, double HotArea = 0) =>
+            Closed && Inside(Parent.Mm(x), Parent.Mm(y)) ? cdrPositionOfPointOverShape.cdrInsideShape : cdrPositionOfPointOverShape.cdrOutsideShape;
+
+        /// <summary>Enclosed area in square document units.</summary>
+        public double Area
+        {
+            get
+            {
+                var p = Sample(16).ToList();
+                double a = 0;
+                for (int i = 0; i < p.Count; i++) { var q = p[(i + 1) % p.Count]; a += p[i].x * q.y - q.x * p[i].y; }
+                return Math.Abs(a) / 2 / (Parent.Mm(1) * Parent.Mm(1));
+            }
+        }
+
+        public void Delete() => Parent.SubPathList.Remove(this);
     }
 
     public partial class Color

@@ -1,0 +1,174 @@
+using System;
+using System.Linq;
+using Corel.Interop.VGCore;
+using Start;
+using Xunit;
+
+namespace Start.Tests
+{
+    /// <summary>The tools of the tools-a issue, run on the CorelDRAW stand-in (millimetre documents).</summary>
+    public class ToolsATests
+    {
+        readonly Application _app = new Application();
+        readonly Document _doc;
+
+        public ToolsATests() { _doc = _app.CreateDocument(); }
+
+        Shape Rect(double x, double y, double w, double h, bool select = true)
+        {
+            var s = _doc.ActiveLayer.CreateRectangle2(x, y, w, h);
+            if (select) s.AddToSelection();
+            return s;
+        }
+
+        static void Near(double expected, double actual, double tol = 1e-6) => Assert.InRange(actual, expected - tol, expected + tol);
+
+        static string[] Texts(Page page) => page.Shapes.FindShapes().Cast<Shape>().ToList().Where(s => s.Text != null).Select(s => s.Text.Story.Text).ToArray();
+
+        // ---- align & distribute ----
+
+        [Fact]
+        public void GridAlign_moves_the_others_to_the_reference_anchor_and_HDistribute_spaces_edges()
+        {
+            var a = Rect(0, 0, 10, 10); var b = Rect(30, 20, 20, 5); var c = Rect(70, -5, 4, 4);
+            var svc = new AlignDistributeService(_app);
+            Assert.Equal(2, svc.Run(AlignMode.GridAlign, new AlignDistributeOptions { Anchor = 0 }));
+            Near(0, b.LeftX); Near(10, b.TopY); Near(0, c.LeftX); Near(10, c.TopY);
+
+            b.Move(30, 0); c.Move(60, 0);
+            AlignDistributeService._lastRightClick = false;
+            svc.Run(AlignMode.HDistribute, new AlignDistributeOptions { HGap = 2, HUnit = AlignUnit.CM });
+            Near(10 + 20, b.LeftX); Near(b.RightX + 20, c.LeftX);
+        }
+
+        [Fact]
+        public void Step_needs_a_single_shape_and_stops_a_gap_before_the_neighbour()
+        {
+            var a = Rect(0, 0, 10, 10); Rect(50, 0, 10, 10);
+            var svc = new AlignDistributeService(_app);
+            Assert.Equal(0, svc.Run(AlignMode.StepRight, new AlignDistributeOptions()));
+            _doc.ClearSelection(); a.AddToSelection();
+            Assert.Equal(1, svc.Run(AlignMode.StepRight, new AlignDistributeOptions { HGap = 5 }));
+            Near(45, a.RightX);
+        }
+
+        [Fact]
+        public void BatchCenter_groups_touching_shapes_and_centres_them()
+        {
+            var a = Rect(0, 0, 20, 20); var b = Rect(15, 15, 10, 10); var c = Rect(100, 0, 5, 5);
+            new AlignDistributeService(_app).Run(AlignMode.BatchCenter, new AlignDistributeOptions());
+            Near(12.5, a.CenterX); Near(12.5, b.CenterX); Near(12.5, b.CenterY); Near(102.5, c.CenterX);
+            Assert.NotNull(a.ParentGroup); Assert.Same(a.ParentGroup, b.ParentGroup); Assert.Null(c.ParentGroup);
+        }
+
+        // ---- dimension ----
+
+        [Fact]
+        public void OuterFrame_labels_width_and_height_in_the_chosen_unit_and_Clear_removes_them()
+        {
+            Rect(0, 0, 120, 35);
+            var svc = new DimensionService(_app);
+            var o = new DimensionOptions { Anchor = 0, DimUnit = 1, Precision = 1, Prefix = "W" };
+            Assert.Equal(2, svc.Run(DimensionMode.OuterFrame, o));
+            Assert.Equal(new[] { "W12.0cm", "W3.5cm" }, Texts(_doc.ActivePage).OrderByDescending(t => t.Length).ThenByDescending(t => t).ToArray());
+            var groups = _doc.ActivePage.Shapes.FindShapes(DimensionService.DimTag).Cast<Shape>().ToList();
+            Assert.Equal(2, groups.Count);
+            // Anchor 0 (top-left): the width above the shape, the height on its left.
+            Assert.Single(groups, g => g.BottomY >= 35 - 1e-6);
+            Assert.Single(groups, g => g.RightX <= 1e-6);
+            Assert.Equal(2, svc.Clear());
+            Assert.Empty(Texts(_doc.ActivePage));
+            Assert.Single(_doc.ActivePage.Shapes.Cast<Shape>().ToList());
+        }
+
+        [Fact]
+        public void Area_labels_the_box_and_AreaActual_the_enclosed_area()
+        {
+            var e = _doc.ActiveLayer.CreateEllipse2(50, 50, 10);
+            e.AddToSelection();
+            var svc = new DimensionService(_app);
+            var o = new DimensionOptions { DimUnit = 0, Precision = 0, ShowUnit = true };
+            svc.Run(DimensionMode.Area, o);
+            svc.AreaActual(o);
+            var texts = Texts(_doc.ActivePage);
+            Assert.Contains("400mm²", texts);
+            Assert.Contains("314mm²", texts);
+        }
+
+        [Fact]
+        public void Spacing_labels_centre_or_edge_distance_between_neighbours()
+        {
+            Rect(0, 0, 10, 10); Rect(30, 0, 10, 10);
+            var svc = new DimensionService(_app);
+            svc.Run(DimensionMode.Spacing, new DimensionOptions { Spacing = SpacingKind.Center, Precision = 0 });
+            svc.Run(DimensionMode.Spacing, new DimensionOptions { Spacing = SpacingKind.Edge, Precision = 0, DimUnit = 0 });
+            var texts = Texts(_doc.ActivePage);
+            Assert.Contains("3cm", texts);
+            Assert.Contains("20mm", texts);
+        }
+
+        // ---- object frame ----
+
+        [Fact]
+        public void ObjectFrame_rectangle_adds_a_padded_frame_behind_each_shape()
+        {
+            var s = Rect(10, 10, 20, 10);
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { L = 1, R = 2, T = 3, B = 4, Group = true }));
+            var g = s.ParentGroup;
+            Assert.NotNull(g);
+            var frame = g.Shapes.Cast<Shape>().ToList().Single(x => x != s);
+            Near(9, frame.LeftX); Near(32, frame.RightX); Near(23, frame.TopY); Near(6, frame.BottomY);
+        }
+
+        [Fact]
+        public void ObjectFrame_contour_adds_an_outline_offset_around_the_shape()
+        {
+            var s = Rect(10, 10, 20, 10);
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { RectMode = false, ContourOffset = -2 }));
+            var contour = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList().Single(x => x != s);
+            Near(8, contour.LeftX); Near(32, contour.RightX); Near(22, contour.TopY); Near(8, contour.BottomY);
+        }
+
+        // ---- mark points ----
+
+        [Fact]
+        public void MarkPoints_puts_corner_marks_and_a_note_on_their_layer_and_clear_removes_them()
+        {
+            Rect(0, 0, 100, 50);
+            var o = new MarkPointOptions { L = 5, R = 5, T = 5, B = 5, Note = "A" };
+            Assert.Null(MarkPointService.Apply(_app, o, out int n));
+            Assert.Equal(4, n);
+            var layer = _doc.ActivePage.Layers.Find("定位点");
+            var all = layer.Shapes.FindShapes().Cast<Shape>().ToList();
+            var points = all.Where(s => s.Name.StartsWith("定位点_")).ToList();
+            Assert.Equal(4, points.Count);
+            Assert.Contains(points, p => Math.Abs(p.CenterX + 5) < 1e-6 && Math.Abs(p.CenterY - 55) < 1e-6);
+            Assert.Single(all, s => s.Name == "定位点备注" && s.Text.Story.Text == "A");
+
+            Assert.Null(MarkPointService.ClearPoints(_app, "定位点", o));
+            Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name.StartsWith("定位点_"));
+            Assert.Null(MarkPointService.ClearNotes(_app, "定位点", o));
+            Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name == "定位点备注");
+        }
+
+        // ---- spray colour ----
+
+        [Fact]
+        public void SprayColor_makes_a_labelled_swatch_grid_around_the_base_colour_on_its_layer()
+        {
+            var o = new SprayColorOptions { Columns = 3, Rows = 3, Mode = 0, Strength = 10, LabelMode = 0, VaryC = true, BaseC = 40, BaseM = 20, BaseY = 10, BaseK = 5, CellSizeMm = 10 };
+            SprayColorService.Generate(_app, o);
+            var layer = _doc.ActivePage.Layers.Find("喷印校色");
+            var all = layer.Shapes.FindShapes().Cast<Shape>().ToList();
+            var swatches = all.Where(s => s.Name == "喷印色块").ToList();
+            Assert.Equal(9, swatches.Count);
+            Assert.Equal(9, all.Count(s => s.Name == "喷印色块标签"));
+            var colors = swatches.Select(s => s.Fill.UniformColor).ToList();
+            Assert.All(colors, c => { Assert.Equal(cdrColorType.cdrColorCMYK, c.Type); Assert.InRange(c.CMYKCyan, 30, 50); Assert.Equal(20, c.CMYKMagenta); Assert.Equal(10, c.CMYKYellow); Assert.Equal(5, c.CMYKBlack); });
+            Assert.Equal(9, colors.Select(c => c.CMYKCyan).Distinct().Count());
+            var centre = swatches.OrderBy(s => Math.Abs(s.CenterX - swatches.Average(x => x.CenterX)) + Math.Abs(s.CenterY - swatches.Average(x => x.CenterY))).First();
+            Assert.Equal(40, centre.Fill.UniformColor.CMYKCyan);
+            Near(10, swatches[0].SizeWidth);
+        }
+    }
+}
