@@ -35,7 +35,7 @@ namespace Start
                         scanned++;
 
                         // 组形状：进入组内部递归扫描
-                        if (shape.Type == 7)
+                        if ((int)shape.Type == 7)
                         {
                             try
                             {

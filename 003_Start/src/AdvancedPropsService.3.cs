@@ -61,7 +61,7 @@ namespace Start {
                         if (sub == null) continue;
                         scanned++;
 
-                        if (sub.Type == 7)
+                        if ((int)sub.Type == 7)
                         {
                             // A failure inside the child collection is swallowed here, so the
                             // shape's own properties are still checked. Children are counted and

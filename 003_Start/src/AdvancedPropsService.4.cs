@@ -29,7 +29,7 @@ namespace Start
                         if (s == null) continue;
                         // Type 7 shapes get their children scanned, then fall through so the shape
                         // itself is compared too.
-                        if (s.Type == 7) {
+                        if ((int)s.Type == 7) {
                             try { ScanGroupSame(s.Shapes, sprop, matched); }
                             catch { }
                         }

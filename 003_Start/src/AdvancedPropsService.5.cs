@@ -21,7 +21,7 @@ namespace Start
                     {
                         dynamic shp = shapes[i];
                         if (shp == null) continue;
-                        if (shp.Type == 7)
+                        if ((int)shp.Type == 7)
                         {
                             // Children are added before their container; a failing recursion still
                             // lets the container itself be checked.
