@@ -68,7 +68,7 @@ namespace Start.Tests
         {
             Rect(0, 0, 120, 35);
             var svc = new DimensionService(_app);
-            var o = new DimensionOptions { Anchor = 0, DimUnit = 1, Precision = 1, Prefix = "W" };
+            var o = new DimensionOptions { Anchor = 0, DimUnit = 1, Precision = 1, Prefix = "W", ArrowSize = 2, Gap = 5 };
             Assert.Equal(2, svc.Run(DimensionMode.OuterFrame, o));
             Assert.Equal(new[] { "W12.0cm", "W3.5cm" }, Texts(_doc.ActivePage).OrderByDescending(t => t.Length).ThenByDescending(t => t).ToArray());
             var groups = _doc.ActivePage.Shapes.FindShapes(DimensionService.DimTag).Cast<Shape>().ToList();
@@ -76,6 +76,7 @@ namespace Start.Tests
             // Anchor 0 (top-left): the width above the shape, the height on its left.
             Assert.Single(groups, g => g.BottomY >= 35 - 1e-6);
             Assert.Single(groups, g => g.RightX <= 1e-6);
+            Assert.All(groups, g => Assert.Equal(3 + 4 + 1, g.Shapes.Count)); // lines, arrow strokes, text
             Assert.Equal(2, svc.Clear());
             Assert.Empty(Texts(_doc.ActivePage));
             Assert.Single(_doc.ActivePage.Shapes.Cast<Shape>().ToList());
