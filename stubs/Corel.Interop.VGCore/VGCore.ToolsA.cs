@@ -25,18 +25,15 @@ namespace Corel.Interop.VGCore
     public partial class Application
     {
         public cdrTools ActiveTool { get; set; } = cdrTools.cdrToolPick;
-        public Window ActiveWindow => ActiveDocument?.ActiveWindow;
     }
 
     public partial class Document
     {
         Window _window;
-        public Window ActiveWindow => _window ?? (_window = new Window(this));
+        public Window ActiveWindow => _window ?? (_window = new Window { Doc = this });
         public Curve CreateCurve() => Application.CreateCurve(this);
         // Late-bound callers pass the unit as its number (cdrMillimeter = 3).
         public double ToUnits(double Value, int FromUnit) => ToUnits(Value, (cdrUnit)FromUnit);
-        public double FromUnits(double Value, int ToUnit) => FromUnits(Value, (cdrUnit)ToUnit);
-        public ShapeRange CreateShapeRangeFromArray(ref object[] ShapeArray) => new ShapeRange(ShapeArray.OfType<Shape>());
 
         /// <summary>The stand-in keeps no undo history.</summary>
         public void Undo(int Levels = 1) => throw new NotSupportedException("撤销记录不可用");
@@ -52,15 +49,16 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    /// <summary>A document window: a view of the page, 1000 × 700 pixels at 100 % zoom (96 dpi).</summary>
+    /// <summary>
+    /// A document window, 1000 × 700 pixels (96 dpi); its view shows the page centre at 100 %.
+    /// A window not opened from a document (Application.ActiveWindow) measures in millimetres about (0, 0).
+    /// </summary>
     public partial class Window
     {
-        internal Window(Document doc) { Document = doc; ActiveView = new View(doc); }
-        public Document Document { get; }
-        public View ActiveView { get; }
+        Document _doc;
+        internal Document Doc { get => _doc; set { _doc = value; ActiveView.Window = this; ActiveView.OriginX = value.ActivePage.SizeWidth / 2; ActiveView.OriginY = value.ActivePage.SizeHeight / 2; } }
         public int Width { get; set; } = 1000;
         public int Height { get; set; } = 700;
-        public void Refresh() { }
 
         public void ScreenToDocument(short XScreen, short YScreen, out double XDoc, out double YDoc)
         {
@@ -70,10 +68,9 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public partial class View
+    public partial class ActiveView
     {
-        readonly Document _doc;
-        internal View(Document doc) { _doc = doc; OriginX = doc.ActivePage.SizeWidth / 2; OriginY = doc.ActivePage.SizeHeight / 2; }
+        internal Window Window;
         public double OriginX { get; set; }
         public double OriginY { get; set; }
         public double Zoom { get; set; } = 100;
@@ -82,8 +79,9 @@ namespace Corel.Interop.VGCore
         /// <summary>The visible rectangle in document units, centred on the origin.</summary>
         public void GetViewRect(out double x1, out double y1, out double x2, out double y2)
         {
-            var w = _doc.ActiveWindow;
-            double mmPerPx = 25.4 / 96 * 100 / Zoom, hw = _doc.Doc(w.Width * mmPerPx) / 2, hh = _doc.Doc(w.Height * mmPerPx) / 2;
+            double mmPerPx = 25.4 / 96 * 100 / Zoom, w = (Window?.Width ?? 1000) * mmPerPx, h = (Window?.Height ?? 700) * mmPerPx;
+            var doc = Window?.Doc;
+            double hw = (doc != null ? doc.Doc(w) : w) / 2, hh = (doc != null ? doc.Doc(h) : h) / 2;
             x1 = OriginX - hw; x2 = OriginX + hw; y1 = OriginY - hh; y2 = OriginY + hh;
         }
     }
@@ -101,10 +99,6 @@ namespace Corel.Interop.VGCore
     public partial class Layer : IVGLayer
     {
         public Application Application => Doc.Application;
-
-        /// <summary>Corner radii are kept by no shape of the stand-in: the plain rectangle.</summary>
-        public Shape CreateRectangle(double Left, double Top, double Right, double Bottom, int CornerUL, int CornerUR, int CornerLR, int CornerLL) =>
-            CreateRectangle(Left, Top, Right, Bottom);
 
         /// <summary>A whole ellipse; arcs and pies are not drawn by the stand-in.</summary>
         public Shape CreateEllipse(double Left, double Top, double Right, double Bottom, double StartAngle, double EndAngle, bool Pie) =>

@@ -1,3 +1,4 @@
+extern alias setup;
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -95,8 +96,8 @@ namespace Start.Tests
         public void ProxyBypass_adds_the_corel_entries_once_and_keeps_the_rest()
         {
             using (var k = Registry.CurrentUser.CreateSubKey(InetKey)) k.SetValue("ProxyOverride", "localhost; ;Corel.com;<local>");
-            Assert.StartsWith("已追加", global::Start.ProxyBypass.EnsureCorelBypass());
-            Assert.StartsWith("Corel 代理绕过已存在", global::Start.ProxyBypass.EnsureCorelBypass());
+            Assert.StartsWith("已追加", setup::Start.ProxyBypass.EnsureCorelBypass());
+            Assert.StartsWith("Corel 代理绕过已存在", setup::Start.ProxyBypass.EnsureCorelBypass());
             using (var k = Registry.CurrentUser.OpenSubKey(InetKey))
                 Assert.Equal("localhost;Corel.com;<local>;*.corel.com", k.GetValue("ProxyOverride"));
         }

@@ -44,7 +44,7 @@ namespace Start.Tests
         [Fact]
         public void Step_needs_a_single_shape_and_stops_a_gap_before_the_neighbour()
         {
-            var a = Rect(0, 0, 10, 10); Rect(50, 0, 10, 10);
+            var a = Rect(0, 0, 10, 10); Rect(50, -3, 10, 17);
             var svc = new AlignDistributeService(_app);
             Assert.Equal(0, svc.Run(AlignMode.StepRight, new AlignDistributeOptions()));
             _doc.ClearSelection(); a.AddToSelection();
@@ -106,6 +106,34 @@ namespace Start.Tests
             var texts = Texts(_doc.ActivePage);
             Assert.Contains("3cm", texts);
             Assert.Contains("20mm", texts);
+        }
+
+        // ---- advanced props ----
+
+        [Fact]
+        public void AdvancedProps_applied_are_read_back_found_selected_and_cleared()
+        {
+            var a = Rect(0, 0, 10, 10); a.Name = "门板"; var b = Rect(20, 0, 10, 10); var c = Rect(40, 0, 10, 10, false);
+            var svc = new AdvancedPropsService(_app, Start.Core.Cdr.CdrAdapterFactory.CreateForAddon(_app));
+            Assert.Equal(2, svc.ApplyToSelection(new AdvancedPropsData { Name = "衣柜", Material = "橡木", Price = "12" }));
+            Assert.Equal("橡木", svc.GetProps(a).Material);
+            Assert.Equal("门板", svc.GetDisplayName(a));
+            Assert.False(svc.HasProps(c));
+
+            var found = svc.FindShapes("橡木", out int scanned);
+            Assert.Equal(2, found.Count); Assert.Equal(3, scanned);
+
+            _doc.ClearSelection(); a.AddToSelection();
+            Assert.Equal(2, svc.SelectSimilar());
+
+            svc.MarkSelection();
+            var mark = _doc.ActiveLayer.Shapes.Cast<Shape>().Single(s => s.Name == "⌘MARK:标记框");
+            Assert.Contains(mark.Shapes.Cast<Shape>(), s => s.Text != null && s.Text.Story.Text.Contains("材质: 橡木"));
+
+            _doc.ClearSelection(); a.AddToSelection();
+            svc.ClearSelection();
+            Assert.Equal("门板", a.Name);
+            Assert.True(svc.HasProps(b));
         }
 
         // ---- object frame ----
