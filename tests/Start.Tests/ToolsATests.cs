@@ -61,6 +61,78 @@ namespace Start.Tests
             Assert.NotNull(a.ParentGroup); Assert.Same(a.ParentGroup, b.ParentGroup); Assert.Null(c.ParentGroup);
         }
 
+        // ---- uniform size ----
+
+        [Fact]
+        public void ApplyManual_sets_sizes_about_the_anchor()
+        {
+            var a = Rect(0, 0, 10, 20); var b = Rect(50, 0, 40, 10);
+            var svc = new UniformSizeService(_app);
+            svc.ApplyManual(SizeMatchMode.Width, 30, null, new Anchor(0, 0));
+            Near(30, a.SizeWidth); Near(20, a.SizeHeight); Near(0, a.LeftX); Near(0, a.BottomY);
+            Near(30, b.SizeWidth); Near(50, b.LeftX);
+            svc.ApplyManual(SizeMatchMode.Proportional, 15, 15, new Anchor(2, 2));
+            Near(15, a.SizeWidth); Near(10, a.SizeHeight); Near(30, a.RightX); Near(20, a.TopY);
+        }
+
+        [Fact]
+        public void ApplyReference_matches_the_active_shape_and_Round_uses_each_mode()
+        {
+            var a = Rect(0, 0, 10.4, 20.5); var r = Rect(50, 0, 12.5, 3.2);
+            var svc = new UniformSizeService(_app);
+            svc.Round(SizeRoundMode.Near, Anchor.Center);
+            Near(10, a.SizeWidth, 1e-9); Near(21, a.SizeHeight, 1e-9); Near(13, r.SizeWidth, 1e-9); Near(3, r.SizeHeight, 1e-9);
+            a.SetSize(10.4, 20.5); r.SetSize(12.5, 3.2);
+            svc.Round(SizeRoundMode.Floor, Anchor.Center);
+            Near(10, a.SizeWidth, 1e-9); Near(20, a.SizeHeight, 1e-9); Near(3, r.SizeHeight, 1e-9);
+            a.SetSize(10.4, 20.5);
+            svc.Round(SizeRoundMode.Ceil, Anchor.Center);
+            Near(11, a.SizeWidth, 1e-9); Near(21, a.SizeHeight, 1e-9);
+            svc.ApplyReference(SizeMatchMode.Both, Anchor.Center);
+            Near(r.SizeWidth, a.SizeWidth); Near(r.SizeHeight, a.SizeHeight);
+        }
+
+        [Fact]
+        public void Uniform_size_needs_a_selection()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => new UniformSizeService(_app).Scale(10, 10, Anchor.Center));
+            Assert.Contains("选中", ex.Message);
+        }
+
+        // ---- select same ----
+
+        [Fact]
+        public void SelectSame_picks_exactly_the_shapes_matching_the_reference()
+        {
+            var red = _app.CreateRGBColor(255, 0, 0);
+            var a = Rect(0, 0, 10, 10, false); a.Fill.ApplyUniformFill(red);
+            var b = Rect(20, 0, 10, 10, false); b.Fill.ApplyUniformFill(red);
+            var c = Rect(40, 0, 12, 10, false); c.Fill.ApplyUniformFill(red);
+            var d = Rect(60, 0, 10, 10, false); d.Fill.ApplyUniformFill(_app.CreateRGBColor(0, 0, 255));
+            a.AddToSelection();
+            var svc = new SelectSameService(_app);
+            Assert.Equal(3, svc.SelectSame(new SelectSameOptions { SameFillColor = true }));
+            Assert.Equal(new[] { a, b, c }.OrderBy(s => s.StaticID), _doc.SelectionRange.Cast<Shape>().OrderBy(s => s.StaticID));
+            _doc.ClearSelection(); a.AddToSelection();
+            Assert.Equal(2, svc.SelectSame(new SelectSameOptions { SameFillColor = true, SameSize = true }));
+            Assert.Equal(new[] { a, b }.OrderBy(s => s.StaticID), _doc.SelectionRange.Cast<Shape>().OrderBy(s => s.StaticID));
+        }
+
+        [Fact]
+        public void ReplaceShapes_puts_the_last_selected_in_place_of_the_others_and_Swap_exchanges_places()
+        {
+            var t = Rect(0, 0, 20, 10); var src = _doc.ActiveLayer.CreateEllipse2(100, 100, 5); src.AddToSelection();
+            var svc = new SelectSameService(_app);
+            Assert.Equal(1, svc.ReplaceShapes(true, false, false, 4));
+            Assert.DoesNotContain(t, _doc.ActiveLayer.Shapes.Cast<Shape>());
+            var copy = _doc.ActiveLayer.Shapes.Cast<Shape>().Single(s => s != src);
+            Near(10, copy.CenterX, 1e-3); Near(5, copy.CenterY, 1e-3); Near(20, copy.SizeWidth, 1e-3);
+
+            _doc.ClearSelection(); copy.AddToSelection(); src.AddToSelection();
+            svc.SwapPositions(false, false, false, 4);
+            Near(100, copy.CenterX, 1e-3); Near(10, src.CenterX, 1e-3);
+        }
+
         // ---- dimension ----
 
         [Fact]
