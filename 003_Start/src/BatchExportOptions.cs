@@ -31,4 +31,18 @@ namespace Start
         public bool SizeEnabled = false;
         public bool SizeFirst = false;
     }
+
+    // 下拉框顺序
+    public enum ExportFormat { JPG, PNG, PDF, TIF, PLT, DXF, DWG, SVG, AI, PSD }
+
+    public enum ExportColorMode { CMYK, RGB, BW, Gray }
+
+    public enum ExportOrder { ZOrder = 0, NOrder = 1, SnakeOrder = 2 }
+
+    // 面板上的中文名与服务里的英文名是同一组值
+    public enum ExportScope
+    {
+        Selected, SelectedObjects, View, CurrentPage, AllPages, Pages,
+        全选 = Selected, 选中对象 = SelectedObjects, 视图 = View, 当前页 = CurrentPage, 自定义页 = Pages
+    }
 }

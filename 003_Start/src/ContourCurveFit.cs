@@ -4,6 +4,13 @@ using System.Drawing;
 
 namespace Start
 {
+// One fitted piece: a line A→B, or a cubic Bézier A, C1, C2, B.
+internal struct CurveSeg
+{
+    public bool Line;
+    public PointF A, C1, C2, B;
+}
+
 // Smooth + analytic curve fit for the overlay contour editor.
 //
 // A marching-squares contour is a polyline of short axis-aligned / 45-degree

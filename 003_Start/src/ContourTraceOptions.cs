@@ -5,6 +5,8 @@ using SkiaSharp;
 
 namespace Start
 {
+    public enum ContourThresholdMode { Manual, Otsu, Adaptive }
+
     /// <summary>
     /// 轮廓提取参数（可配置参数集）。
     /// </summary>

@@ -83,6 +83,9 @@ namespace Start
         }
     }
 
+    // 零值 None 表示不是矢量图案
+    public enum QuickFillVectorKind { None, Brick, Grass, Conc, Sand }
+
     public sealed class HatchPatternDef
     {
         public string Name;

@@ -142,7 +142,7 @@ namespace Start
             var result = new GroupResult();
             BatchRunner.Run(AppTyped, useShapeIntersect ? "按形状智能群组" : "按外框智能群组", () =>
             {
-                for (int i = 0; i < n; i++) { shapes[i] = sel[i]; if (onTick!=null) onTick(); }
+                for (int i = 0; i < n; i++) { shapes[i] = sel[i + 1]; if (onTick!=null) onTick(); }
                 for (int i = 0; i < n; i++)
                 {
                     double l,b,r,t;
@@ -188,10 +188,16 @@ namespace Start
                     var range = AppTyped.CreateShapeRange();
                     foreach (var ci in comp) range.Add((Shape)shapes[ci]);
                     range.Group();
-                    result.GroupCount += 1; result.ObjectCount += comp.Count;
+                    result.Groups += 1; result.Objects += comp.Count;
                 }
             });
             return result;
+        }
+
+        /// <summary>两个对象的轮廓相交或一个在另一个里面。</summary>
+        private static bool ShapesConnected(object a, object b)
+        {
+            try { return (bool)((dynamic)a).DisplayCurve.IntersectsWith(((dynamic)b).DisplayCurve); } catch { return false; }
         }
 
         private GroupResult GroupBBoxByArea(double tol, System.Action onTick)
@@ -205,7 +211,7 @@ namespace Start
             var result = new GroupResult();
             BatchRunner.Run(AppTyped, "按外框智能群组", () =>
             {
-                for (int i = 0; i < n; i++) { shapes[i] = (Shape)sel[i]; if (onTick!=null) onTick(); }
+                for (int i = 0; i < n; i++) { shapes[i] = (Shape)sel[i + 1]; if (onTick!=null) onTick(); }
                 for (int i = 0; i < n; i++)
                 {
                     double l,b,r,t;
@@ -250,7 +256,7 @@ namespace Start
                     var finalGrouped = childRange.Group();
                     finalGrouped.Name = "自动群组_框";
                     shapes[parentIdx] = finalGrouped;
-                    result.GroupCount += 1; result.ObjectCount += childIdxs.Count;
+                    result.Groups += 1; result.Objects += childIdxs.Count;
                 }
             });
             return result;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Corel.Interop.VGCore;
 namespace Start
@@ -89,6 +90,13 @@ namespace Start
             if (!BBoxOverlap(b.bb[lo][0], b.bb[lo][1], b.bb[lo][2], b.bb[lo][3],
                             b.bb[hi][0], b.bb[hi][1], b.bb[hi][2], b.bb[hi][3], b.tol)) return;
             b.pairs.Add((lo, hi));
+        }
+        private struct od
+        {
+            public HashSet<(int, int)> seen;
+            public double[][] bb;
+            public double tol;
+            public List<(int, int)> pairs;
         }
         private sealed partial class OverlapGroupContext
         {

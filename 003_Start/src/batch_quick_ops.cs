@@ -10,6 +10,9 @@ namespace Start
     // 快捷操作面板类族。
     // -------------------------------------------------------------------
 
+    // None：完整面板；其余为各预设子面板
+    public enum QuickOpsMode { None, Bitmap, Color, Group, Object }
+
     [StartFeature("qops_bitmap", "批量转换位图", "调整输出",
         typeof(QopsBitmapPanel), Desc = "把选中对象批量转为指定分辨率与色彩模式的位图")]
     public sealed class QopsBitmapDocker : FeatureDockerBase
