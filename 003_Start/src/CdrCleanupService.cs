@@ -15,7 +15,7 @@ namespace Start
             try { doc = app.ActiveDocument; } catch { }
             if (doc == null)
             {
-                try { BatchRunner.SuspendRedraw(app, delegate { /* 让 CDR 刷新界面 */ }); } catch { }
+                try { BatchRunner.SuspendRedraw(app, (Action)delegate { /* 让 CDR 刷新界面 */ }); } catch { }
                 return "未打开文档，已刷新 CDR";
             }
 
@@ -30,7 +30,7 @@ namespace Start
             Exception failure = null;
             try
             {
-                BatchRunner.SuspendRedraw(app, delegate
+                BatchRunner.SuspendRedraw(app, (Action)delegate
                 {
                     purgedSymbols = PurgeUnusedSymbols(doc);
                     if (clearUndo)

@@ -483,7 +483,7 @@ namespace Start
                 if (_bigPreview != null)
                 {
                     // 窗口还开着时只刷新它,保留当前的视图。
-                    _bigPreview.SetImage(bmp, TxtMetrics.Text, preserveView: true);
+                    _bigPreview.SetImage(bmp, TxtMetrics.Text, keepView: true);
                 }
                 else
                 {
@@ -507,7 +507,7 @@ namespace Start
                 _bigPreview.Closed += (s, a) => _bigPreview = null;
                 _bigPreview.Show();
             }
-            _bigPreview.SetImage(source, TxtMetrics.Text, preserveView: false);
+            _bigPreview.SetImage(source, TxtMetrics.Text, keepView: false);
             try { _bigPreview.Activate(); } catch { }
         }
 

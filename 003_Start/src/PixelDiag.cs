@@ -119,7 +119,7 @@ namespace Start
         private static int Safe(Func<int> f) { try { return f(); } catch { return 0; } }
         private static byte[] SafeBytes(Func<byte[]> f) { try { return f(); } catch { return null; } }
 
-        private static void SavePng(string path, int w, int h, int[] pixels)
+        internal static void SavePng(string path, int w, int h, int[] pixels)
         {
             try
             {

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Corel.Interop.VGCore;
+using Color = System.Windows.Media.Color;
 
 namespace Start
 {

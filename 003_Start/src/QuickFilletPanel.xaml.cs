@@ -176,7 +176,7 @@ namespace Start
                     Diag("feature-not-found count=" + FunctionCatalog.CustomFunctions.Count);
                     return false; // 功能模块未捆绑/未加载 —— 退回内置面板
                 }
-                UIElement view = fn.CreateUI(_app);
+                UIElement view = fn.CreateUI(_app) as UIElement;
                 Diag("feature-ui=" + (view == null ? "null" : view.GetType().FullName));
                 if (view == null || view is QuickFilletPanel) return false;
                 // This replaces the XAML content. The named controls still exist but are no longer
