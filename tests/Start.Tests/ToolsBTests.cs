@@ -1,0 +1,247 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Corel.Interop.VGCore;
+using Start;
+using Xunit;
+
+namespace Start.Tests
+{
+    /// <summary>Skipped off x64: OpenCvSharp's native runtime is served for linux-x64 only.</summary>
+    public sealed class X64FactAttribute : FactAttribute
+    {
+        public X64FactAttribute()
+        {
+            if (RuntimeInformation.ProcessArchitecture != Architecture.X64)
+                Skip = "OpenCvSharp 的原生库只提供 linux-x64 版本，本机不是 x64";
+        }
+    }
+
+    public class ToolsBTests : IDisposable
+    {
+        readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "toolsb_" + Guid.NewGuid().ToString("N"))).FullName;
+        readonly Application _app = new Application();
+        readonly Document _doc;
+
+        public ToolsBTests() { _doc = _app.CreateDocument(); }
+
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        Shape Rect(double x, double y, double w, double h, bool select = true)
+        {
+            var s = _doc.ActiveLayer.CreateRectangle2(x, y, w, h);
+            if (select) s.AddToSelection();
+            return s;
+        }
+
+        Shape Line(params double[] xy)
+        {
+            var c = _app.CreateCurve(_doc);
+            var sp = c.CreateSubPath(xy[0], xy[1]);
+            for (int i = 2; i < xy.Length; i += 2) sp.AppendLineSegment(xy[i], xy[i + 1]);
+            var s = _doc.ActiveLayer.CreateCurve(c);
+            s.AddToSelection();
+            return s;
+        }
+
+        [Fact]
+        public void BatchExport_writes_one_file_per_selected_shape_numbered_in_row_order()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            Rect(3, 0, 2, 1);     // bottom row
+            Rect(3, 3, 1, 1);     // top row, right
+            Rect(0, 3, 1, 2);     // top row, left
+            var o = new BatchExportOptions { FileName = "件", OutputPath = _dir, Resolution = 50, Format = ExportFormat.PNG, Scope = ExportScope.全选, SizeEnabled = true, SizeDecimals = 0 };
+
+            Assert.Equal(3, new BatchExportService(_app).Run(o, false));
+
+            var names = Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { "1_件_25X51mm.png", "2_件_25X25mm.png", "3_件_51X25mm.png" }, names);
+            using (var png = new System.Drawing.Bitmap(Path.Combine(_dir, names[2]))) Assert.Equal(new[] { 100, 50 }, new[] { png.Width, png.Height });
+        }
+
+        [Fact]
+        public void BatchExport_orders_columns_and_snakes_and_exports_chosen_pages_as_vectors()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            Rect(0, 3, 1, 1); Rect(0, 0, 1, 2); Rect(3, 3, 2, 1); Rect(3, 0, 2, 2);
+            var o = new BatchExportOptions { OutputPath = _dir, Format = ExportFormat.SVG, Scope = ExportScope.Selected, Order = ExportOrder.SnakeOrder, SizeEnabled = true, SizeDecimals = 0 };
+            new BatchExportService(_app).Run(o, false);
+            var names = Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+            // left column top to bottom, right column bottom to top
+            Assert.Equal(new[] { "1_Export_25X25mm.svg", "2_Export_25X51mm.svg", "3_Export_51X51mm.svg", "4_Export_51X25mm.svg" }, names);
+            Assert.Contains("<path d=\"M76.2,0", File.ReadAllText(Path.Combine(_dir, names[2])));
+
+            foreach (var f in Directory.GetFiles(_dir)) File.Delete(f);
+            _doc.AddPages(2);
+            o = new BatchExportOptions { OutputPath = _dir, Format = ExportFormat.DXF, Scope = ExportScope.Pages, PageRange = "3，1", NumberPrefix = "P" };
+            Assert.Equal(2, new BatchExportService(_app).Run(o, false));
+            Assert.DoesNotContain("<path", File.ReadAllText(Path.Combine(_dir, "P1_Export.dxf")));   // page 3 is empty
+            Assert.Equal(4, File.ReadAllText(Path.Combine(_dir, "P2_Export.dxf")).Split(new[] { "<path" }, StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
+        public void QuickOps_colour_mode_converts_fills_and_outlines_as_asked()
+        {
+            var a = Rect(0, 0, 10, 10);
+            a.Fill.ApplyUniformFill(_app.CreateRGBColor(255, 0, 0));
+            a.Outline.Color = _app.CreateRGBColor(0, 0, 255);
+            var svc = new QuickOpsService(_app);
+
+            svc.ConvertColorMode("cmyk");
+            Assert.Equal(cdrColorType.cdrColorCMYK, a.Fill.UniformColor.Type);
+            Assert.Equal(new[] { 0, 100, 100, 0 }, new[] { a.Fill.UniformColor.CMYKCyan, a.Fill.UniformColor.CMYKMagenta, a.Fill.UniformColor.CMYKYellow, a.Fill.UniformColor.CMYKBlack });
+            Assert.Equal(cdrColorType.cdrColorCMYK, a.Outline.Color.Type);
+
+            svc.ConvertColorMode("richblack");
+            Assert.Equal(new[] { 100, 100, 100, 100 }, new[] { a.Fill.UniformColor.CMYKCyan, a.Fill.UniformColor.CMYKMagenta, a.Fill.UniformColor.CMYKYellow, a.Fill.UniformColor.CMYKBlack });
+        }
+
+        [Fact]
+        public void QuickOps_bitmap_conversion_replaces_each_shape_by_a_bitmap_of_its_size()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            Rect(0, 0, 2, 1).Fill.ApplyUniformFill(_app.CreateRGBColor(0, 0, 0));
+            new QuickOpsService(_app).ConvertSelectionToBitmaps("灰度", 100, false, true, false, true);
+            var s = _doc.ActivePage.Shapes[1];
+            Assert.Equal(1, _doc.ActivePage.Shapes.Count);
+            Assert.Equal(cdrShapeType.cdrBitmapShape, s.Type);
+            Assert.Equal(new[] { 200, 100 }, new[] { s.Bitmap.Image.Width, s.Bitmap.Image.Height });
+        }
+
+        // GroupByBBox/GroupByShape show a WPF MessageBox in the same method, which Mono cannot load:
+        // the overlap grouping of QuickOpsService.9 runs here.
+        [Fact]
+        public void QuickOps_grouping_by_overlap_groups_overlapping_shapes_and_leaves_lone_ones()
+        {
+            Rect(0, 0, 10, 10); Rect(5, 5, 10, 10); Rect(10.3, 0, 5, 5); Rect(50, 0, 10, 10);
+            var r = new QuickOpsService(_app).GroupOverlappingObjects(0.5);
+            Assert.Equal(1, r.Groups);
+            Assert.Equal(3, r.Objects);
+            var top = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList();
+            Assert.Equal(2, top.Count);
+            Assert.Equal(3, top.Single(s => s.Type == cdrShapeType.cdrGroupShape).Shapes.Count);
+            Assert.Equal(0, _doc.SelectionRange.Count);
+        }
+
+        [Fact]
+        public void QuickOps_grouping_by_region_merges_regions_whose_seed_boxes_overlap()
+        {
+            Rect(0, 0, 20, 20); Rect(1, 1, 2, 2); Rect(18, 18, 20, 20); Rect(100, 0, 5, 5); Rect(100.2, 5.2, 3, 3);
+            var r = new QuickOpsService(_app).GroupOverlappingObjectsByRegion(0.5);
+            Assert.Equal(2, r.Groups);
+            Assert.Equal(5, r.Objects);
+        }
+
+        [Fact]
+        public void ClosePath_joins_ends_within_tolerance_and_leaves_those_beyond()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            Line(0, 0, 1, 0, 1, 1, 0, 1, 0, 0.02);   // ends 0.5 mm apart
+            Line(3, 0, 3, 1);                        // ends 25 mm apart
+            new QuickOpsService(_app).CloseOpenCurves("join", 1.0, 0, false);
+            var c = _doc.ActiveLayer.Shapes[1].Curve;
+            Assert.Equal(2, c.SubPaths.Count);
+            Assert.True(c.SubPaths[1].Closed);
+            Assert.Equal(4, c.SubPaths[1].Nodes.Count);
+            Assert.False(c.SubPaths[2].Closed);
+        }
+
+        [Fact]
+        public void ClosePath_extend_meets_the_two_end_segments_where_they_cross()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            Line(0, 0, 1, 0);
+            Line(1.02, 1, 1.02, 0.02);
+            new QuickOpsService(_app).CloseOpenCurves("extend", 1.0, 0, false);
+            var sp = _doc.ActiveLayer.Shapes[1].Curve.SubPaths[1];
+            Assert.Equal(1, _doc.ActiveLayer.Shapes[1].Curve.SubPaths.Count);
+            var pts = sp.Nodes.Cast<Node>().Select(n => (Math.Round(n.PositionX, 3), Math.Round(n.PositionY, 3))).ToList();
+            Assert.Contains((1.02, 0.0), pts);
+            Assert.Equal(3, pts.Count);
+        }
+
+        [X64Fact]
+        public void ContourTrace_finds_the_outline_of_a_drawn_square()
+        {
+            var bg = Rect(0, 0, 40, 40);
+            bg.Fill.ApplyUniformFill(_app.CreateRGBColor(255, 255, 255));
+            var sq = Rect(10, 10, 20, 20);
+            sq.Fill.ApplyUniformFill(_app.CreateRGBColor(0, 0, 0));
+            var g = _doc.SelectionRange.Group();
+            var bmp = g.ConvertToBitmapEx(cdrImageType.cdrRGBColorImage, false, false, 254);
+
+            // the trace classes are internal to Start: reached by reflection
+            var asm = typeof(BatchExportService).Assembly;
+            var svc = asm.GetType("Start.ContourTraceService");
+            var opt = Activator.CreateInstance(asm.GetType("Start.ContourTraceOptions"), true);
+            opt.GetType().GetField("OuterOnly").SetValue(opt, true);
+            var enc = svc.GetMethod("EncodeFromShape", new[] { typeof(object) }).Invoke(null, new object[] { bmp });
+            var result = svc.GetMethod("Analyze").Invoke(null, new[] { enc, opt });
+            var rep = svc.GetMethod("ApplyToDocument").Invoke(null, new[] { _app, _doc, bmp, result, opt, false, 0.01 });
+
+            Assert.Equal(1, rep.GetType().GetField("Created").GetValue(rep));
+            var traced = _doc.ActiveLayer.Shapes.Cast<Shape>().Single(s => s.Name == "轮廓描摹");
+            traced.GetBoundingBox(out double x, out double y, out double w, out double h);
+            Assert.InRange(x, 9.5, 10.5); Assert.InRange(y, 9.5, 10.5);
+            Assert.InRange(w, 19, 21); Assert.InRange(h, 19, 21);
+        }
+
+        [Fact]
+        public void TextProcessor_changes_case_punctuation_and_alignment_of_selected_text()
+        {
+            var a = _doc.ActiveLayer.CreateArtisticText(0, 0, "hello world, 3.5 mm.");
+            var b = _doc.ActiveLayer.CreateArtisticText(0, 20, "Second LINE");
+            a.AddToSelection(); b.AddToSelection();
+            Rect(0, 50, 5, 5);
+
+            Assert.Equal(2, TextProcessorService.GetTextShapes(_app).Count);
+            TextProcessorService.ConvertCase(_app, TextProcessorService.CaseMode.Title);
+            TextProcessorService.SetAlignment(_app, "center");
+            Assert.Equal("Hello World, 3.5 Mm.", a.Text.Story.Text);
+            Assert.Equal("Second Line", b.Text.Story.Text);
+            Assert.Equal(cdrAlignment.cdrCenterAlignment, b.Text.Story.Alignment);
+
+            TextProcessorService.ConvertSymbols(_app, true);
+            Assert.Equal("Hello World， 3.5 Mm。", a.Text.Story.Text);
+            TextProcessorService.ConvertCase(_app, TextProcessorService.CaseMode.Upper);
+            Assert.Equal("SECOND LINE", b.Text.Story.Text);
+        }
+
+        [Fact]
+        public void FixTextStroke_merges_overlapping_strokes_into_one_outline()
+        {
+            var h = Rect(0, 0, 30, 10); var v = Rect(10, -10, 10, 30);     // a plus sign drawn as two strokes
+            Rect(50, 0, 10, 10);                                            // one stroke: nothing to merge
+            _app.CreateShapeRangeFromArray(h, v).Combine();
+
+            Assert.Equal("已合并 1 个对象的笔画", FixTextStrokeService.Run(_app));
+            var merged = _doc.ActiveLayer.Shapes.Cast<Shape>().Single(s => s.Curve.SubPaths.Count == 1 && s.SizeWidth > 29);
+            Assert.Equal(12, merged.Curve.Nodes.Count);
+            Assert.Equal("请先选中要修复的文字或曲线", FixTextStrokeService.Run(new Application()));
+        }
+
+        [Fact]
+        public void OutputTools_page_fit_sizes_the_page_to_the_selection_and_moves_it_to_the_origin()
+        {
+            var a = Rect(20, 30, 50, 10); Rect(40, 50, 10, 20);
+            Assert.Null(OutputToolsService.FitPageToSelection(_app));
+            Assert.Equal(50, _doc.ActivePage.SizeWidth, 6);
+            Assert.Equal(40, _doc.ActivePage.SizeHeight, 6);
+            Assert.Equal(cdrPageOrientation.cdrLandscape, _doc.ActivePage.Orientation);
+            Assert.Equal(0, a.LeftX, 6); Assert.Equal(0, a.BottomY, 6);
+            _doc.ClearSelection();
+            Assert.Equal("请先选中要适配的对象", OutputToolsService.FitPageToSelection(_app));
+        }
+
+        [Fact]
+        public void CdrCleanup_keeps_undo_of_unsaved_work_unless_forced()
+        {
+            _doc.Dirty = true;
+            Assert.Equal("已清理 CDR；有未保存修改，撤销记录保留", CdrCleanupService.Clean(_app, false));
+            Assert.Equal("已清理 CDR，撤销记录已清空", CdrCleanupService.Clean(_app, true));
+            Assert.Equal("未打开文档，已刷新 CDR", CdrCleanupService.Clean(new Application(), false));
+        }
+    }
+}
