@@ -14,7 +14,7 @@ namespace Start.Tests
         public X64FactAttribute()
         {
             if (RuntimeInformation.ProcessArchitecture != Architecture.X64)
-                Skip = "OpenCvSharp 的原生库只提供 linux-x64 版本，本机不是 x64";
+                Skip = "OpenCvSharp's native runtime is served for linux-x64 only; this machine is not x64";
         }
     }
 
