@@ -1,13 +1,11 @@
 // Stand-in for CorelDRAW (see VGCore.cs): members called by batch export, quick ops, close path,
 // quick fill, quick fillet, contour trace, text processor, tube pierce, output tools and CDR cleanup.
-// Export writes the shapes out (vector filters: as SVG path data; bitmap filters: the shapes'
-// fills painted at the asked resolution); bitmap conversion paints the shape the same way;
-// SmartFill takes the innermost closed outline around the point.
+// Export writes the shapes out as SVG path data (bitmap export is VGCore.Cdr.cs's); bitmap
+// conversion paints the shape's fill at the asked resolution; SmartFill takes the innermost closed
+// outline around the point.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -30,7 +28,7 @@ namespace Corel.Interop.VGCore
         ExportFilter ExportBitmap(string FileName, cdrFilter Filter, cdrExportRange Range = cdrExportRange.cdrCurrentPage, cdrImageType ImageType = cdrImageType.cdrRGBColorImage,
             int Width = 0, int Height = 0, int ResolutionX = 72, int ResolutionY = 72, cdrAntiAliasingType AntiAliasingType = cdrAntiAliasingType.cdrNormalAntiAliasing,
             bool Dithered = false, bool Transparent = false, bool UseColorProfile = true, bool MaintainLayers = false,
-            cdrCompressionType Compression = cdrCompressionType.cdrCompressionNone, object PaletteOptions = null, Rect ExportArea = null);
+            cdrCompressionType Compression = cdrCompressionType.cdrCompressionNone, object PaletteOptions = null, object ExportArea = null);
     }
 
     public interface IVGPage
@@ -57,7 +55,6 @@ namespace Corel.Interop.VGCore
     {
         public SymbolLibrary SymbolLibrary { get; } = new SymbolLibrary();
         public Curve CreateCurve() => Application.CreateCurve(this);
-        public ShapeRange CreateShapeRangeFromArray(ref object[] ShapeArray) => new ShapeRange(ShapeArray.OfType<Shape>());
 
         /// <summary>The stand-in keeps no undo history, so there is nothing to clear.</summary>
         public void ClearUndoList() { }
@@ -87,33 +84,6 @@ namespace Corel.Interop.VGCore
                     s.Outline.Type == cdrOutlineType.cdrNoOutline ? "none" : s.Outline.Color.HexValue);
             sb.Append("</svg>\n");
             File.WriteAllText(FileName, sb.ToString());
-        }
-
-        public ExportFilter ExportBitmap(string FileName, cdrFilter Filter, cdrExportRange Range = cdrExportRange.cdrCurrentPage, cdrImageType ImageType = cdrImageType.cdrRGBColorImage,
-            int Width = 0, int Height = 0, int ResolutionX = 72, int ResolutionY = 72, cdrAntiAliasingType AntiAliasingType = cdrAntiAliasingType.cdrNormalAntiAliasing,
-            bool Dithered = false, bool Transparent = false, bool UseColorProfile = true, bool MaintainLayers = false,
-            cdrCompressionType Compression = cdrCompressionType.cdrCompressionNone, object PaletteOptions = null, Rect ExportArea = null)
-        {
-            var shapes = RangeShapes(Range, out double x1, out double y1, out double x2, out double y2);
-            if (ExportArea != null) { x1 = Mm(ExportArea.x); y1 = Mm(ExportArea.y); x2 = x1 + Mm(ExportArea.Width); y2 = y1 + Mm(ExportArea.Height); }
-            int w = Width > 0 ? Width : Math.Max(1, (int)Math.Round((x2 - x1) / 25.4 * ResolutionX));
-            int h = Height > 0 ? Height : Math.Max(1, (int)Math.Round((y2 - y1) / 25.4 * ResolutionY));
-            var img = new Image(Raster.Paint(shapes, x1, y1, x2, y2, w, h, Transparent), w, h);
-            img.ConvertTo(ImageType);
-            return new ExportFilter(FileName, Filter, img);
-        }
-    }
-
-    /// <summary>Writes the painted image when Finish is called.</summary>
-    public class ExportFilter
-    {
-        readonly string _file; readonly cdrFilter _filter; readonly Image _img;
-        internal ExportFilter(string file, cdrFilter filter, Image img) { _file = file; _filter = filter; _img = img; }
-
-        public void Finish()
-        {
-            var fmt = _filter == cdrFilter.cdrJPEG ? ImageFormat.Jpeg : _filter == cdrFilter.cdrTIFF ? ImageFormat.Tiff : ImageFormat.Png;
-            using (var bmp = _img.ToBitmap()) bmp.Save(_file, fmt);
         }
     }
 
@@ -271,15 +241,6 @@ namespace Corel.Interop.VGCore
                 if (mode == cdrImageType.cdrBlackAndWhiteImage) g = g < 128 ? 0 : 255;
                 Argb[i] = (int)(p & 0xFF000000) | (g << 16) | (g << 8) | g;
             }
-        }
-
-        internal System.Drawing.Bitmap ToBitmap()
-        {
-            var bmp = new System.Drawing.Bitmap(Width, Height, PixelFormat.Format32bppArgb);
-            var bd = bmp.LockBits(new System.Drawing.Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-            for (int y = 0; y < Height; y++) System.Runtime.InteropServices.Marshal.Copy(Argb, y * Width, bd.Scan0 + y * bd.Stride, Width);
-            bmp.UnlockBits(bd);
-            return bmp;
         }
     }
 
