@@ -90,6 +90,7 @@ namespace Corel.Interop.VGCore
     public interface IVGSegment
     {
         SnapPoint GetPointAt(double Offset, cdrSegmentOffsetType OffsetType = cdrSegmentOffsetType.cdrParamSegmentOffset);
+        void GetPointPositionAt(out double x, out double y, double Offset = 0.5, cdrSegmentOffsetType OffsetType = cdrSegmentOffsetType.cdrRelativeSegmentOffset);
     }
 
     public partial class Segment : IVGSegment

@@ -540,6 +540,63 @@ namespace Corel.Interop.VGCore
         }
     }
 
+    public partial class Segment
+    {
+        /// <summary>
+        /// The point at Offset along the segment (document units): a length (absolute), a fraction
+        /// of the length (relative) or the curve parameter.
+        /// </summary>
+        public void GetPointPositionAt(out double x, out double y, double Offset = 0.5, cdrSegmentOffsetType OffsetType = cdrSegmentOffsetType.cdrRelativeSegmentOffset)
+        {
+            var pts = new List<(double x, double y)> { (StartNode.X, StartNode.Y) };
+            pts.AddRange(Sample(64));
+            double t = OffsetType == cdrSegmentOffsetType.cdrParamSegmentOffset ? Offset : 0;
+            if (OffsetType != cdrSegmentOffsetType.cdrParamSegmentOffset)
+            {
+                var cum = new List<double> { 0 };
+                for (int i = 1; i < pts.Count; i++) cum.Add(cum[i - 1] + Math.Sqrt(Math.Pow(pts[i].x - pts[i - 1].x, 2) + Math.Pow(pts[i].y - pts[i - 1].y, 2)));
+                double want = OffsetType == cdrSegmentOffsetType.cdrAbsoluteSegmentOffset ? SubPath.Parent.Mm(Offset) : Offset * cum[cum.Count - 1];
+                int k = 1;
+                while (k < cum.Count - 1 && cum[k] < want) k++;
+                double f = cum[k] > cum[k - 1] ? Math.Max(0, Math.Min(1, (want - cum[k - 1]) / (cum[k] - cum[k - 1]))) : 0;
+                x = SubPath.Parent.D(pts[k - 1].x + (pts[k].x - pts[k - 1].x) * f);
+                y = SubPath.Parent.D(pts[k - 1].y + (pts[k].y - pts[k - 1].y) * f);
+                return;
+            }
+            int j = Math.Max(1, Math.Min(pts.Count - 1, (int)Math.Ceiling(t * 64)));
+            x = SubPath.Parent.D(pts[j].x); y = SubPath.Parent.D(pts[j].y);
+        }
+    }
+
+    public partial class Curve
+    {
+        /// <summary>Adds a closed elliptical subpath (document units).</summary>
+        public SubPath AppendSubpathEllipse(double CenterX, double CenterY, double Radius1, double Radius2 = 0)
+        {
+            if (Radius2 <= 0) Radius2 = Radius1;
+            const double k = 0.5522847498;
+            double cx = CenterX, cy = CenterY, a = Radius1, b = Radius2;
+            var sp = CreateSubPath(cx + a, cy);
+            sp.AppendCurveSegment2(cx, cy + b, cx + a, cy + k * b, cx + k * a, cy + b);
+            sp.AppendCurveSegment2(cx - a, cy, cx - k * a, cy + b, cx - a, cy + k * b);
+            sp.AppendCurveSegment2(cx, cy - b, cx - a, cy - k * b, cx - k * a, cy - b);
+            sp.AppendCurveSegment2(cx + a, cy, cx + k * a, cy - b, cx + a, cy - k * b);
+            sp.NodeList.RemoveAt(sp.NodeList.Count - 1);
+            sp.NodeList[0].IsCurve = true; sp.NodeList[0].C1 = (Mm(cx + k * a), Mm(cy - b)); sp.NodeList[0].C2 = (Mm(cx + a), Mm(cy - k * b));
+            sp.Closed = true;
+            return sp;
+        }
+
+        /// <summary>Adds a closed rectangular subpath between two corners (document units).</summary>
+        public SubPath AppendSubpathRectangle(double x1, double y1, double x2, double y2)
+        {
+            var sp = CreateSubPath(x1, y1);
+            sp.AppendLineSegment(x2, y1); sp.AppendLineSegment(x2, y2); sp.AppendLineSegment(x1, y2);
+            sp.Closed = true;
+            return sp;
+        }
+    }
+
     internal static class Geo
     {
         public static bool Inside(List<(double x, double y)> p, double x, double y)
