@@ -129,6 +129,10 @@ namespace Corel.Interop.VGCore
 
     public partial class Layer
     {
+        /// <summary>A whole ellipse; arcs and pies are not drawn by the stand-in.</summary>
+        public Shape CreateEllipse2(double CenterX, double CenterY, double Radius1, double Radius2, double StartAngle, double EndAngle, bool Pie) =>
+            CreateEllipse2(CenterX, CenterY, Radius1, Radius2);
+
         /// <summary>Pastes what ShapeRange.Copy put on the stand-in's clipboard.</summary>
         public ShapeRange Paste()
         {
