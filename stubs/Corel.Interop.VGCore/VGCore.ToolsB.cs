@@ -329,6 +329,30 @@ namespace Corel.Interop.VGCore
             JoinWith(Target);
         }
 
+        /// <summary>
+        /// Breaks the path at this node: a closed subpath opens here; an open one splits in two
+        /// (the node is doubled). An end node of an open subpath has nothing to break.
+        /// </summary>
+        public void BreakApart()
+        {
+            var sp = SubPath; var list = sp.NodeList; int i = list.IndexOf(this);
+            if (sp.Closed)
+            {
+                var rot = list.Skip(i).Concat(list.Take(i)).ToList();
+                list.Clear(); list.AddRange(rot);
+                list.Add(new Node(sp, X, Y) { Type = Type, IsCurve = IsCurve, C1 = C1, C2 = C2 });
+                IsCurve = false;
+                sp.Closed = false;
+                return;
+            }
+            if (i <= 0 || i >= list.Count - 1) return;
+            var second = new SubPath(sp.Parent);
+            second.NodeList.Add(new Node(second, X, Y) { Type = Type });
+            foreach (var n in list.Skip(i + 1)) second.NodeList.Add(new Node(second, n.X, n.Y) { Type = n.Type, IsCurve = n.IsCurve, C1 = n.C1, C2 = n.C2 });
+            list.RemoveRange(i + 1, list.Count - i - 1);
+            sp.Parent.SubPathList.Insert(sp.Parent.SubPathList.IndexOf(sp) + 1, second);
+        }
+
         /// <summary>Rounds the corner at this node (document units).</summary>
         public void Fillet(double Radius, bool CombineSmoothSegments = true) => Corner(0, Radius);
 
