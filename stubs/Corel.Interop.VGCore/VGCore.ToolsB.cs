@@ -54,7 +54,6 @@ namespace Corel.Interop.VGCore
     public partial class Document : IVGDocument
     {
         public SymbolLibrary SymbolLibrary { get; } = new SymbolLibrary();
-        public Curve CreateCurve() => Application.CreateCurve(this);
 
         /// <summary>The stand-in keeps no undo history, so there is nothing to clear.</summary>
         public void ClearUndoList() { }
@@ -85,6 +84,22 @@ namespace Corel.Interop.VGCore
             sb.Append("</svg>\n");
             File.WriteAllText(FileName, sb.ToString());
         }
+    }
+
+    public partial class Window
+    {
+        /// <summary>The stand-in has no system window.</summary>
+        public int Handle => 0;
+
+        /// <summary>Document point to window pixel: the inverse of ScreenToDocument.</summary>
+        public void DocumentToScreen(double XDoc, double YDoc, out int XScreen, out int YScreen)
+        {
+            ActiveView.GetViewRect(out double x1, out _, out double x2, out double y2);
+            XScreen = (int)Math.Round((XDoc - x1) * Width / (x2 - x1));
+            YScreen = (int)Math.Round((y2 - YDoc) * Width / (x2 - x1));
+        }
+
+        public void ScreenToDocument(int XScreen, int YScreen, out double XDoc, out double YDoc) => ScreenToDocument((short)XScreen, (short)YScreen, out XDoc, out YDoc);
     }
 
     public partial class SymbolLibrary

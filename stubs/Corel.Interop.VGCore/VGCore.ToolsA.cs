@@ -1,0 +1,222 @@
+// Stand-in for CorelDRAW (see VGCore.cs): members called by the select-same, uniform-size, dimension,
+// align, advanced-props, object-frame, mark-point and spray-colour tools.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Corel.Interop.VGCore
+{
+    public enum cdrTools { cdrToolPick = 1, cdrToolEyeDropper = 31 }
+
+    public enum cdrPositionOfPointOverShape { cdrOutsideShape = 0, cdrOnMarginOfShape = 1, cdrInsideShape = 2 }
+
+    public interface IVGShape
+    {
+        void GetBoundingBox(out double x, out double y, out double Width, out double Height, bool UseOutline = false);
+        void Stretch(double StretchX, double StretchY = 0, bool StretchCharactersSize = false);
+    }
+
+    public interface IVGLayer
+    {
+        Shape CreateRectangle(double Left, double Top, double Right, double Bottom, int CornerUL, int CornerUR, int CornerLR, int CornerLL);
+        Shape CreateEllipse(double Left, double Top, double Right, double Bottom, double StartAngle, double EndAngle, bool Pie);
+        Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL);
+        Shape CreateEllipse2(double CenterX, double CenterY, double Radius1, double Radius2, double StartAngle, double EndAngle, bool Pie);
+        Shape CreateArtisticText(double Left, double Bottom, string Text, cdrTextLanguage LanguageID, cdrTextCharSet CharSet, string Font, float Size,
+            cdrTriState Bold, cdrTriState Italic, cdrFontLine Underline, cdrAlignment Alignment);
+    }
+
+    public partial class Application
+    {
+        public cdrTools ActiveTool { get; set; } = cdrTools.cdrToolPick;
+    }
+
+    public partial class Document
+    {
+        Window _window;
+        public Window ActiveWindow => _window ?? (_window = new Window { Doc = this });
+        public Curve CreateCurve() => Application.CreateCurve(this);
+        // Late-bound callers pass the unit as its number (cdrMillimeter = 3).
+        public double ToUnits(double Value, int FromUnit) => ToUnits(Value, (cdrUnit)FromUnit);
+
+        /// <summary>The stand-in keeps no undo history.</summary>
+        public void Undo(int Levels = 1) => throw new NotSupportedException("撤销记录不可用");
+
+        /// <summary>The fill colour of the topmost filled shape whose box holds the point, converted to the type asked for.</summary>
+        public Color SampleColorAtPoint(double x, double y, cdrColorType Type = cdrColorType.cdrColorRGB)
+        {
+            var s = ActivePage?.Shapes.Items.SelectMany(t => t.SelfAndDescendants()).FirstOrDefault(t => t.IsSimpleShape && t.Fill.Type == cdrFillType.cdrUniformFill && t.Contains(x, y));
+            if (s == null) return null;
+            var c = s.Fill.UniformColor.Clone();
+            if (Type == cdrColorType.cdrColorCMYK) c.ConvertToCMYK(); else if (Type == cdrColorType.cdrColorRGB) c.ConvertToRGB();
+            return c;
+        }
+    }
+
+    /// <summary>
+    /// A document window, 1000 × 700 pixels (96 dpi); its view shows the page centre at 100 %.
+    /// A window not opened from a document (Application.ActiveWindow) measures in millimetres about (0, 0).
+    /// </summary>
+    public partial class Window
+    {
+        Document _doc;
+        internal Document Doc { get => _doc; set { _doc = value; ActiveView.Window = this; ActiveView.OriginX = value.ActivePage.SizeWidth / 2; ActiveView.OriginY = value.ActivePage.SizeHeight / 2; } }
+        public int Width { get; set; } = 1000;
+        public int Height { get; set; } = 700;
+
+        public void ScreenToDocument(short XScreen, short YScreen, out double XDoc, out double YDoc)
+        {
+            ActiveView.GetViewRect(out double x1, out _, out double x2, out double y2);
+            XDoc = x1 + XScreen * (x2 - x1) / Width;
+            YDoc = y2 - YScreen * (x2 - x1) / Width;
+        }
+    }
+
+    public partial class ActiveView
+    {
+        internal Window Window;
+        public double OriginX { get; set; }
+        public double OriginY { get; set; }
+        public double Zoom { get; set; } = 100;
+        public void Refresh() { }
+
+        /// <summary>The visible rectangle in document units, centred on the origin.</summary>
+        public void GetViewRect(out double x1, out double y1, out double x2, out double y2)
+        {
+            double mmPerPx = 25.4 / 96 * 100 / Zoom, w = (Window?.Width ?? 1000) * mmPerPx, h = (Window?.Height ?? 700) * mmPerPx;
+            var doc = Window?.Doc;
+            double hw = (doc != null ? doc.Doc(w) : w) / 2, hh = (doc != null ? doc.Doc(h) : h) / 2;
+            x1 = OriginX - hw; x2 = OriginX + hw; y1 = OriginY - hh; y2 = OriginY + hh;
+        }
+    }
+
+    public partial class Page
+    {
+        public double LeftX => 0;
+        public double BottomY => 0;
+        public void GetBoundingBox(out double x, out double y, out double Width, out double Height) { x = LeftX; y = BottomY; Width = SizeWidth; Height = SizeHeight; }
+
+        /// <summary>The topmost shape whose box holds the point (document units).</summary>
+        public Shape FindShapeAtPoint(double x, double y, bool TreatAsFilled = false) => Shapes.Items.FirstOrDefault(s => s.Contains(x, y));
+    }
+
+    public partial class Layer : IVGLayer
+    {
+        public Application Application => Doc.Application;
+
+        /// <summary>A whole ellipse; arcs and pies are not drawn by the stand-in.</summary>
+        public Shape CreateEllipse(double Left, double Top, double Right, double Bottom, double StartAngle, double EndAngle, bool Pie) =>
+            CreateEllipse(Left, Top, Right, Bottom);
+    }
+
+    public partial class Layer
+    {
+        /// <summary>Corner radii are not kept by the stand-in.</summary>
+        public Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL) =>
+            CreateRectangle2(x, y, Width, Height);
+    }
+
+    public partial class Shape : IVGShape
+    {
+        internal bool Contains(double x, double y) => x >= LeftX && x <= RightX && y >= BottomY && y <= TopY;
+
+        List<Shape> Siblings => ParentData != null ? ParentData.Children : LayerData.ShapeList;
+        public void OrderToBack() { var l = Siblings; l.Remove(this); l.Insert(0, this); }
+        public void OrderBackOf(Shape Shape) { var l = Siblings; if (!l.Contains(Shape)) return; l.Remove(this); l.Insert(l.IndexOf(Shape), this); }
+
+        /// <summary>
+        /// The contour is the outline scaled about its centre so that its box grows (or shrinks) by
+        /// Offset on each side, exact for rectangles. Direction as CorelDRAW numbers it: 2 outside,
+        /// others inside. It is held in a group placed behind the shape.
+        /// </summary>
+        public Effect CreateContour(object Direction, double Offset, int Steps, object BlendType, Color OutlineColor, Color FillColor, Color FillColor2,
+            int SpacingAccel, int ColorAccel, object EndCapType, object CornerType, double MiterLimit)
+        {
+            double d = Document.Mm(Convert.ToInt32(Direction) == 2 ? Offset : -Offset);
+            BoundsMm(out double a, out double b, out double c, out double e);
+            double cx = (a + c) / 2, cy = (b + e) / 2, sx = c > a ? (c - a + 2 * d) / (c - a) : 1, sy = e > b ? (e - b + 2 * d) / (e - b) : 1;
+            var curve = CurveData().CopyTo(Document);
+            curve.Transform(p => (cx + (p.x - cx) * sx, cy + (p.y - cy) * sy));
+            var contour = new Shape(cdrShapeType.cdrCurveShape, curve);
+            if (FillColor != null) contour.Fill.ApplyUniformFill(FillColor);
+            if (OutlineColor != null) contour.Outline.SetProperties(-1, null, OutlineColor);
+            var g = new Shape(cdrShapeType.cdrContourGroupShape, null);
+            var l = Siblings;
+            l.Insert(l.IndexOf(this), g);
+            g.SetOwner(LayerData, ParentData);
+            contour.ParentData = g; contour.LayerData = LayerData; g.Children.Add(contour);
+            return new Effect { Contour = new EffectContour { ContourGroup = g } };
+        }
+
+        /// <summary>Splits a contour group: its shape takes the group's place and name.</summary>
+        public ShapeRange Separate()
+        {
+            var kids = Ungroup();
+            foreach (var k in kids.Items) k.Name = Name;
+            return kids;
+        }
+    }
+
+    public partial class Effect { public EffectContour Contour { get; internal set; } }
+    public partial class EffectContour { public Shape ContourGroup { get; internal set; } }
+
+    public partial class Curve
+    {
+        public SubPaths Subpaths => SubPaths;
+
+        public bool IsPointInside(double x, double y) => SubPathList.Count(sp => sp.Closed && sp.Inside(Mm(x), Mm(y))) % 2 == 1;
+
+        /// <summary>True when the outlines cross or one lies inside the other.</summary>
+        public bool IntersectsWith(Curve Curve)
+        {
+            var a = SubPathList.Select(sp => sp.Sample(16).ToList()).ToList();
+            var b = Curve.SubPathList.Select(sp => sp.Sample(16).ToList()).ToList();
+            foreach (var p in a) foreach (var q in b)
+                for (int i = 1; i < p.Count; i++) for (int j = 1; j < q.Count; j++)
+                    if (Cross(p[i - 1], p[i], q[j - 1], q[j])) return true;
+            return a.Any(p => p.Count > 0 && Curve.IsPointInside(D(p[0].x), D(p[0].y))) || b.Any(q => q.Count > 0 && IsPointInside(Curve.D(q[0].x), Curve.D(q[0].y)));
+        }
+
+        static bool Cross((double x, double y) p1, (double x, double y) p2, (double x, double y) q1, (double x, double y) q2)
+        {
+            double Side((double x, double y) o, (double x, double y) u, (double x, double y) v) => (u.x - o.x) * (v.y - o.y) - (u.y - o.y) * (v.x - o.x);
+            return Side(p1, p2, q1) * Side(p1, p2, q2) < 0 && Side(q1, q2, p1) * Side(q1, q2, p2) < 0;
+        }
+    }
+
+    public partial class SubPath
+    {
+        /// <summary>Even-odd test on the sampled outline (millimetres).</summary>
+        internal bool Inside(double x, double y)
+        {
+            var p = Sample(16).ToList();
+            bool inside = false;
+            for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
+                if ((p[i].y > y) != (p[j].y > y) && x < p[j].x + (y - p[j].y) * (p[i].x - p[j].x) / (p[i].y - p[j].y)) inside = !inside;
+            return inside;
+        }
+
+        public cdrPositionOfPointOverShape IsOnSubPath(double x, double y, double HotArea = 0) =>
+            Closed && Inside(Parent.Mm(x), Parent.Mm(y)) ? cdrPositionOfPointOverShape.cdrInsideShape : cdrPositionOfPointOverShape.cdrOutsideShape;
+
+        /// <summary>Enclosed area in square document units.</summary>
+        public double Area
+        {
+            get
+            {
+                var p = Sample(16).ToList();
+                double a = 0;
+                for (int i = 0; i < p.Count; i++) { var q = p[(i + 1) % p.Count]; a += p[i].x * q.y - q.x * p[i].y; }
+                return Math.Abs(a) / 2 / (Parent.Mm(1) * Parent.Mm(1));
+            }
+        }
+
+        public void Delete() => Parent.SubPathList.Remove(this);
+    }
+
+    public partial class Color
+    {
+        public bool IsCMYK => Type == cdrColorType.cdrColorCMYK;
+        public bool IsSpot => Type == cdrColorType.cdrColorSpot || Type == cdrColorType.cdrColorPantone;
+    }
+}
