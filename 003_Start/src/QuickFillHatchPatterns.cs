@@ -70,16 +70,14 @@ namespace Start
             LineWidth = DefaultWidth;
         }
         /// <summary>
-        /// Inverse of the pattern-file constructor: (shift, spacing) is rotated by the angle into
-        /// DeltaX and DeltaY. For example, angle 45, spacing 3.175, shift 0 gives DeltaX ≈ -2.245
-        /// and DeltaY ≈ 2.245.
+        /// DeltaX and DeltaY are in the family's own frame, as in a pattern file and as
+        /// HatchVectorBuilder reads them: shift along the lines, spacing across them.
         /// </summary>
         private void SetBySpacing(double angle, double spacing, double shift)
         {
             Angle = angle; Spacing = spacing; Shift = shift;
-            double rad = angle * Math.PI / 180.0;
-            DeltaX = Math.Cos(rad) * shift - Math.Sin(rad) * spacing;
-            DeltaY = Math.Sin(rad) * shift + Math.Cos(rad) * spacing;
+            DeltaX = shift;
+            DeltaY = spacing;
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -186,6 +187,38 @@ namespace Start.Tests
             traced.GetBoundingBox(out double x, out double y, out double w, out double h);
             Assert.InRange(x, 9.5, 10.5); Assert.InRange(y, 9.5, 10.5);
             Assert.InRange(w, 19, 21); Assert.InRange(h, 19, 21);
+        }
+
+        [Fact]
+        public void QuickFill_hatches_the_region_round_the_point_at_the_pattern_angle_and_spacing()
+        {
+            _doc.Unit = cdrUnit.cdrInch;
+            var frame = Rect(0, 0, 2, 1, false);
+            Assert.Null(QuickFillService.FillAtPoint(_app, new QuickFillOptions { Pattern = "ANSI31" }, 1, 0.5, out int count));
+            Assert.Equal(1, count);
+
+            var lines = _doc.ActiveLayer.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.06 / 25.4) < 1e-9)
+                .SelectMany(s => s.Curve.SubPaths.Cast<SubPath>()).ToList();
+            Assert.True(lines.Count > 10);
+            foreach (var sp in lines)
+                Assert.Equal(45, Math.Atan2(sp.EndNode.PositionY - sp.StartNode.PositionY, sp.EndNode.PositionX - sp.StartNode.PositionX) * 180 / Math.PI % 180, 6);
+            // distance of each line from the 45° line through the origin: 3.175 mm apart
+            var offsets = lines.Select(sp => Math.Round((sp.StartNode.PositionY - sp.StartNode.PositionX) / Math.Sqrt(2) * 25.4, 3)).Distinct().OrderBy(d => d).ToList();
+            for (int i = 1; i < offsets.Count; i++) Assert.InRange(offsets[i] - offsets[i - 1], 3.17, 3.18);
+            Assert.Equal("该位置没有可填充的闭合区域", QuickFillService.FillAtPoint(_app, new QuickFillOptions(), 5, 5, out count));
+        }
+
+        [Fact]
+        public void TubePierce_unrolls_a_closed_outline_to_its_perimeter_length()
+        {
+            var outline = Rect(0, 0, 40, 20, false);
+            var tube = Rect(15, 15, 5, 10, false);
+            string msg = new TubePierceService(_app).Execute(new List<Shape> { outline }, new List<Shape> { tube }, new TubePierceOptions { ThicknessMm = 10 });
+            Assert.StartsWith("已展开 1 条轮廓", msg);
+            var strips = _doc.ActivePage.Layers.Find("字体穿管_展开").Shapes.Cast<Shape>().Where(s => s.Name == "穿管展开条").ToList();
+            Assert.Equal(120, strips.Sum(s => s.SizeWidth), 3);
+            Assert.All(strips, s => Assert.Equal(10, s.SizeHeight, 6));
+            Assert.Equal("选区里没有管件：先选中矩形点“设为管件”", new TubePierceService(_app).Execute(new List<Shape> { outline }, new List<Shape>(), new TubePierceOptions()));
         }
 
         [Fact]
