@@ -20,6 +20,10 @@ namespace Corel.Interop.VGCore
     {
         Shape CreateRectangle(double Left, double Top, double Right, double Bottom, int CornerUL, int CornerUR, int CornerLR, int CornerLL);
         Shape CreateEllipse(double Left, double Top, double Right, double Bottom, double StartAngle, double EndAngle, bool Pie);
+        Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL);
+        Shape CreateEllipse2(double CenterX, double CenterY, double Radius1, double Radius2, double StartAngle, double EndAngle, bool Pie);
+        Shape CreateArtisticText(double Left, double Bottom, string Text, cdrTextLanguage LanguageID, cdrTextCharSet CharSet, string Font, float Size,
+            cdrTriState Bold, cdrTriState Italic, cdrFontLine Underline, cdrAlignment Alignment);
     }
 
     public partial class Application
