@@ -6,6 +6,9 @@ using System.Text;
 using Start;
 using Xunit;
 
+// The tests share the user's settings folder, the registry and %TEMP%\StartSetup.log: run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Start.Tests
 {
     public class ConvertToX4Tests
