@@ -102,6 +102,25 @@ namespace Corel.Interop.VGCore
         public void ScreenToDocument(int XScreen, int YScreen, out double XDoc, out double YDoc) => ScreenToDocument((short)XScreen, (short)YScreen, out XDoc, out YDoc);
     }
 
+    public partial class Fill
+    {
+        /// <summary>The fountain's two colours while the fill is a fountain fill, else null.</summary>
+        public FountainFill Fountain => Type == cdrFillType.cdrFountainFill ? FountainData : null;
+        internal FountainFill FountainData;
+
+        public void ApplyFountainFill(Color StartColor = null, Color EndColor = null)
+        {
+            Type = cdrFillType.cdrFountainFill;
+            FountainData = new FountainFill { StartColor = (StartColor ?? new Color()).Clone(), EndColor = (EndColor ?? new Color()).Clone() };
+        }
+    }
+
+    public partial class FountainFill
+    {
+        public Color StartColor { get; set; }
+        public Color EndColor { get; set; }
+    }
+
     public partial class SymbolLibrary
     {
         /// <summary>The stand-in has no symbol instances: every definition is unused.</summary>
