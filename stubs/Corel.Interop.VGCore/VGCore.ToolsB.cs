@@ -121,6 +121,14 @@ namespace Corel.Interop.VGCore
         public Color EndColor { get; set; }
     }
 
+    public partial class FontList
+    {
+        readonly List<string> _names;
+        internal FontList() { using (var fc = new System.Drawing.Text.InstalledFontCollection()) _names = fc.Families.Select(f => f.Name).ToList(); }
+        public int Count => _names.Count;
+        public string Item(int Index) => _names[Index - 1];
+    }
+
     public partial class SymbolLibrary
     {
         /// <summary>The stand-in has no symbol instances: every definition is unused.</summary>
@@ -196,6 +204,8 @@ namespace Corel.Interop.VGCore
     public partial class Application
     {
         public object CreateStructImportOptions() => new object();
+        /// <summary>The font families installed on this machine.</summary>
+        public FontList FontList => new FontList();
         /// <summary>The unit of the application's own settings (CorelDRAW's default: inches).</summary>
         public cdrUnit Unit { get; set; } = cdrUnit.cdrInch;
     }
