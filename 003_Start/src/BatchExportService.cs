@@ -344,7 +344,7 @@ namespace Start
                         double right  = (double)page.RightX;
                         double top    = (double)page.TopY;
                         WriteLog($"page bounds: L={left} B={bottom} R={right} T={top}");
-                        exportRect = (Corel.Interop.VGCore.Rect)_app.CreateRect(left, bottom, right, top);
+                        exportRect = (Corel.Interop.VGCore.Rect)_app.CreateRect(left, bottom, right - left, top - bottom);
                     }
                     catch (Exception ex)
                     {
