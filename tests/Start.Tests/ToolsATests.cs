@@ -61,6 +61,22 @@ namespace Start.Tests
             Assert.NotNull(a.ParentGroup); Assert.Same(a.ParentGroup, b.ParentGroup); Assert.Null(c.ParentGroup);
         }
 
+        [Fact]
+        public void QuickArray_lays_shapes_in_rows_of_five_and_AlignAngle_copies_the_first_rotation()
+        {
+            var shapes = Enumerable.Range(0, 6).Select(i => Rect(i * 100, i * 7, 10 + i, 10)).ToList();
+            var svc = new AlignDistributeService(_app);
+            Assert.Equal(6, svc.Run(AlignMode.QuickArray, new AlignDistributeOptions()));
+            // Largest first from its own top-left corner, 30 mm apart; the sixth starts the second row.
+            Near(500, shapes[5].LeftX); Near(45, shapes[5].TopY);
+            Near(500 + 15 + 30, shapes[4].LeftX);
+            Near(500, shapes[0].LeftX); Near(45 - 10 - 30, shapes[0].TopY);
+
+            shapes[0].Rotate(30);
+            svc.Run(AlignMode.AlignAngle, new AlignDistributeOptions());
+            Assert.All(shapes, s => Near(30, s.RotationAngle));
+        }
+
         // ---- uniform size ----
 
         [Fact]
@@ -178,6 +194,26 @@ namespace Start.Tests
             var texts = Texts(_doc.ActivePage);
             Assert.Contains("3cm", texts);
             Assert.Contains("20mm", texts);
+        }
+
+        [Fact]
+        public void Length_and_parallel_node_labels_use_the_drawing_unit_for_the_right_click_forms()
+        {
+            var line = _doc.ActiveLayer.CreateLineSegment(0, 0, 50, 0); line.AddToSelection();
+            var svc = new DimensionService(_app);
+            Assert.Equal(1, svc.Length(new DimensionOptions { DrawUnit = SelfDrawUnit.CM, Precision = 2 }));
+            Assert.Contains("5.00cm", Texts(_doc.ActivePage));
+            _doc.ClearSelection();
+
+            Rect(100, 0, 40, 20);
+            Assert.Equal(4, svc.Run(DimensionMode.ParallelNode, new DimensionOptions { DimUnit = 0, Precision = 0 }));
+            Assert.Equal(2, Texts(_doc.ActivePage).Count(t => t == "40mm"));
+            _doc.ClearSelection();
+
+            var e = _doc.ActiveLayer.CreateEllipse2(300, 0, 20); e.AddToSelection();
+            Assert.Equal(0, svc.Run(DimensionMode.ParallelNode, new DimensionOptions()));
+            Assert.Equal(4, svc.ParallelNodeArc(new DimensionOptions { DrawUnit = SelfDrawUnit.MM, Precision = 1 }));
+            Assert.Equal(4, Texts(_doc.ActivePage).Count(t => t == "31.4mm"));
         }
 
         // ---- advanced props ----
