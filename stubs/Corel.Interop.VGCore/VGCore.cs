@@ -289,7 +289,44 @@ namespace Corel.Interop.VGCore
 
         public ShapeRange FindShapes(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, bool Recursive = true, string Query = null) =>
             new ShapeRange((Recursive ? Items.SelectMany(s => s.SelfAndDescendants()) : Items)
-                .Where(s => (string.IsNullOrEmpty(Name) || s.Name == Name) && (Type == cdrShapeType.cdrNoShape || s.Type == Type)));
+                .Where(s => (string.IsNullOrEmpty(Name) || s.Name == Name) && (Type == cdrShapeType.cdrNoShape || s.Type == Type) && Cql.Matches(s, Query)));
+    }
+
+    /// <summary>
+    /// The few CQL clauses the add-in writes, joined with "and": @type, @fill.type = 'name' and
+    /// @fill.color.rgb / @outline.color.rgb = rgb(r,g,b). Any other query is refused, as CorelDRAW refuses a bad one.
+    /// </summary>
+    internal static class Cql
+    {
+        static readonly string[] TypeNames = { "", "rectangle", "ellipse", "curve", "polygon", "bitmap", "text", "group" };
+
+        public static bool Matches(Shape s, string query)
+        {
+            if (string.IsNullOrWhiteSpace(query)) return true;
+            foreach (string clause in query.Split(new[] { " and " }, StringSplitOptions.None))
+            {
+                string[] kv = clause.Split('=');
+                if (kv.Length != 2) throw new ArgumentException("CQL: " + clause);
+                string key = kv[0].Trim(), value = kv[1].Trim().Trim('\'').Replace(" ", "");
+                string actual;
+                switch (key)
+                {
+                    case "@type": actual = s.Type == cdrShapeType.cdrConnectorShape ? "connector" : (int)s.Type < TypeNames.Length ? TypeNames[(int)s.Type] : ""; break;
+                    case "@fill.type": actual = s.Fill.Type == cdrFillType.cdrNoFill ? "none" : s.Fill.Type.ToString().Substring(3).Replace("Fill", "").ToLowerInvariant(); break;
+                    case "@fill.color.rgb": actual = s.Fill.Type == cdrFillType.cdrUniformFill ? Rgb(s.Fill.UniformColor) : null; break;
+                    case "@outline.color.rgb": actual = s.Outline.Type != cdrOutlineType.cdrNoOutline ? Rgb(s.Outline.Color) : null; break;
+                    default: throw new ArgumentException("CQL: " + clause);
+                }
+                if (actual != value) return false;
+            }
+            return true;
+        }
+
+        static string Rgb(Color c)
+        {
+            string h = c.HexValue;
+            return "rgb(" + Convert.ToInt32(h.Substring(1, 2), 16) + "," + Convert.ToInt32(h.Substring(3, 2), 16) + "," + Convert.ToInt32(h.Substring(5, 2), 16) + ")";
+        }
     }
 
     public partial class ShapeRange : IVGShapeRange

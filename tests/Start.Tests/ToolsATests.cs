@@ -132,6 +132,9 @@ namespace Start.Tests
             _doc.ClearSelection(); a.AddToSelection();
             Assert.Equal(2, svc.SelectSame(new SelectSameOptions { SameFillColor = true, SameSize = true }));
             Assert.Equal(new[] { a, b }.OrderBy(s => s.StaticID), _doc.SelectionRange.Cast<Shape>().OrderBy(s => s.StaticID));
+            // Same type goes through the CQL query: the ellipse is left out.
+            _doc.ActiveLayer.CreateEllipse2(90, 5, 5); _doc.ClearSelection(); a.AddToSelection();
+            Assert.Equal(4, svc.SelectSame(new SelectSameOptions { SameType = true }));
         }
 
         [Fact]
