@@ -37,7 +37,7 @@ namespace Start
                     dynamic si = shapes[i];
                     try
                     {
-                        string t = (string)(dynamic)si.Type;
+                        string t = ((cdrShapeType)(int)si.Type).ToString();
                         if (t == "cdrGroupShape") { CollectLeaves(si.Shapes, output); } else { output.Add((Shape)si); }
                     }
                     catch
