@@ -76,6 +76,6 @@ namespace Start
         { return string.IsNullOrEmpty(s) ? "" :
             s.Replace("\\", "\\\\").Replace("|", "\\p").Replace("\r", "").Replace("\n", "\\n"); }
         private static string Unescape(string s)
-        { return s.Replace("\\n", "\n").Replace("\\p", "|").Replace("\\\\", "\\"); }
+        { return System.Text.RegularExpressions.Regex.Replace(s, @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "p" ? "|" : m.Groups[1].Value); }
     }
 }

@@ -218,12 +218,12 @@ namespace Demo
         public void Size_presets_survive_a_reload_with_notes_that_hold_separators() => WithAppData(() =>
         {
             Assert.Empty(SizePresetStore.Load());
-            SizePresetStore.Save(new List<SizePreset> { new SizePreset(12.34567, 80, "门头|灯箱\n第二行"), new SizePreset(1920, 1080, null) });
+            SizePresetStore.Save(new List<SizePreset> { new SizePreset(12.34567, 80, "门头|灯箱\n第二行 C:\\pic"), new SizePreset(1920, 1080, null) });
             var again = SizePresetStore.Load();
             Assert.Equal(2, again.Count);
             Assert.Equal(12.346, again[0].W);
             Assert.Equal(80, again[0].H);
-            Assert.Equal("门头|灯箱\n第二行", again[0].Note);
+            Assert.Equal("门头|灯箱\n第二行 C:\\pic", again[0].Note);
             Assert.Equal("", again[1].Note);
         });
     }
