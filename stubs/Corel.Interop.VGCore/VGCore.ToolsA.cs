@@ -187,14 +187,7 @@ namespace Corel.Interop.VGCore
     public partial class SubPath
     {
         /// <summary>Even-odd test on the sampled outline (millimetres).</summary>
-        internal bool Inside(double x, double y)
-        {
-            var p = Sample(16).ToList();
-            bool inside = false;
-            for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
-                if ((p[i].y > y) != (p[j].y > y) && x < p[j].x + (y - p[j].y) * (p[i].x - p[j].x) / (p[i].y - p[j].y)) inside = !inside;
-            return inside;
-        }
+        internal bool Inside(double x, double y) => Geo.Inside(Sample(16).ToList(), x, y);
 
         public cdrPositionOfPointOverShape IsOnSubPath(double x, double y, double HotArea = 0) =>
             Closed && Inside(Parent.Mm(x), Parent.Mm(y)) ? cdrPositionOfPointOverShape.cdrInsideShape : cdrPositionOfPointOverShape.cdrOutsideShape;
@@ -202,13 +195,7 @@ namespace Corel.Interop.VGCore
         /// <summary>Enclosed area in square document units.</summary>
         public double Area
         {
-            get
-            {
-                var p = Sample(16).ToList();
-                double a = 0;
-                for (int i = 0; i < p.Count; i++) { var q = p[(i + 1) % p.Count]; a += p[i].x * q.y - q.x * p[i].y; }
-                return Math.Abs(a) / 2 / (Parent.Mm(1) * Parent.Mm(1));
-            }
+            get { return Math.Abs(Geo.Area(Sample(16).ToList())) / (Parent.Mm(1) * Parent.Mm(1)); }
         }
 
         public void Delete() => Parent.SubPathList.Remove(this);

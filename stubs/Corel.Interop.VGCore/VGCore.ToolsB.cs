@@ -157,9 +157,9 @@ namespace Corel.Interop.VGCore
             double x = Parent.Mm(Convert.ToDouble(Parameters[0])), y = Parent.Mm(Convert.ToDouble(Parameters[1]));
             SubPath best = null; double bestArea = double.MaxValue;
             foreach (var s in Shapes.Items.SelectMany(s => s.SelfAndDescendants()).Where(s => s.IsSimpleShape))
-                foreach (var sp in s.CurveData().SubPathList.Where(sp => sp.Closed && Geo.Inside(sp.Sample(16).ToList(), x, y)))
+                foreach (var sp in s.CurveData().SubPathList.Where(sp => sp.Closed && sp.Inside(x, y)))
                 {
-                    double a = Math.Abs(Geo.Area(sp.Sample(16).ToList()));
+                    double a = sp.Area;
                     if (a < bestArea) { bestArea = a; best = sp; }
                 }
             if (best == null) return null;
