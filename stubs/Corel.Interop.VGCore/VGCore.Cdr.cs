@@ -9,7 +9,7 @@ namespace Corel.Interop.VGCore
     public partial class Application
     {
         public ArrowHeads ArrowHeads { get; } = new ArrowHeads();
-        public Window ActiveWindow => ActiveDocument != null ? new Window() : null;
+        public Window ActiveWindow => ActiveDocument?.ActiveWindow;
         public SnapPoint CreateSnapPoint(double PositionX, double PositionY) => new SnapPoint { PositionX = PositionX, PositionY = PositionY };
         /// <summary>The stand-in keeps no preferences: nothing is found.</summary>
         public object GetApplicationPreferenceValue(string PreferenceName, string PreferenceSection = null) => null;

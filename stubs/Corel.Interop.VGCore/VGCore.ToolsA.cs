@@ -55,7 +55,6 @@ namespace Corel.Interop.VGCore
 
     /// <summary>
     /// A document window, 1000 × 700 pixels (96 dpi); its view shows the page centre at 100 %.
-    /// A window not opened from a document (Application.ActiveWindow) measures in millimetres about (0, 0).
     /// </summary>
     public partial class Window
     {
