@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using Start.Cloud;
 using Xunit;
 
@@ -153,6 +156,59 @@ namespace Start.Tests
         {
             var ex = Assert.Throws<InvalidOperationException>(() => UpdateService.Check(5000));
             Assert.Contains("签名无效", ex.Message);
+        }
+
+        [Fact]
+        public void Update_download_with_no_size_resumes_a_cut_response_in_two_requests()
+        {
+            var body = new byte[200000];
+            new Random(19).NextBytes(body);
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int requests = 0;
+            var serve = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var c = server.AcceptTcpClient())
+                        using (var s = c.GetStream())
+                        {
+                            int from = 0;
+                            var r = new StreamReader(s, Encoding.ASCII);
+                            for (string l; !string.IsNullOrEmpty(l = r.ReadLine());)
+                                if (l.StartsWith("Range: bytes=", StringComparison.OrdinalIgnoreCase))
+                                    from = int.Parse(l.Substring(13).TrimEnd('-'));
+                            string head = (from > 0 ? "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + from + "-"
+                                + (body.Length - 1) + "/" + body.Length : "HTTP/1.1 200 OK")
+                                + "\r\nContent-Length: " + (body.Length - from) + "\r\nConnection: close\r\n\r\n";
+                            s.Write(Encoding.ASCII.GetBytes(head), 0, head.Length);
+                            // the first response is cut halfway
+                            s.Write(body, from, ++requests == 1 ? body.Length / 2 : body.Length - from);
+                        }
+                }
+                catch { }
+            });
+            serve.IsBackground = true;
+            serve.Start();
+            string path = null;
+            try
+            {
+                var info = new UpdateService.UpdateInfo
+                {
+                    Version = "2099.01.01.0019",
+                    Url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/Start.dll",
+                    Sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(body)).Replace("-", "")
+                };
+                path = UpdateService.Download(info, null, 10000);
+                Assert.Equal(2, requests);
+                Assert.True(UpdateService.Sha256Equals(path, info.Sha256));
+            }
+            finally
+            {
+                server.Stop();
+                if (path != null) File.Delete(path);
+            }
         }
     }
 }

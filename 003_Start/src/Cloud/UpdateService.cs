@@ -567,7 +567,7 @@ namespace Start.Cloud
                     throw new InvalidOperationException("HTTP " + code);
 
                 long offset = resume ? have : 0;
-                long total = info.Size > 0 ? info.Size : resp.ContentLength;
+                long total = info.Size > 0 ? info.Size : 0;
                 // With no size known, the total is offset plus the body length. It becomes 0 when
                 // both are unknown, which turns off progress and the completeness check.
                 if (total <= 0) total = resp.ContentLength > 0 ? offset + resp.ContentLength : 0;
