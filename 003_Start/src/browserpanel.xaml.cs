@@ -93,6 +93,7 @@ namespace Start
                 // 外层切换页面时可能先 Unloaded 再 Loaded（WinForms + WPF 混宿主常见）；
                 // 必须撤销待判定的「已卸载」定时任务，否则会误清除并销毁 WebView2（表现为假性「白屏」重置）。
                 CancelCleanup();
+                _closing = false;
                 EnsureTheme();
                 ApplyTheme();
                 UpdateStar();
@@ -208,8 +209,8 @@ namespace Start
         private async void EnsureBrowser()
         {
             if (_closing) return;
-            // Stops repeated Loaded events from creating another first tab. Only BtnStart resets
-            // it.
+            // Stops repeated Loaded events from creating another first tab. BtnStart and
+            // CleanupBrowser reset it.
             if (_initStarted) return;
             _initStarted = true;
 
@@ -442,12 +443,10 @@ namespace Start
             {
                 try
                 {
-                    // The button and _loading are reset before the active check, so a background
-                    // tab finishing also returns the reload button to refresh.
+                    if (!ReferenceEquals(tab, _active)) return;
                     _loading = false;
                     BtnReload.Content = "\uE72C";
                     BtnReload.ToolTip = "刷新 / 停止加载";
-                    if (!ReferenceEquals(tab, _active)) return;
 
                     // The address bar, star, back/forward state and history follow only the active
                     // tab.
@@ -1535,9 +1534,6 @@ namespace Start
         private void CleanupBrowser()
         {
             if (_closing) return;
-            // _closing is never set back to false. After this runs, EnsureBrowser and
-            // ScheduleCleanup return at once for this instance, and only the theme is rebuilt, by
-            // EnsureTheme on the next Loaded.
             _closing = true;
 
             try { if (_progTimer != null) _progTimer.Stop(); } catch { }
@@ -1551,6 +1547,7 @@ namespace Start
             }
             _tabs.Clear();
             _active = null;
+            _initStarted = false;
             // 主题资源包只在本面板生命周期内；Dock 切换会卸载/重载同一个 UserControl，
             // 所以这里释放一次即可，但同一实例重新 Loaded 时必须能重建。
             if (!_themeDisposed)
