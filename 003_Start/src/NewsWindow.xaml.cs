@@ -160,6 +160,7 @@ namespace Start
                 ChatColumn.Width = new GridLength(420);
                 ChatPane.Visibility = Visibility.Visible;
                 BtnLayoutToggle.Visibility = Visibility.Visible;
+                LayoutLabel.Text = "只看聊天"; BtnLayoutToggle.ToolTip = "切换为只看聊天，或恢复情报与聊天并排";
                 TitleText.Text = "情报 · 交流";
                 CountText.Visibility = Visibility.Visible;
                 ChatToggleLabel.Text = "隐藏聊天"; BtnChatToggle.ToolTip = "隐藏右侧聊天，只留情报";
