@@ -739,7 +739,7 @@ namespace Start
                     IdentityName.Text = string.IsNullOrEmpty(identity.Nickname) ? identity.Label : identity.Nickname;
                     if (!string.IsNullOrEmpty(identity.AvatarUrl))
                         IdentityAvatar.Source = PixelAvatar.Get(m.Avatar, identity.AvatarUrl);
-                    IdentitySub.Text = (identity.RoleText ?? "未设置属性") + " · " + identity.Label;
+                    IdentitySub.Text = (string.IsNullOrEmpty(identity.RoleText) ? "未设置属性" : identity.RoleText) + " · " + identity.Label;
                     IdentityRows.Children.Clear();
                     AddIdentityRow("手机号", identity.Phone);
                     AddIdentityRow("群编号", identity.Label);
