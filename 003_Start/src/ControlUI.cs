@@ -188,9 +188,9 @@ namespace Start
             catch { }
             LoadIcons();
             BuildCategories();
-            BuildQuickBar();
             if (!IsHostMode)
                 LoadCustomFunctions();
+            BuildQuickBar();
             try
             {
                 dynamic app0 = _app;
