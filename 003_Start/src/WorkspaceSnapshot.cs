@@ -107,8 +107,9 @@ namespace Start
                 // 确保用户工作区目录存在
                 if (!System.IO.Directory.Exists(userDir)) System.IO.Directory.CreateDirectory(userDir);
                 string dst = System.IO.Path.Combine(userDir, WsName(slot) + ".cdws");
-                // 直接复制工作区文件落盘（覆盖已有文件）。
-                System.IO.File.Copy(src, dst, true);
+                // 直接复制工作区文件落盘（覆盖已有文件）；当前工作区就是该布局时源即目标，无需复制。
+                if (!string.Equals(System.IO.Path.GetFullPath(src), System.IO.Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))
+                    System.IO.File.Copy(src, dst, true);
 
                 // 3) 该布局已加载时返回 null；否则提示需要重启后才能切换
                 dynamic existing = FindLoaded(app, WsName(slot));

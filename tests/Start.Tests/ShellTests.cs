@@ -193,6 +193,9 @@ namespace Demo
             Assert.Null(WorkspaceSnapshot.Apply(app, 'b', out restart));
             Assert.False(restart);
             Assert.Equal("Start_B", app.ActiveWorkspace.Name);
+            // Saving again while Start_B is active: its own file is the source.
+            Assert.Null(WorkspaceSnapshot.Save(app, 'b'));
+            Assert.Equal("workspace", File.ReadAllText(Path.Combine(user, "Start_B.cdws")));
 
             // No workspace file for the active workspace: refused with its name.
             var bare = new Corel.Interop.VGCore.Application { SetupPath = TempDir("cdr-empty"), UserWorkspacePath = TempDir("cdr-empty-user") };
