@@ -75,7 +75,7 @@ namespace Start
                         cur = line.Substring(1, line.Length - 2);
                         sb.Clear();
                     }
-                    else if (cur != null) sb.Append(line).Append('\n');
+                    else if (cur != null && line != "") sb.Append(line).Append('\n');
                 }
                 if (cur != null) d[cur] = sb.ToString();
             }

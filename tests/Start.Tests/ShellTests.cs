@@ -152,6 +152,10 @@ namespace Demo
             Assert.Equal("quote,browser", PanelSettingsStore.Get("菜单栏删除", "通用工具"));
             Assert.Equal("advanced_rotate,align_distribute", PanelSettingsStore.Get("菜单栏顺序", "形位变换"));
             Assert.Equal("select_same,qops_color", PanelSettingsStore.Get("工具栏快捷栏", "order"));
+            // Saving a section again as it was leaves the file as it was.
+            string file = Path.Combine(FavoritesStore.Dir, "panel_settings.txt"), text = File.ReadAllText(file);
+            PanelSettingsStore.Save("菜单栏删除", new Dictionary<string, string> { { "通用工具", "quote,browser" } });
+            Assert.Equal(text, File.ReadAllText(file));
             var again = FavoritesStore.Load();
             Assert.Equal(new[] { "default", "g1" }, again.Select(g => g.Id));
             Assert.Equal(new[] { "uniform_size" }, again[0].Tags);
