@@ -364,9 +364,9 @@ namespace Start {
                 }
             }
         }
-        // _items 下标 slot 的槽中心 X（对应按钮 BarStart+slot）
+        // _items 下标 slot 的槽中心 X（对应按钮 BarStart+slot；与 LayoutXOf 同从 BarRow 起点量）
         double TargetSlotCenter(int slot) {
-            double center = 0;
+            double center = LayoutXOf(BarRow.Children[BarStart] as FrameworkElement);
             for (int i = 0; i < slot; i++) center += GetBtnWidth(BarRow.Children[BarStart + i] as FrameworkElement);
             var el = BarRow.Children[BarStart + slot] as FrameworkElement;
             return center + (el != null ? GetBtnWidth(el) : BarBtnWidthFallback) / 2;
@@ -387,7 +387,7 @@ namespace Start {
             int n = _items.Count;
             // With no items this returns 0, and UpdateDrag's range check then rejects it.
             if (n == 0) return 0;
-            double x0 = xInRow - GetBtnWidth(BarRow.Children[0] as FrameworkElement);   // 扣掉第一个固定按钮的宽
+            double x0 = xInRow - LayoutXOf(BarRow.Children[BarStart] as FrameworkElement);   // 扣掉前面两个固定按钮的宽
             double center = 0;
             for (int i = 0; i < n; i++) {
                 var c = BarRow.Children[BarStart + i] as FrameworkElement;
@@ -397,8 +397,8 @@ namespace Start {
             }
             return n - 1;
         }
-        // 取按钮宽（未布局出来的取固定 34）
-        double GetBtnWidth(FrameworkElement el) { return (el != null && el.ActualWidth > 0) ? el.ActualWidth : BarBtnWidthFallback; }
+        // 取按钮宽（含左右边距；未布局出来的取固定 34）
+        double GetBtnWidth(FrameworkElement el) { return (el != null && el.ActualWidth > 0) ? el.ActualWidth + el.Margin.Left + el.Margin.Right : BarBtnWidthFallback; }
 
         // 移动拖动中的按钮到 target 槽：范围内的邻居用动画向左/右滑开
         void MoveDragButtonTo(int target) {
