@@ -117,13 +117,12 @@ namespace Start
             {
                 try { _menuDragItem.ReleaseMouseCapture(); } catch { }
                 if (_menuDragPopup != null) _menuDragPopup.StaysOpen = false;
-                // The order is saved only if the long press actually started a drag. The click is
-                // suppressed only if an item moved, so the release after a reorder does not run
-                // the function.
+                // The order is saved only if the long press actually started a drag. The release
+                // that ended a reorder was already kept from running the function by the item's
+                // first release handler, so the next click is not suppressed.
                 if (_menuDragging && _menuDragList != null)
                 {
                     SaveMenuOrder(_menuDragCatTitle, _menuDragList);
-                    if (suppress && _menuMoved) _menuSuppressClick = true;
                 }
             }
             // All drag state is reset on every path, including a press that never became a drag.
