@@ -653,8 +653,8 @@ namespace Start
             }
             else
             {
-                if (_scenario != null) return FuncsOfScenario(_scenario); // 按分类已过滤过了
-                basis = _all.Where(MatchSearch).ToList();
+                if (_scenario != null) basis = FuncsOfScenario(_scenario); // 按分类（搜索词已过滤过，已添加/未添加在下面过滤）
+                else basis = _all.Where(MatchSearch).ToList();
             }
             return basis.Where(f => PassFilter(f)).ToList();
         }
