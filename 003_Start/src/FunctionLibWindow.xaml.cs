@@ -156,13 +156,13 @@ namespace Start
             // other keys take the normal TextBox path.
             if (e.Key != Key.Back && e.Key != Key.Delete) return;
             if (!SearchBox.IsKeyboardFocusWithin) return;
-            DeleteAtCaret();
+            DeleteAtCaret(e.Key == Key.Delete);
             e.Handled = true;
         }
 
-        // 在搜索框当前的光标/选区位置删掉一个字符（有选区则删掉选区），
+        // 在搜索框当前的光标/选区位置删掉一个字符（Backspace 删光标前、Delete 删光标后；有选区则删掉选区），
         // 然后立即按新文本刷新搜索结果
-        private void DeleteAtCaret()
+        private void DeleteAtCaret(bool forward)
         {
             var sb = SearchBox;
             string cur = sb.Text;
@@ -180,10 +180,11 @@ namespace Start
             }
             else
             {
-                delStart = caret - 1; delLen = 1;
+                delStart = forward ? caret : caret - 1; delLen = forward && caret >= cur.Length ? 0 : 1;
                 if (delStart < 0) delStart = 0;
             }
-            // Example: text "abcd", caret 2, no selection gives delStart 1, result "acd", caret 1.
+            // Example: text "abcd", caret 2, no selection gives delStart 1, result "acd", caret 1
+            // (Delete: delStart 2, result "abd", caret 2; at the end it removes nothing).
             // With a selection, exactly the selected span is removed. Text is set before the caret
             // because assigning Text resets the selection.
             sb.Text = cur.Remove(delStart, delLen);
@@ -213,7 +214,7 @@ namespace Start
                         if (SearchBox.IsKeyboardFocusWithin)
                         {
                             Flog("低级钩子拦截删除键: vk=" + vk + " 长度=" + SearchBox.Text.Length);
-                            DeleteAtCaret();
+                            DeleteAtCaret(vk == VK_DELETE);
                             // A nonzero return stops the key from reaching later hooks and the
                             // focused window. So the WPF PreviewKeyDown path never sees this same
                             // keystroke and cannot delete a second time.
