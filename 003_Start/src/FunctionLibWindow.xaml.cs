@@ -572,6 +572,7 @@ namespace Start
                 if (_mode != ViewMode.Normal || _search.Length > 0)
                 {
                     ResetToNormal(); // 退出搜索/收藏/最近，回到默认分类视图
+                    _scenario = null; // 即使仍是同一分类，下面也按它重建列表和计数
                 }
                 string sc = FunctionCatalog.ScenarioOf(fn.Tag);
                 if (sc != _scenario)
