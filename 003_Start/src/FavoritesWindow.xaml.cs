@@ -148,9 +148,9 @@ namespace Start
         private void OpenAddMenu(UIElement anchor)
         {
             AddList.Children.Clear();
-            foreach (var def in FunctionCatalog.All)
+            foreach (var def in FunctionCatalog.Categories.SelectMany(c => c.Items))
             {
-                // Only unpinned functions are offered.
+                // Only unpinned menu functions are offered (not the search-only extras).
                 if (_order.Contains(def.Tag)) continue;
                 var item = new Button
                 {
