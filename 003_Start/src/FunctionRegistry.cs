@@ -177,10 +177,9 @@ namespace Start
                     cat = new CategoryDef(def.Category, new FunctionDef[0]);
                     FunctionCatalog.Categories.Add(cat);
                 }
-                // Launch is routed through the "@feature:" prefix. UpdatedTags records each tag
-                // added here.
+                // Launch is routed through the "@feature:" prefix. A new feature shows in 最近新增
+                // through the function library's seen set, not UpdatedTags.
                 cat.Items.Add(new FunctionDef(def.Tag, def.Name, "@feature:" + def.Tag, def.Desc));
-                FunctionCatalog.UpdatedTags.Add(def.Tag);
             }
         }
     }
