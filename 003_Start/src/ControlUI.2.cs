@@ -322,7 +322,7 @@ namespace Start
                 any = true;
                 list.Children.Add(new TextBlock
                 {
-                    Text = cat.Title, FontSize = 11, Margin = new Thickness(10, 8, 10, 2),
+                    Text = FunctionCatalog.DisplayTitle(cat), FontSize = 11, Margin = new Thickness(10, 8, 10, 2),
                     Foreground = (Brush)FindResource("MenuText"), Opacity = 0.7
                 });
                 foreach (var fn in items)

@@ -567,7 +567,7 @@ namespace Start
                         item.MouseRightButtonUp += (s, e) =>
                         {
                             e.Handled = true;
-                            if (MessageBox.Show($"是否从「{cat.Title}」菜单中删除「{fn.Name}」？\n（功能库中仍保留，可随时重新添加）",
+                            if (MessageBox.Show($"是否从「{FunctionCatalog.DisplayTitle(cat)}」菜单中删除「{fn.Name}」？\n（功能库中仍保留，可随时重新添加）",
                                 "删除功能", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
                             // Removed tags are stored per category Title as a comma-separated
                             // list. Empty pieces are skipped, so a missing or empty entry gives an
