@@ -156,13 +156,13 @@ namespace Start
             // other keys take the normal TextBox path.
             if (e.Key != Key.Back && e.Key != Key.Delete) return;
             if (!SearchBox.IsKeyboardFocusWithin) return;
-            DeleteAtCaret();
+            DeleteAtCaret(e.Key == Key.Delete);
             e.Handled = true;
         }
 
-        // 在搜索框当前的光标/选区位置删掉一个字符（有选区则删掉选区），
+        // 在搜索框当前的光标/选区位置删掉一个字符（Backspace 删光标前、Delete 删光标后；有选区则删掉选区），
         // 然后立即按新文本刷新搜索结果
-        private void DeleteAtCaret()
+        private void DeleteAtCaret(bool forward)
         {
             var sb = SearchBox;
             string cur = sb.Text;
@@ -180,10 +180,11 @@ namespace Start
             }
             else
             {
-                delStart = caret - 1; delLen = 1;
+                delStart = forward ? caret : caret - 1; delLen = forward && caret >= cur.Length ? 0 : 1;
                 if (delStart < 0) delStart = 0;
             }
-            // Example: text "abcd", caret 2, no selection gives delStart 1, result "acd", caret 1.
+            // Example: text "abcd", caret 2, no selection gives delStart 1, result "acd", caret 1
+            // (Delete: delStart 2, result "abd", caret 2; at the end it removes nothing).
             // With a selection, exactly the selected span is removed. Text is set before the caret
             // because assigning Text resets the selection.
             sb.Text = cur.Remove(delStart, delLen);
@@ -213,7 +214,7 @@ namespace Start
                         if (SearchBox.IsKeyboardFocusWithin)
                         {
                             Flog("低级钩子拦截删除键: vk=" + vk + " 长度=" + SearchBox.Text.Length);
-                            DeleteAtCaret();
+                            DeleteAtCaret(vk == VK_DELETE);
                             // A nonzero return stops the key from reaching later hooks and the
                             // focused window. So the WPF PreviewKeyDown path never sees this same
                             // keystroke and cannot delete a second time.
@@ -571,6 +572,7 @@ namespace Start
                 if (_mode != ViewMode.Normal || _search.Length > 0)
                 {
                     ResetToNormal(); // 退出搜索/收藏/最近，回到默认分类视图
+                    _scenario = null; // 即使仍是同一分类，下面也按它重建列表和计数
                 }
                 string sc = FunctionCatalog.ScenarioOf(fn.Tag);
                 if (sc != _scenario)
@@ -653,8 +655,8 @@ namespace Start
             }
             else
             {
-                if (_scenario != null) return FuncsOfScenario(_scenario); // 按分类已过滤过了
-                basis = _all.Where(MatchSearch).ToList();
+                if (_scenario != null) basis = FuncsOfScenario(_scenario); // 按分类（搜索词已过滤过，已添加/未添加在下面过滤）
+                else basis = _all.Where(MatchSearch).ToList();
             }
             return basis.Where(f => PassFilter(f)).ToList();
         }
