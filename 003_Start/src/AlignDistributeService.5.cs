@@ -262,8 +262,8 @@ namespace Start
             int count = 0;
             foreach (var s in shapes)
             {
-                // A shape whose Stretch call throws is skipped and not counted.
-                try { ((IVGShape)s).Stretch(1, 1, false); count++; } catch { }
+                // A shape whose ClearTransformations call throws is skipped and not counted.
+                try { ((IVGShape)s).ClearTransformations(); count++; } catch { }
             }
             return count;
         }

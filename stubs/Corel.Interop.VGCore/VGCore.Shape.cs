@@ -33,6 +33,8 @@ namespace Corel.Interop.VGCore
         public Outline Outline { get; } = new Outline();
         public Text Text { get; internal set; }
         internal double RotationData;
+        /// <summary>The scale, rotation, skew and mirror applied since the shape was made: x' = a x + b y, y' = c x + d y.</summary>
+        internal (double a, double b, double c, double d) LinearData = (1, 0, 0, 1);
         public double RotationAngle { get => RotationData; set => Rotate(value - RotationData); }
         public Layer Layer { get => LayerData ?? _selectionOf?.ActiveLayer; set => MoveToLayer(value); }
         public Page Page => Layer?.Page;
@@ -84,10 +86,14 @@ namespace Corel.Interop.VGCore
         /// <summary>Applies a point mapping (millimetres) to the geometry of the shape and its members.</summary>
         internal void Transform(Func<(double x, double y), (double x, double y)> f)
         {
+            var o = f((0, 0)); var ex = f((1, 0)); var ey = f((0, 1));
+            double la = ex.x - o.x, lb = ey.x - o.x, lc = ex.y - o.y, ld = ey.y - o.y;
             foreach (var s in Members)
             {
                 s.CurveStore?.Transform(f);
                 s.Text?.Transform(f);
+                var m = s.LinearData;
+                s.LinearData = (la * m.a + lb * m.c, la * m.b + lb * m.d, lc * m.a + ld * m.c, lc * m.b + ld * m.d);
                 foreach (var ch in s.Children) ch.Transform(f);
             }
         }
@@ -199,6 +205,23 @@ namespace Corel.Interop.VGCore
             Transform(p => (h ? a + c - p.x : p.x, v ? b + d - p.y : p.y));
         }
 
+        /// <summary>Undoes the scale, rotation, skew and mirror applied since the shape was made, about its centre; moves stay.</summary>
+        public void ClearTransformations()
+        {
+            foreach (var s in Members.ToList())
+            {
+                var (a, b, c, d) = s.LinearData;
+                double det = a * d - b * c;
+                if (det == 0) continue;
+                s.BoundsMm(out double x1, out double y1, out double x2, out double y2);
+                double cx = (x1 + x2) / 2, cy = (y1 + y2) / 2;
+                s.Transform(p => (cx + (d * (p.x - cx) - b * (p.y - cy)) / det, cy + (a * (p.y - cy) - c * (p.x - cx)) / det));
+                s.Text?.ScaleFont(Math.Sqrt(1 / Math.Abs(det)));
+                s.LinearData = (1, 0, 0, 1);
+                s.RotationData = 0;
+            }
+        }
+
         /// <summary>A deep copy placed just above the original, moved by the offset.</summary>
         public Shape Duplicate(double OffsetX = 0, double OffsetY = 0)
         {
@@ -212,7 +235,7 @@ namespace Corel.Interop.VGCore
 
         internal Shape Clone()
         {
-            var copy = new Shape(Type, CurveStore?.CopyTo(CurveStore.Doc)) { Name = Name, RotationData = RotationData };
+            var copy = new Shape(Type, CurveStore?.CopyTo(CurveStore.Doc)) { Name = Name, RotationData = RotationData, LinearData = LinearData };
             copy.Fill.CopyAssign(Fill);
             copy.Outline.CopyAssign(Outline);
             if (Text != null) copy.Text = Text.CloneFor(copy);

@@ -13,7 +13,7 @@ namespace Corel.Interop.VGCore
     public interface IVGShape
     {
         void GetBoundingBox(out double x, out double y, out double Width, out double Height, bool UseOutline = false);
-        void Stretch(double StretchX, double StretchY = 0, bool StretchCharactersSize = false);
+        void ClearTransformations();
     }
 
     public interface IVGLayer
