@@ -54,16 +54,10 @@ namespace Start
         {
             try
             {
-                switch (_app.ActiveDocument.Unit)
-                {
-                    case cdrUnit.cdrInch: return 25.4;
-                    case cdrUnit.cdrMillimeter: return 1.0;
-                    case cdrUnit.cdrCentimeter: return 10.0;
-                    case cdrUnit.cdrMeter: return 1000.0;
-                }
+                return _app.ActiveDocument.FromUnits(1, cdrUnit.cdrMillimeter);
             }
             catch { }
-            // Any other unit, or a failed read, is treated as millimetres.
+            // A failed read is treated as millimetres.
             return 1.0;
         }
 
