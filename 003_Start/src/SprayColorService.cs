@@ -757,10 +757,10 @@ namespace Start
                 double x = 0, y = 0, w = 0, h = 0;
                 selRange[1].GetBoundingBox(out x, out y, out w, out h);
                 left = x + (w - matrixW) / 2.0;
-                top = y - gap - totalH;
+                top = y - gap;
                 // Falls back to placing the block above the selection. The caller still clamps the
                 // result to the page.
-                if (top < pageY + margin)
+                if (top - totalH < pageY + margin)
                 {
                     top = (y + h) + gap + totalH;
                 }

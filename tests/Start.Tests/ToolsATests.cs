@@ -297,6 +297,7 @@ namespace Start.Tests
         public void SprayColor_makes_a_labelled_swatch_grid_around_the_base_colour_on_its_layer()
         {
             var o = new SprayColorOptions { Columns = 3, Rows = 3, Mode = 0, Strength = 10, LabelMode = 0, VaryC = true, BaseC = 40, BaseM = 20, BaseY = 10, BaseK = 5, CellSizeMm = 10 };
+            Rect(50, 200, 60, 20);
             SprayColorService.Generate(_app, o);
             var layer = _doc.ActivePage.Layers.Find("喷印校色");
             var all = layer.Shapes.FindShapes().Cast<Shape>().ToList();
@@ -309,6 +310,7 @@ namespace Start.Tests
             var centre = swatches.OrderBy(s => Math.Abs(s.CenterX - swatches.Average(x => x.CenterX)) + Math.Abs(s.CenterY - swatches.Average(x => x.CenterY))).First();
             Assert.Equal(40, centre.Fill.UniformColor.CMYKCyan);
             Near(10, swatches[0].SizeWidth);
+            Near(198.5, swatches.Max(s => s.TopY));
         }
     }
 }
