@@ -51,8 +51,8 @@ namespace Start
                     }
                 }
                 
-                // Create mode fails if x4Path already exists, which also yields false.
-                using (var zip4 = ZipFile.Open(x4Path, ZipArchiveMode.Create))
+                // An existing x4Path is replaced.
+                using (var zip4 = new ZipArchive(File.Create(x4Path), ZipArchiveMode.Create))
                 {
                     // The mimetype entry is written first and stored uncompressed, ahead of all
                     // other entries.

@@ -137,8 +137,8 @@ namespace Start
                 // 覆盖检查
                 if (File.Exists(outputPath))
                 {
-                    // SaveAs runs with Overwrite set, so this check is the only thing that keeps
-                    // an existing file from being replaced.
+                    // SaveAs runs with Overwrite set and the X4 converter replaces the file, so this
+                    // check is the only thing that keeps an existing file from being replaced.
                     if (!ChkOverwrite.IsChecked.GetValueOrDefault())
                     {
                         StatusText.Text = "文件已存在，勾选覆盖后重试";

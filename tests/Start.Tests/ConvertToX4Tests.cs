@@ -44,10 +44,11 @@ namespace Start.Tests
         }
 
         [Fact]
-        public void ConvertX5ToX4_rewrites_version_marks_and_keeps_the_cmpr_block()
+        public void ConvertX5ToX4_rewrites_version_marks_and_keeps_the_cmpr_block_replacing_an_existing_file()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "x4-" + Guid.NewGuid().ToString("N"))).FullName;
             string x4 = Path.Combine(dir, "x4.cdr");
+            File.WriteAllBytes(x4, new byte[5000]);
             Assert.True(CdrX4Converter.ConvertX5ToX4(MakeX5(dir, true), x4));
             using (var zip = ZipFile.OpenRead(x4))
             {
