@@ -1061,6 +1061,7 @@ namespace Start
                 double x = sourceLeft;
                 double y = sourceBottom;
                 double rowHeight = 0;
+                double prevWidth = 0;
 
                 for (int i = 0; i < count; i++)
                 {
@@ -1077,11 +1078,12 @@ namespace Start
                         }
                         else
                         {
-                            x += itemWidth + gap;
+                            x += prevWidth + gap;
                         }
                     }
                     // Tracks the tallest item in the current row for the next row's offset.
                     rowHeight = Math.Max(rowHeight, itemHeight);
+                    prevWidth = itemWidth;
 
                     dynamic dup = null;
                     try { dup = shapes[i].Duplicate(); }
