@@ -609,7 +609,7 @@ namespace Start
             {
                 foreach (var item in items)
                 {
-                    progress?.Invoke(row - 1, total);
+                    progress?.Invoke(row - 2, total);
                     try
                     {
                         // 不走属性查重缓存：每个对象分别导出自己的缩略图，避免「同图形/同属性」
