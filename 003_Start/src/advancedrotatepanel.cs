@@ -167,6 +167,8 @@ namespace Start
                 // Only the first four entries are read. Preset values below 1 or unparseable ones
                 // leave the slot unchanged.
                 for (int i = 0; i < 4 && i < p.Length; i++) { int v; if (int.TryParse(p[i], out v) && v >= 1) _presets[i] = v; }
+                Btn15.Content = _presets[0] + "度"; Btn30.Content = _presets[1] + "度";
+                Btn45.Content = _presets[2] + "度"; Btn180.Content = _presets[3] + "度";
             }
             if (kv.ContainsKey("hist"))
             {
