@@ -56,8 +56,8 @@ namespace Start
             var btnStack = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 6, 8, 8), HorizontalAlignment = HorizontalAlignment.Center };
             var btnImport = MakeBtn("导入表格", (s, e) => ImportCsv());
             var btnExport = MakeBtn("导出表格", (s, e) => ExportCsv());
-            // Only this button writes back to `AttrPopup._data`. Closing with ✕, or after an
-            // import, leaves the shared data as it was.
+            // Only this button writes back to `AttrPopup._data` and stores it. Closing with ✕, or
+            // after an import, leaves the shared data as it was.
             var btnDone = MakeBtn("完成并保存", (s, e) => { SaveToData(); Close(); });
             btnStack.Children.Add(btnImport); btnStack.Children.Add(btnExport); btnStack.Children.Add(btnDone);
             DockPanel.SetDock(btnStack, Dock.Bottom); root.Children.Add(btnStack);
@@ -165,6 +165,7 @@ namespace Start
         private void BuildRowsFromData()
         {
             _rowsHost.Children.Clear(); _rowsHost.RowDefinitions.Clear();
+            AttrPopup.EnsureLoaded();
             // Missing column lists are created here so that `Col` and `SaveToData` can index
             // `AttrPopup._data` without checking.
             foreach (var c in _cols) { if (!AttrPopup._data.ContainsKey(c)) AttrPopup._data[c] = new List<string>(); }
@@ -189,6 +190,7 @@ namespace Start
                 var row = child as Grid; if (row == null) continue;
                 for (int i = 0; i < 4; i++) { var tb = (TextBox)row.Children[i]; if (!string.IsNullOrWhiteSpace(tb.Text)) AttrPopup._data[_cols[i]].Add(tb.Text.Trim()); }
             }
+            AttrPopup.SaveData();
         }
 
         private void ImportCsv()
