@@ -17,12 +17,12 @@ namespace StartCloudAgent
         const string AppName = "StartCloudAgent";
 
         /// <summary>
-        /// 8 MiB applies to both request parsing and response serialization. Base64 grows 3 bytes
-        /// into 4 chars, so a download near 6 MiB already fills it.
+        /// No length cap applies to request parsing or response serialization, so a DOWNLOAD reply
+        /// carries the whole file in base64 (3 bytes become 4 chars).
         /// </summary>
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer
         {
-            MaxJsonLength = 8 * 1024 * 1024
+            MaxJsonLength = int.MaxValue
         };
 
         static string UserSid()
@@ -141,8 +141,8 @@ namespace StartCloudAgent
                     client.Connect(250);
                     // Both sides use UTF-8 without a BOM, so the server's first ReadLine is plain
                     // JSON.
-                    using (var w = new StreamWriter(client, new UTF8Encoding(false)) { AutoFlush = true })
                     using (var r = new StreamReader(client, new UTF8Encoding(false)))
+                    using (var w = new StreamWriter(client, new UTF8Encoding(false)) { AutoFlush = true })
                     {
                         w.WriteLine("{\"method\":\"PING\"}");
                         string line = r.ReadLine();

@@ -1,6 +1,7 @@
 // Stand-in for the Start cloud API (an account, sign-in and licence service: a plain stand-in).
 // Listens on 127.0.0.1:<port> under /api/v1. Serves what needs no licence from JSON files in its
-// data folder: GET /news (news.json) and GET /client/version (version.json). Sign-in and
+// data folder: GET /news (news.json), GET /client/version (version.json) and GET /files/<name>
+// (the bytes of files/<name>, e.g. an update package). Sign-in and
 // registration are refused (403); licence refresh, heartbeat, logout and every call that needs a
 // licence answer 401; both in the client's shape {ok:false, code, message}. It issues no tokens.
 using System;
@@ -59,6 +60,13 @@ namespace Start.Stubs.CloudServer
 
             if (method == "GET" && path == "/news") { ServeFile(ctx, Path.Combine(dataDir, "news.json")); return; }
             if (method == "GET" && path == "/client/version") { ServeFile(ctx, Path.Combine(dataDir, "version.json")); return; }
+            if (method == "GET" && path.StartsWith("/files/", StringComparison.Ordinal))
+            {
+                string file = Path.Combine(dataDir, "files", Path.GetFileName(path));
+                if (!File.Exists(file)) { Reply(ctx, 404, "{\"ok\":false,\"code\":\"NOT_FOUND\",\"message\":\"文件不存在\"}"); return; }
+                Send(ctx, 200, "application/octet-stream", File.ReadAllBytes(file));
+                return;
+            }
             if (path.StartsWith("/auth/", StringComparison.Ordinal))
             {
                 Reply(ctx, 403, "{\"ok\":false,\"code\":\"LOGIN_REFUSED\",\"message\":\"本地替身服务器不提供登录和注册\"}");
@@ -83,9 +91,13 @@ namespace Start.Stubs.CloudServer
 
         static void Reply(HttpListenerContext ctx, int status, string json)
         {
-            var bytes = new UTF8Encoding(false).GetBytes(json);
+            Send(ctx, status, "application/json; charset=utf-8", new UTF8Encoding(false).GetBytes(json));
+        }
+
+        static void Send(HttpListenerContext ctx, int status, string type, byte[] bytes)
+        {
             ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.ContentType = type;
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.OutputStream.Close();

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using Start.Cloud;
 using Xunit;
 
@@ -146,6 +149,46 @@ namespace Start.Tests
             var sync = FunctionSync.Sync();
             Assert.False(sync.Ok);
             Assert.Contains("未登录或授权无效", sync.Message);
+        }
+
+        [Fact]
+        public void Calls_through_the_agent_return_its_replies()
+        {
+            // the agent's own request handler serves the pipe (its ACL keeps it from listening here)
+            var agent = Assembly.Load("StartCloudAgent").GetType("StartCloudAgent.Program");
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var pipe = (string)agent.GetMethod("PipeName", flags).Invoke(null, null);
+            var handle = agent.GetMethod("Handle", flags);
+            new Thread(() =>
+            {
+                // the next instance listens before this one answers, so no call finds the pipe gone
+                var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 2);
+                for (int i = 0; i < 4; i++)
+                {
+                    server.WaitForConnection();
+                    var next = new NamedPipeServerStream(pipe, PipeDirection.InOut, 2);
+                    using (server) handle.Invoke(null, new object[] { server });
+                    server = next;
+                }
+            }) { IsBackground = true }.Start();
+            var package = new byte[7 << 20];  // over the 6 MB a capped reply could carry
+            new Random(1).NextBytes(package);
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(_f.Root, "data", "files")).FullName, "Start.zip"), package);
+            File.WriteAllText(Path.Combine(CloudConfig.Dir, "cloud.json"),
+                "{\"baseUrl\":\"http://127.0.0.1:" + _f.Port + "/api/v1\",\"useAgent\":true}");
+            CloudConfig.Load();
+            try
+            {
+                Assert.True(CloudAgentClient.IsRunning());
+                Assert.Equal(4, CloudClient.Get("/news", null, 5000).Arr("news").Count);
+                var login = CloudClient.Post("/auth/login", "{}", null, 5000);
+                Assert.Equal(403, login.Status);
+                Assert.Equal("本地替身服务器不提供登录和注册", login.Message);
+                var saved = Path.Combine(_f.Root, "Start.zip");
+                Assert.True(CloudAgentClient.Download("/files/Start.zip", saved, 30000));
+                Assert.Equal(package, File.ReadAllBytes(saved));
+            }
+            finally { _f.PointAt(_f.Port); }
         }
 
         [Fact]

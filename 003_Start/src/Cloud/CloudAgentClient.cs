@@ -31,8 +31,8 @@ namespace Start.Cloud
                 using (var pipe = new NamedPipeClientStream(".", PipeName(), PipeDirection.InOut, PipeOptions.None))
                 {
                     pipe.Connect(Math.Max(250, Math.Min(connectTimeoutMs, 5000)));
-                    using (var w = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     using (var r = new StreamReader(pipe, new UTF8Encoding(false)))
+                    using (var w = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     {
                         w.WriteLine(new JavaScriptSerializer().Serialize(req));
                         var line = r.ReadLine();

@@ -11,7 +11,7 @@ namespace Start.Cloud
         /// <summary>本地判定（界面显示用，不联网）。</summary>
         public static bool IsAllowed()
         {
-            return CloudSession.HasValidToken();
+            return !ClockGuard.IsRolledBack() && CloudSession.HasValidToken();
         }
 
         public static string StatusText()
@@ -22,6 +22,7 @@ namespace Start.Cloud
         /// <summary>功能入口前调用：未授权时弹出登录窗口。</summary>
         public static bool Ensure()
         {
+            if (ClockGuard.IsRolledBack()) return false;
             if (CloudSession.ValidateOnline()) return true;
             bool loggedIn;
             try { loggedIn = ShowLogin(); }
