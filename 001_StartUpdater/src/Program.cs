@@ -179,8 +179,9 @@ namespace StartUpdater
                             WriteState("dll", version, backup, dst, "rollback-failed", e.Message + " | 回滚失败: " + re.Message);
                         }
                     }
-                    // Three outcomes: rolled back, so state and backup are removed; no old file
-                    // existed, so replace-failed is recorded; rollback failed, so the
+                    // Four outcomes: rolled back, so state and backup are removed; no old file
+                    // existed, so replace-failed is recorded; the backup could not be made, so
+                    // nothing was replaced and the old file is untouched; rollback failed, so the
                     // rollback-failed state and the backup stay.
                     if (rolled)
                     {
@@ -192,7 +193,7 @@ namespace StartUpdater
                         WriteState("dll", version, backup, dst, "replace-failed", e.Message);
                     }
                     NotifyError(ui, "更新替换失败：\n" + e.Message
-                        + "\n\n" + (rolled ? "已回滚旧版本。" : "回滚未完成，旧版本备份仍保留。")
+                        + "\n\n" + (rolled ? "已回滚旧版本。" : hadOld && !File.Exists(backup) ? "备份旧版本失败，未执行替换，旧版本未改动。" : "回滚未完成，旧版本备份仍保留。")
                         + "日志：" + _log);
                     return 7;
                 }

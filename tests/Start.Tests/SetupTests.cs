@@ -81,6 +81,16 @@ namespace Start.Tests
                 Assert.True(File.Exists(Path.Combine(start, "Start.dll")) && File.Exists(Path.Combine(start, "x64", "libSkiaSharp.dll")), log);
                 Assert.False(File.Exists(Path.Combine(start, "StartSetup.exe")) || File.Exists(Path.Combine(start, "suites.json")));
             }
+
+            // a second run finds suite98 where the first unpacked it and installs a newer add-in into both without a download
+            File.WriteAllText(Path.Combine(exe, "AppUI.xslt"), "xslt2");
+            rows = Program.LoadRows(exe).Where(r => r.Major >= 97).ToList();
+            Assert.Equal(new[] { "97:installed", "98:installed" }, rows.Select(r => r.Major + ":" + r.Badge));
+            log = Program.Install(rows, exe);
+            Assert.DoesNotContain("下载", log);
+            Assert.DoesNotContain("失败", log);
+            foreach (string suite in new[] { "suite97", "suite98" })
+                Assert.Equal("xslt2", File.ReadAllText(Path.Combine(_dir, suite, "Programs64", "Addons", "Start", "AppUI.xslt")));
         }
 
         [Fact]

@@ -32,7 +32,8 @@ namespace StartSetup
             try { File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + line + Environment.NewLine); } catch { }
         }
 
-        // Installed suites from Software\Corel\CorelDRAW\<major>.0, then the downloadable ones listed in suites.json.
+        // Installed suites from Software\Corel\CorelDRAW\<major>.0, then the ones listed in suites.json: installed when
+        // their Dir already holds CorelDRW.exe (downloaded by an earlier run), else downloadable.
         public static List<VersionRow> LoadRows(string baseDir)
         {
             var rows = new List<VersionRow>();
@@ -63,7 +64,10 @@ namespace StartSetup
                 {
                     int major;
                     if (int.TryParse((s.Version ?? "").Split('.')[0], out major) && !rows.Any(r => r.Major == major))
-                        rows.Add(new VersionRow { Major = major, Name = s.Product ?? "CorelDRAW " + s.Version, Path = "", Badge = "downloadable", Suite = s });
+                    {
+                        string exe = Directory.Exists(s.Dir) ? Directory.GetFiles(s.Dir, "CorelDRW.exe", SearchOption.AllDirectories).FirstOrDefault() : null;
+                        rows.Add(new VersionRow { Major = major, Name = s.Product ?? "CorelDRAW " + s.Version, Path = exe == null ? "" : Path.GetDirectoryName(exe), Badge = exe == null ? "downloadable" : "installed", Suite = s });
+                    }
                 }
             }
             return rows.OrderBy(r => r.Major).ToList();
