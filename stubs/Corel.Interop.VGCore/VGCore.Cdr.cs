@@ -112,16 +112,19 @@ namespace Corel.Interop.VGCore
         public double PositionY { get; set; }
     }
 
-    /// <summary>The stand-in has no arrowheads installed.</summary>
+    /// <summary>The installed arrowheads, numbered from 1 as CorelDRAW numbers its list.</summary>
     public partial class ArrowHeads : IEnumerable
     {
-        readonly List<ArrowHead> _items = new List<ArrowHead>();
+        readonly List<ArrowHead> _items = Enumerable.Range(1, 30).Select(i => new ArrowHead { Index = i }).ToList();
         public int Count => _items.Count;
         public ArrowHead this[int Index] => _items[Index - 1];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public partial class ArrowHead { }
+    public partial class ArrowHead
+    {
+        public int Index { get; internal set; }
+    }
 
     /// <summary>No view is drawn in the stand-in.</summary>
     public partial class Window

@@ -504,6 +504,9 @@ namespace Corel.Interop.VGCore
         /// <summary>Width in document units (0.2 mm by default).</summary>
         public double Width { get; set; } = 0.2;
         public Color Color { get; set; } = new Color();
+        /// <summary>The arrowheads at the path's first and last node (null: none).</summary>
+        public ArrowHead StartArrow { get; set; }
+        public ArrowHead EndArrow { get; set; }
         public void SetNoOutline() => Type = cdrOutlineType.cdrNoOutline;
         public void SetProperties(double Width = -1, object Style = null, Color Color = null)
         {
@@ -511,6 +514,6 @@ namespace Corel.Interop.VGCore
             if (Width >= 0) this.Width = Width;
             if (Color != null) this.Color = Color.Clone();
         }
-        public void CopyAssign(Outline Source) { Type = Source.Type; Width = Source.Width; Color = Source.Color.Clone(); }
+        public void CopyAssign(Outline Source) { Type = Source.Type; Width = Source.Width; Color = Source.Color.Clone(); StartArrow = Source.StartArrow; EndArrow = Source.EndArrow; }
     }
 }
