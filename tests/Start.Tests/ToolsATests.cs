@@ -219,6 +219,36 @@ namespace Start.Tests
             Assert.Equal(4, Texts(_doc.ActivePage).Count(t => t == "31.4mm"));
         }
 
+        static Shape Part(Shape group, Func<Shape, bool> which) => group.Shapes.Cast<Shape>().Single(which);
+
+        [Fact]
+        public void OuterFrame_options_set_the_arrowhead_text_start_auto_font_common_position_and_link()
+        {
+            var a = Rect(0, 0, 100, 20); Rect(200, 0, 50, 40);
+            var o = new DimensionOptions { Anchor = 1, DimUnit = 0, Precision = 0, Gap = 5, ArrowStyle = 13, CenterText = false,
+                AutoFont = true, AutoFontRatio = 10, PosUnify = true, LinkSize = true };
+            Assert.Equal(2, new DimensionService(_app).Run(DimensionMode.OuterFrame, o));
+            var g = _doc.ActivePage.Shapes.FindShapes(DimensionService.DimTag).Cast<Shape>().Single(x => Part(x, p => p.Text != null).Text.Story.Text == "100mm");
+            var line = Part(g, p => p.Outline.StartArrow != null);
+            var txt = Part(g, p => p.Text != null);
+            Assert.Equal(14, line.Outline.StartArrow.Index); Assert.Same(line.Outline.StartArrow, line.Outline.EndArrow);
+            Near(40, line.TopY); Near(0, txt.LeftX); Near(10, txt.SizeHeight, 1e-4);
+            Assert.NotNull(a.ParentGroup); Assert.Same(a.ParentGroup, g.ParentGroup);
+        }
+
+        [Fact]
+        public void Spacing_labels_avoid_each_other_and_break_their_lines()
+        {
+            Rect(-1, 0, 2, 10); Rect(29, 0, 2, 10); Rect(33, 0, 2, 10);
+            var o = new DimensionOptions { Spacing = SpacingKind.Center, DimUnit = 0, Precision = 0, FontSize = 24, BreakDim = true, SmartAvoid = true };
+            Assert.Equal(2, new DimensionService(_app).Run(DimensionMode.Spacing, o));
+            var groups = _doc.ActivePage.Shapes.FindShapes(DimensionService.DimTag).Cast<Shape>().OrderBy(x => x.LeftX).ToList();
+            Shape t1 = Part(groups[0], p => p.Text != null), t2 = Part(groups[1], p => p.Text != null);
+            Assert.True(t2.LeftX >= t1.RightX);
+            Near(t1.LeftX, Part(groups[0], p => p.Outline.StartArrow != null).RightX);
+            Near(t1.RightX, Part(groups[0], p => p.Outline.EndArrow != null).LeftX);
+        }
+
         // ---- advanced props ----
 
         [Fact]
