@@ -1198,9 +1198,8 @@ namespace Start
         private static bool IsBetterResult(NestResult candidate, NestResult current)
         {
             // Ranking order: complete beats incomplete. Among incomplete results, more placed
-            // parts wins. Then a lower last-sheet used height wins, with a 1e-6 tolerance. Then
-            // fewer sheets, then more placed parts, then higher utilization. Height is checked
-            // before sheet count.
+            // parts wins. Then fewer sheets, then a lower last-sheet used height with a 1e-6
+            // tolerance, then more placed parts, then higher utilization.
             bool candidateComplete = candidate.UnplacedCount == 0;
             bool currentComplete = current.UnplacedCount == 0;
             if (candidateComplete != currentComplete) return candidateComplete;
@@ -1208,12 +1207,12 @@ namespace Start
             if (!candidateComplete && candidate.PlacedInstances != current.PlacedInstances)
                 return candidate.PlacedInstances > current.PlacedInstances;
 
+            if (candidate.SheetCount != current.SheetCount) return candidate.SheetCount < current.SheetCount;
             double candidateActualHeight = candidate.LastSheetActualHeight;
             double currentActualHeight = current.LastSheetActualHeight;
             if (candidateActualHeight < currentActualHeight - 1e-6) return true;
             if (candidateActualHeight > currentActualHeight + 1e-6) return false;
 
-            if (candidate.SheetCount != current.SheetCount) return candidate.SheetCount < current.SheetCount;
             if (candidate.PlacedInstances != current.PlacedInstances) return candidate.PlacedInstances > current.PlacedInstances;
             return candidate.Utilization > current.Utilization;
         }
@@ -1266,17 +1265,18 @@ namespace Start
         // 返回 true 表示写回成功；成功后清掉已载入的选择集
         private bool ApplyCurrent()
         {
+            int applied = 0;
+            string applyError = null;
             bool ok = RunAction("超级排料", delegate
             {
-                string applyError;
                 // The third argument is true unless "move original objects" is checked.
-                int applied = _service.Apply(App, _result, !(chkMoveObjects.IsChecked == true), BuildOutputOptions(), out applyError);
+                applied = _service.Apply(App, _result, !(chkMoveObjects.IsChecked == true), BuildOutputOptions(), out applyError);
                 if (applied <= 0) throw new InvalidOperationException(string.IsNullOrEmpty(applyError) ? "没有可写回的对象" : applyError);
             });
             if (ok)
             {
                 // 写回后自动清除已载入的选择，下次使用不会误排已完成的零件
-                string msg = "已应用：板材数量:" + _result.SheetCount + "  已排料数量:" + _result.PlacedInstances;
+                string msg = "已应用：板材数量:" + _result.SheetCount + "  已排料数量:" + applied + "  " + applyError;
                 ClearLoaded(msg + "（已自动清除载入）");
             }
             return ok;
