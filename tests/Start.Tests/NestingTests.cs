@@ -61,22 +61,44 @@ namespace Start.Tests
             return new PathD(pts.Select(p => new PointD(p.x - mx + pl.Tx, p.y - my + pl.Ty)));
         }
 
+        // Smallest distance between two outlines that do not overlap: a vertex of one to an edge of
+        // the other.
+        static double Gap(PathD a, PathD b)
+        {
+            double gap = double.MaxValue;
+            foreach (var (pts, edges) in new[] { (a, b), (b, a) })
+                for (int i = 0; i < edges.Count; i++)
+                {
+                    PointD u = edges[i], v = edges[(i + 1) % edges.Count];
+                    double dx = v.x - u.x, dy = v.y - u.y, len = dx * dx + dy * dy;
+                    foreach (var p in pts)
+                    {
+                        double t = len == 0 ? 0 : Math.Max(0, Math.Min(1, ((p.x - u.x) * dx + (p.y - u.y) * dy) / len));
+                        gap = Math.Min(gap, Math.Sqrt(Math.Pow(p.x - u.x - t * dx, 2) + Math.Pow(p.y - u.y - t * dy, 2)));
+                    }
+                }
+            return gap;
+        }
+
         // Every part placed once, inside the usable sheet, none overlapping; then Apply puts each
-        // (moved original) on the new result layer at its place on its sheet.
-        static void CheckAndApply(Application app, NestService svc, NestResult res, int parts)
+        // (moved original) on the new result layer at its place on its sheet. Returns the smallest
+        // gap between two parts on one sheet.
+        static double CheckAndApply(Application app, NestService svc, NestResult res, int parts, double margin = Margin)
         {
             Assert.Equal(parts, res.Placements.Count);
             Assert.Equal(Enumerable.Range(0, parts), res.Placements.Select(p => p.PartIndex).OrderBy(i => i));
             Assert.Equal(0, res.UnplacedCount);
             var polys = res.Placements.Select(pl => Placed(res, pl)).ToList();
             foreach (var poly in polys)
-                Assert.All(poly, p => Assert.True(p.x >= Margin - 0.01 && p.x <= SheetW - Margin + 0.01 && p.y >= Margin - 0.01 && p.y <= SheetH - Margin + 0.01, "outside sheet"));
+                Assert.All(poly, p => Assert.True(p.x >= margin - 0.01 && p.x <= SheetW - margin + 0.01 && p.y >= margin - 0.01 && p.y <= SheetH - margin + 0.01, "outside sheet"));
+            double gap = double.MaxValue;
             for (int i = 0; i < polys.Count; i++)
                 for (int j = i + 1; j < polys.Count; j++)
                 {
                     if (res.Placements[i].SheetId != res.Placements[j].SheetId) continue;
                     double overlap = Clipper.Area(Clipper.Intersect(new PathsD { polys[i] }, new PathsD { polys[j] }, FillRule.NonZero));
                     Assert.True(Math.Abs(overlap) < 0.01, "parts " + i + " and " + j + " overlap");
+                    gap = Math.Min(gap, Gap(polys[i], polys[j]));
                 }
 
             int applied = svc.Apply(app, res, false, null, out string error);
@@ -101,19 +123,27 @@ namespace Start.Tests
                 Assert.Equal(box.r - box.x, s.SizeWidth, 1);
                 Assert.Equal(box.t - box.y, s.SizeHeight, 1);
             }
+            return gap;
         }
 
-        [Fact]
-        public void CnsService_NestsSelectionAndAppliesResultLayer()
+        // The closest two copies are exactly the spacing apart, and a fractional margin is kept.
+        [Theory]
+        [InlineData(Spacing, Margin)]
+        [InlineData(1, 0.5)]
+        [InlineData(7, 2.5)]
+        public void CnsService_NestsSelectionAndAppliesResultLayer(double spacing, double margin)
         {
             var app = MakeApp();
             var svc = new NestService();
             var sel = svc.ReadSelection(app);
             Assert.Equal(6, sel.Parts.Count);
             Assert.Single(sel.Parts[5].Holes);
-            var res = new CNSNestService().Solve(sel, Options(), null, null);
+            var opt = Options();
+            opt.Spacing = spacing;
+            opt.Margin = margin;
+            var res = new CNSNestService().Solve(sel, opt, null, null);
             Assert.False(res.Canceled);
-            CheckAndApply(app, svc, res, 6);
+            Assert.Equal(spacing, CheckAndApply(app, svc, res, 6, margin), 2);
         }
 
         [Fact]

@@ -280,7 +280,7 @@ namespace Start.Nesting.CnsKernel
             stamp.CornerX = new[] { 0, stampW - 1, 0, stampW - 1 };
             stamp.CornerY = new[] { 0, 0, stampH - 1, stampH - 1 };
             // NfpLocal is the uninflated outline with its minimum corner at the fixed-point
-            // origin, so NFPs measure true contact while the mask carries the gap.
+            // origin, so NFPs measure true contact while FillSheet's padded boxes carry the gap.
             stamp.NfpLocal = ToPath64(outer, minX, minY); // 原样(无膨胀)轮廓
             // Each built stamp gets a new id, and NFP cache keys depend on it.
             stamp.ShapeId = _shapeSeq++;
@@ -1272,16 +1272,16 @@ namespace Start.Nesting.CnsKernel
             double[] angles, bool geomAngle, DateTime deadline, int dirX, int dirY, double scoreGap, double jitter,
             double nx, double ny, Dictionary<string, Stamp> stampCache, out List<PlacedPoly> outPolys, Random scoreRng)
         {
-            // The grid uses 1 mm cells over the usable area. Board and margin are rounded
-            // separately, so a 2440.4 board with a 10.6 margin gives 2440 − 2×11 = 2418 cells.
-            int gw = (int)Math.Round(boardW) - 2 * (int)Math.Round(margin);
-            int gh = (int)Math.Round(boardH) - 2 * (int)Math.Round(margin);
+            // The grid uses 1 mm cells over the usable area, rounded down, so a 2440.4 board with
+            // a 10.6 margin gives floor(2419.2) = 2419 cells.
+            int gw = (int)Math.Floor(boardW - 2 * margin);
+            int gh = (int)Math.Floor(boardH - 2 * margin);
             var items = new List<P>();
             outPolys = new List<PlacedPoly>();
             if (gw <= 0 || gh <= 0) return items;
 
             var grid = new Grid(gw, gh);
-            const double halfGap = 0.5;
+            const double halfGap = 0.0;
             double half = spacing * 0.5;
             // RunOnce always passes its run-wide Random, so the seed built from sid and scoreGap
             // applies only when scoreRng is null.
@@ -1294,7 +1294,7 @@ namespace Start.Nesting.CnsKernel
             int band = (int)Math.Round(half);
             // Four strips of thickness 2×band straddle the grid border, half of each lying
             // outside. With spacing 6, band is 3 and the low-y strip covers y from −3 to 3, which
-            // keeps boxes at least half the spacing from the edge.
+            // keeps boxes 3 cells inside the margin.
             obstacles.Add(new R(-band, -band, gw + band, band));
             obstacles.Add(new R(-band, gh - band, gw + band, gh + band));
             obstacles.Add(new R(-band, band, band, gh - band));
@@ -1444,10 +1444,10 @@ namespace Start.Nesting.CnsKernel
 
                     if (bestS == null || bestX < 0 || bestY < 0 || bestX + bestS.W > gw || bestY + bestS.H > gh) continue;
 
-                    int pad = (int)Math.Round(half);
+                    int pad = (int)Math.Ceiling(spacing);
                     Occupy(grid, bestS, bestX, bestY);
                     // The padded bounding box, not the outline, becomes an obstacle, so later
-                    // RefineBox calls keep stamp boxes at least the pad apart.
+                    // RefineBox calls keep stamp boxes at least the spacing apart.
                     obstacles.Add(new R(bestX - pad, bestY - pad, bestX + bestS.W + pad, bestY + bestS.H + pad));
                     // The reported X/Y is the outline's minimum corner on the board, including the
                     // margin. W and H are the stamp size, which includes the inflation.
