@@ -7,16 +7,13 @@ namespace Start
     /// </summary>
     public class FrameOptions
     {
-        public int RectCorner; // 0=左上,1=右上,2=右下,3=左下
+        public int RectCorner; // 0=直角,1=圆角,2=倒角
         public bool RectMode = true; // true=固定四边, false=指定框
         public double L = 1, R = 1, T = 1, B = 1; // 四边留白 mm
         public double RectRadius = 0; // 外框圆角
         public bool Overall = false; // 整体
         public bool Group = false; // 组
-        /// <summary>
-        /// Uses the same 0–3 corner numbering as RectCorner.
-        /// </summary>
-        public int ContourCorner; // 0=左上,1=右上,2=右下,3=左下，相对周框的相对位置
+        public int ContourCorner; // 0=圆角,1=尖角,2=倒角
         public double ContourOffset = 1; // 轮廓边距 mm
         public bool RemoveHoles = false; // 排除内孔
         public bool DeleteSource = false; // 删除原图形

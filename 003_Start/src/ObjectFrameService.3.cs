@@ -18,12 +18,11 @@ namespace Start
         private static void ApplyRect(dynamic app, dynamic sel, FrameOptions o)
         {
             var cmd = app.ActiveDocument.ActiveLayer; // 대상 컨테이너(활성 레이어)
-            // Any RectCorner value other than 1 or 2 gives round corners.
-            dynamic cornerType = (o.RectCorner == 1 ? Corel.Interop.VGCore.cdrCornerType.cdrCornerTypeScallop
-                                : o.RectCorner == 2 ? Corel.Interop.VGCore.cdrCornerType.cdrCornerTypeChamfer
+            // 0 直角 has no corner radius, 1 圆角 gives round corners and 2 倒角 chamfered ones.
+            dynamic cornerType = (o.RectCorner == 2 ? Corel.Interop.VGCore.cdrCornerType.cdrCornerTypeChamfer
                                 : Corel.Interop.VGCore.cdrCornerType.cdrCornerTypeRound);
             // The corner radius is converted to document units, like the padding.
-            double corner = (double)ToDoc(app, o.RectRadius);
+            double corner = o.RectCorner == 0 ? 0 : (double)ToDoc(app, o.RectRadius);
             // 필라 변환(문서 단위 기준)
             double leftPad = (double)ToDoc(app, o.L);
             double rightPad = (double)ToDoc(app, o.R);

@@ -16,14 +16,14 @@ namespace Start
         {
             dynamic outline = MakeColor(app, o.Outline, o.OutlineIsCmyk, o.OutlineC, o.OutlineM, o.OutlineY, o.OutlineK);
             dynamic fill = MakeColor(app, o.Fill, o.FillIsCmyk, o.FillC, o.FillM, o.FillY, o.FillK);
-            // 按所选尖角方式设置轮廓角类型。
-            object contourCorner = (cdrContourCornerType)(o.ContourCorner == 1 ? 2 : o.ContourCorner == 2 ? 0 : 3);
-            // A negative offset means outward and its magnitude becomes the step distance. For
-            // example, -2 gives outward with steps 2, and 3 gives inward with steps 3.
+            // 按所选角类型设置轮廓角：圆角→Round，尖角→MiteredBevel，倒角→Bevel。
+            object contourCorner = (cdrContourCornerType)(o.ContourCorner == 1 ? 3 : o.ContourCorner == 2 ? 0 : 2);
+            // A negative offset means outward (cdrContourOutside) and its magnitude becomes the step
+            // distance. For example, -2 gives outward with steps 2, and 3 gives inward with steps 3.
             double steps = (double)ToDoc(app, o.ContourOffset);
             bool outward = steps < 0;
             if (steps < 0) steps = -steps;
-            object direction = outward ? (object)cdrContourDirection.cdrContourToCenter : (object)cdrContourDirection.cdrContourInside;
+            object direction = outward ? (object)cdrContourDirection.cdrContourOutside : (object)cdrContourDirection.cdrContourInside;
             object blend = cdrBlendMode.cdrBlendSteps;
             object cap = cdrContourEndCapType.cdrContourButtCap;
 
@@ -165,6 +165,8 @@ namespace Start
                             try { contourShape.Outline.Color.CopyAssign(outline); } catch { }
                         }
                     }
+                    else { try { contourShape.Outline.SetNoOutline(); } catch { } }
+                    if (o.NoFill) { try { contourShape.Fill.ApplyNoFill(); } catch { } }
                     try { contourShape.OrderBackOf(orig); } catch { }
 
                     // 去内孔

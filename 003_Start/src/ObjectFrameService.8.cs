@@ -72,6 +72,7 @@ namespace Start
                 // Find paths that are inside another path (contained by others)
                 // A path is "inside" if its centroid lies within another path
                 // that has a larger area
+                var holes = new System.Collections.Generic.List<int>();
                 for (int i = pathCount; i >= 1; i--)
                 {
                     bool isInsideAnother = false;
@@ -98,16 +99,14 @@ namespace Start
                         }
                     }
                     
-                    if (isInsideAnother)
-                    {
-                        try
-                        {
-                            // Because i runs downward, a deletion can only renumber indexes that
-                            // were already visited.
-                            allPaths[i].Delete(); // Remove inner hole
-                        }
-                        catch { }
-                    }
+                    if (isInsideAnother) holes.Add(i);
+                }
+
+                // Holes are deleted after the scan, highest index first, so no deletion renumbers
+                // a path still to be tested or deleted.
+                foreach (int i in holes)
+                {
+                    try { allPaths[i].Delete(); } catch { } // Remove inner hole
                 }
             }
             catch { }

@@ -251,9 +251,11 @@ namespace Corel.Interop.VGCore
         }
 
         /// <summary>Moves the members up to the group's place; returns them.</summary>
-        public ShapeRange Ungroup()
+        public ShapeRange Ungroup() => Type == cdrShapeType.cdrGroupShape ? Split() : new ShapeRange(new[] { this });
+
+        /// <summary>Moves the members up to the shape's place and deletes it; returns them.</summary>
+        internal ShapeRange Split()
         {
-            if (Type != cdrShapeType.cdrGroupShape) return new ShapeRange(new[] { this });
             var list = ParentData != null ? ParentData.Children : LayerData.ShapeList;
             int at = list.IndexOf(this);
             var kids = Children.ToList();

@@ -29,6 +29,10 @@ namespace Corel.Interop.VGCore
     public partial class Application
     {
         public cdrTools ActiveTool { get; set; } = cdrTools.cdrToolPick;
+
+        /// <summary>Late-bound callers may pass the values as doubles: the host rounds them to whole numbers.</summary>
+        public Color CreateCMYKColor(double Cyan, double Magenta, double Yellow, double Black) =>
+            CreateCMYKColor((int)Math.Round(Cyan), (int)Math.Round(Magenta), (int)Math.Round(Yellow), (int)Math.Round(Black));
     }
 
     public partial class Document
@@ -110,13 +114,39 @@ namespace Corel.Interop.VGCore
 
     public partial class Layer
     {
-        /// <summary>Corner radii are not kept by the stand-in.</summary>
-        public Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL) =>
-            CreateRectangle2(x, y, Width, Height);
+        /// <summary>The corners are drawn with the radii given, round as CorelDRAW's default corner type.</summary>
+        public Shape CreateRectangle2(double x, double y, double Width, double Height, double RadiusUL, double RadiusUR, double RadiusLR, double RadiusLL)
+        {
+            var s = CreateRectangle2(x, y, Width, Height);
+            s.Radii = new[] { RadiusLL, RadiusLR, RadiusUR, RadiusUL }.Select(Doc.Mm).ToArray();
+            s.DrawCorners();
+            return s;
+        }
+    }
+
+    public partial class Rectangle
+    {
+        internal Shape Shape;
+
+        /// <summary>Setting it redraws the rectangle's corners.</summary>
+        public cdrCornerType CornerType { get => Shape.CornerTypeData; set { Shape.CornerTypeData = value; Shape.DrawCorners(); } }
     }
 
     public partial class Shape : IVGShape
     {
+        /// <summary>A rectangle's corner radii (millimetres) from its bottom-left corner anticlockwise.</summary>
+        internal double[] Radii = new double[4];
+        internal cdrCornerType CornerTypeData;
+        public Rectangle Rectangle => Type == cdrShapeType.cdrRectangleShape ? new Rectangle { Shape = this } : null;
+
+        /// <summary>Redraws a rectangle from its box with its corners cut by their radii.</summary>
+        internal void DrawCorners()
+        {
+            BoundsMm(out double a, out double b, out double c, out double e);
+            CurveStore.SubPathList.Clear();
+            CurveStore.SubPathList.Add(SubPath.Cornered(CurveStore, new[] { (a, b), (c, b), (c, e), (a, e) }, Radii, CornerTypeData));
+        }
+
         internal bool Contains(double x, double y) => x >= LeftX && x <= RightX && y >= BottomY && y <= TopY;
 
         List<Shape> Siblings => ParentData != null ? ParentData.Children : LayerData.ShapeList;
@@ -125,17 +155,31 @@ namespace Corel.Interop.VGCore
 
         /// <summary>
         /// The contour is the outline scaled about its centre so that its box grows (or shrinks) by
-        /// Offset on each side, exact for rectangles. Direction as CorelDRAW numbers it: 2 outside,
-        /// others inside. It is held in a group placed behind the shape.
+        /// Offset on each side, exact for rectangles. Direction as CorelDRAW numbers it: 1 outside,
+        /// 0 inside and 2 to the centre both shrink it. Growing, the outward corners of straight
+        /// paths are cut by Offset as CornerType says: round (2), bevel (0), others mitered. It is
+        /// held in a group placed behind the shape.
         /// </summary>
         public Effect CreateContour(object Direction, double Offset, int Steps, object BlendType, Color OutlineColor, Color FillColor, Color FillColor2,
             int SpacingAccel, int ColorAccel, object EndCapType, object CornerType, double MiterLimit)
         {
-            double d = Document.Mm(Convert.ToInt32(Direction) == 2 ? Offset : -Offset);
+            double d = Document.Mm(Convert.ToInt32(Direction) == 1 ? Offset : -Offset);
             BoundsMm(out double a, out double b, out double c, out double e);
             double cx = (a + c) / 2, cy = (b + e) / 2, sx = c > a ? (c - a + 2 * d) / (c - a) : 1, sy = e > b ? (e - b + 2 * d) / (e - b) : 1;
             var curve = CurveData().CopyTo(Document);
             curve.Transform(p => (cx + (p.x - cx) * sx, cy + (p.y - cy) * sy));
+            int corner = Convert.ToInt32(CornerType);
+            if (d > 0 && (corner == 2 || corner == 0))
+                for (int i = 0; i < curve.SubPathList.Count; i++)
+                {
+                    var sp = curve.SubPathList[i];
+                    if (!sp.Closed || sp.NodeList.Any(n => n.IsCurve)) continue;
+                    var pts = sp.NodeList.Select(n => (n.X, n.Y)).ToList();
+                    double turn = Math.Sign(Geo.Area(pts));
+                    double Cross(int k) { var (q, p, n) = (pts[(k + pts.Count - 1) % pts.Count], pts[k], pts[(k + 1) % pts.Count]); return (p.X - q.X) * (n.Y - p.Y) - (p.Y - q.Y) * (n.X - p.X); }
+                    var r = pts.Select((p, k) => Cross(k) * turn > 0 ? d : 0).ToList();
+                    curve.SubPathList[i] = SubPath.Cornered(curve, pts, r, corner == 2 ? cdrCornerType.cdrCornerTypeRound : cdrCornerType.cdrCornerTypeChamfer);
+                }
             var contour = new Shape(cdrShapeType.cdrCurveShape, curve);
             if (FillColor != null) contour.Fill.ApplyUniformFill(FillColor);
             if (OutlineColor != null) contour.Outline.SetProperties(-1, null, OutlineColor);
@@ -150,7 +194,7 @@ namespace Corel.Interop.VGCore
         /// <summary>Splits a contour group: its shape takes the group's place and name.</summary>
         public ShapeRange Separate()
         {
-            var kids = Ungroup();
+            var kids = Split();
             foreach (var k in kids.Items) k.Name = Name;
             return kids;
         }
@@ -198,6 +242,32 @@ namespace Corel.Interop.VGCore
         }
 
         public void Delete() => Parent.SubPathList.Remove(this);
+
+        /// <summary>
+        /// A closed path through the points (millimetres), each corner cut by its radius: round (a
+        /// quarter circle at right angles), scallop (an arc about the corner) or chamfer (a line).
+        /// </summary>
+        internal static SubPath Cornered(Curve c, IList<(double x, double y)> pts, IList<double> r, cdrCornerType type)
+        {
+            const double k = 0.5523;
+            var sp = new SubPath(c) { Closed = true };
+            for (int i = 0; i < pts.Count; i++)
+            {
+                var (q, p, n) = (pts[(i + pts.Count - 1) % pts.Count], pts[i], pts[(i + 1) % pts.Count]);
+                double lu = Math.Sqrt((p.x - q.x) * (p.x - q.x) + (p.y - q.y) * (p.y - q.y)), lv = Math.Sqrt((n.x - p.x) * (n.x - p.x) + (n.y - p.y) * (n.y - p.y));
+                if (r[i] <= 0 || lu == 0 || lv == 0) { sp.NodeList.Add(new Node(sp, p.x, p.y)); continue; }
+                (double x, double y) u = ((p.x - q.x) / lu, (p.y - q.y) / lu), v = ((n.x - p.x) / lv, (n.y - p.y) / lv);
+                var end = new Node(sp, p.x + v.x * r[i], p.y + v.y * r[i]);
+                sp.NodeList.Add(new Node(sp, p.x - u.x * r[i], p.y - u.y * r[i]));
+                sp.NodeList.Add(end);
+                if (type == cdrCornerType.cdrCornerTypeChamfer) continue;
+                var (t1, t2) = type == cdrCornerType.cdrCornerTypeRound ? (u, v) : (v, u);
+                end.IsCurve = true;
+                end.C1 = (p.x - u.x * r[i] + t1.x * r[i] * k, p.y - u.y * r[i] + t1.y * r[i] * k);
+                end.C2 = (end.X - t2.x * r[i] * k, end.Y - t2.y * r[i] * k);
+            }
+            return sp;
+        }
     }
 
     public partial class Color

@@ -253,11 +253,17 @@ namespace Start.Tests
         public void ObjectFrame_rectangle_adds_a_padded_frame_behind_each_shape()
         {
             var s = Rect(10, 10, 20, 10);
-            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { L = 1, R = 2, T = 3, B = 4, Group = true }));
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { L = 1, R = 2, T = 3, B = 4, Group = true, RectCorner = 1, RectRadius = 2 }));
             var g = s.ParentGroup;
             Assert.NotNull(g);
             var frame = g.Shapes.Cast<Shape>().ToList().Single(x => x != s);
             Near(9, frame.LeftX); Near(32, frame.RightX); Near(23, frame.TopY); Near(6, frame.BottomY);
+            Near(23 * 17 - (4 - Math.PI) * 4, frame.Curve.SubPaths[1].Area, 0.05); // 圆角: quarter circles of radius 2
+
+            _doc.ClearSelection();
+            var t = Rect(50, 50, 10, 10);
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { Group = true, RectCorner = 0, RectRadius = 2 }));
+            Near(12 * 12, t.ParentGroup.Shapes.Cast<Shape>().ToList().Single(x => x != t).Curve.SubPaths[1].Area); // 直角: no radius
         }
 
         [Fact]
@@ -267,6 +273,7 @@ namespace Start.Tests
             Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { RectMode = false, ContourOffset = -2 }));
             var contour = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList().Single(x => x != s);
             Near(8, contour.LeftX); Near(32, contour.RightX); Near(22, contour.TopY); Near(8, contour.BottomY);
+            Near(24 * 14 - (4 - Math.PI) * 4, contour.Curve.SubPaths[1].Area, 0.05); // 圆角 (ContourCorner 0): round corners
         }
 
         // ---- mark points ----
