@@ -350,8 +350,9 @@ namespace Start
         {
             double v;
             var o = new MarkPointOptions();
-            // SelectedIndex is -1 with no selection, and 0 is used instead.
-            o.Type = CbType.SelectedIndex < 0 ? 0 : CbType.SelectedIndex;
+            // 实心方块 (index 0, or -1 with no selection) is the service's filled square, type 4;
+            // ⨉ 交叉 and 日 send their index.
+            o.Type = CbType.SelectedIndex <= 0 ? 4 : CbType.SelectedIndex;
             // Blank or invalid fields leave the MarkPointOptions default in place. Size and
             // spacing must be above 0, while margins may be zero or negative.
             if (TryNum(BoxSize.Text, out v) && v > 0) o.Size = v;

@@ -64,11 +64,10 @@ namespace Start
                 int removed = 0;
                 BatchRunner.Run((object)app, "清除定位点", () =>
                 {
-                    DeleteInDocument(app, regions, true, false);
-                    removed = 1;
+                    removed = DeleteInDocument(app, regions, true, false);
                 });
 
-                return removed == 1 ? null : "没有可清除的定位点";
+                return removed > 0 ? null : "没有可清除的定位点";
             }
             catch (Exception ex) { return "清除定位点失败: " + ex.Message; }
         }
@@ -85,18 +84,18 @@ namespace Start
                 int removed = 0;
                 BatchRunner.Run((object)app, "清除备注", () =>
                 {
-                    DeleteInDocument(app, regions, false, true);
-                    removed = 1;
+                    removed = DeleteInDocument(app, regions, false, true);
                 });
 
-                return removed == 1 ? null : "没有备注文字可清除";
+                return removed > 0 ? null : "没有备注文字可清除";
             }
             catch (Exception ex) { return "清除备注失败: " + ex.Message; }
         }
 
         // 清除模式：在整个文档所有页中按范围删除定位点/备注（递归组内对象）
-        private static void DeleteInDocument(dynamic app, List<Region> regions, bool points, bool notes)
+        private static int DeleteInDocument(dynamic app, List<Region> regions, bool points, bool notes)
         {
+            int removed = 0;
             Document doc = app.ActiveDocument;
             int pagesCount = doc.Pages.Count;
             // Every page and layer is searched, not only the active one, using boxes built from
@@ -110,11 +109,12 @@ namespace Start
                     try
                     {
                         dynamic layer = page.Layers[li];
-                        DeleteMatches(layer.Shapes, regions, points, notes);
+                        removed += DeleteMatches(layer.Shapes, regions, points, notes);
                     }
                     catch { }
                 }
             }
+            return removed;
         }
 
         // 构建选中范围的定位框：每个选中对象按边距外扩，再外扩"定位点大小"距离
@@ -173,8 +173,9 @@ namespace Start
             return false;
         }
 
-        private static void DeleteMatches(dynamic shapes, List<Region> regions, bool points, bool notes)
+        private static int DeleteMatches(dynamic shapes, List<Region> regions, bool points, bool notes)
         {
+            int removed = 0;
             int count = (int)shapes.Count;
             // Walks backwards so that deleting shape i does not shift the indices still to be
             // visited.
@@ -196,7 +197,7 @@ namespace Start
                         try
                         {
                             Shapes sub = sh.Shapes;
-                            if (sub != null && sub.Count > 0) DeleteMatches(sub, regions, points, notes);
+                            if (sub != null && sub.Count > 0) removed += DeleteMatches(sub, regions, points, notes);
                         }
                         catch { }
                         // A group is never deleted itself; only its members are tested, at any
@@ -208,10 +209,11 @@ namespace Start
                     bool match = (points && isPoint) || (notes && isNote);
                     // A shape goes only if its name matches the requested kind and its centre lies
                     // inside at least one box.
-                    if (match && InRegion(sh, regions)) { try { sh.Delete(); } catch { } }
+                    if (match && InRegion(sh, regions)) { try { sh.Delete(); removed++; } catch { } }
                 }
                 catch { }
             }
+            return removed;
         }
 
         // X 方向插入点：点数模式均分，定间距模式按间距插入
@@ -265,7 +267,7 @@ namespace Start
             return list;
         }
 
-        // 定位点形状：0 圆形、1 十字、2 半幅圆、3 实心圆、4 方块、5 菱形、6 三角形
+        // 定位点形状：0 圆形、1 十字、2 半幅圆、3 实心圆、4 实心方块、5 菱形、6 三角形
         private static List<Shape> MakePoint(Layer layer, double cx, double cy, double size, int type)
         {
             var list = new List<Shape>();
@@ -440,9 +442,9 @@ namespace Start
         private static double ZY(Shape s) { try { return s.PositionY; } catch { return 0; } }
         private static double ZX(Shape s) { try { return s.PositionX; } catch { return 0; } }
 
-        public static string Apply(dynamic app, MarkPointOptions o, out int pointCount)
+        public static string Apply(dynamic app, MarkPointOptions o, out int objectCount)
         {
-            pointCount = 0;
+            objectCount = 0;
             dynamic selObj0 = app.ActiveSelectionRange;
             if (selObj0 == null || selObj0.Count == 0) return "请先选中对象";
             bool noteOverlap = false;
@@ -504,8 +506,8 @@ namespace Start
                         // point, so the object gets no marks.
                         if (uniq.Count < 4) continue;
 
-                        // Counts points as they are planned, before any shape is created.
-                        total += uniq.Count;
+                        // Counts the objects that get marks, before any shape is created.
+                        total++;
 
                         foreach (var pt in uniq)
                         {
@@ -514,9 +516,9 @@ namespace Start
                             foreach (Shape shp in shps)
                             {
                                 if (shp == null) continue;
-                                // Type 3 is filled and has no outline; every other type is drawn
-                                // as an outline only.
-                                if (o.Type == 3)
+                                // Types 3 and 4 are filled and have no outline; every other type
+                                // is drawn as an outline only.
+                                if (o.Type == 3 || o.Type == 4)
                                 {
                                     try { shp.Fill.UniformColor.CopyAssign(col); } catch { }
                                     try { shp.Outline.SetNoOutline(); } catch { }
@@ -570,9 +572,9 @@ namespace Start
                     }
                 });
                 
-                pointCount = total;
+                objectCount = total;
                 // This marker string is returned instead of null when any note was flagged as
-                // overlapping; pointCount is already set.
+                // overlapping; objectCount is already set.
                 if (noteOverlap) return "NOTE_OVERLAP";
                 return null;
             }

@@ -282,18 +282,20 @@ namespace Start.Tests
         public void MarkPoints_puts_corner_marks_and_a_note_on_their_layer_and_clear_removes_them()
         {
             Rect(0, 0, 100, 50);
-            var o = new MarkPointOptions { L = 5, R = 5, T = 5, B = 5, Note = "A" };
+            var o = new MarkPointOptions { Type = 4, L = 5, R = 5, T = 5, B = 5, Note = "A" };
             Assert.Null(MarkPointService.Apply(_app, o, out int n));
-            Assert.Equal(4, n);
+            Assert.Equal(1, n);
             var layer = _doc.ActivePage.Layers.Find("定位点");
             var all = layer.Shapes.FindShapes().Cast<Shape>().ToList();
             var points = all.Where(s => s.Name.StartsWith("定位点_")).ToList();
             Assert.Equal(4, points.Count);
             Assert.Contains(points, p => Math.Abs(p.CenterX + 5) < 1e-6 && Math.Abs(p.CenterY - 55) < 1e-6);
+            Assert.All(points, p => { Assert.Equal(cdrShapeType.cdrRectangleShape, p.Type); Assert.Equal(cdrOutlineType.cdrNoOutline, p.Outline.Type); });
             Assert.Single(all, s => s.Name == "定位点备注" && s.Text.Story.Text == "A");
 
             Assert.Null(MarkPointService.ClearPoints(_app, "定位点", o));
             Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name.StartsWith("定位点_"));
+            Assert.Equal("没有可清除的定位点", MarkPointService.ClearPoints(_app, "定位点", o));
             Assert.Null(MarkPointService.ClearNotes(_app, "定位点", o));
             Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name == "定位点备注");
         }
