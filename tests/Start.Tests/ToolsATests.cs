@@ -283,11 +283,17 @@ namespace Start.Tests
         public void ObjectFrame_rectangle_adds_a_padded_frame_behind_each_shape()
         {
             var s = Rect(10, 10, 20, 10);
-            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { L = 1, R = 2, T = 3, B = 4, Group = true }));
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { L = 1, R = 2, T = 3, B = 4, Group = true, RectCorner = 1, RectRadius = 2 }));
             var g = s.ParentGroup;
             Assert.NotNull(g);
             var frame = g.Shapes.Cast<Shape>().ToList().Single(x => x != s);
             Near(9, frame.LeftX); Near(32, frame.RightX); Near(23, frame.TopY); Near(6, frame.BottomY);
+            Near(23 * 17 - (4 - Math.PI) * 4, frame.Curve.SubPaths[1].Area, 0.05); // 圆角: quarter circles of radius 2
+
+            _doc.ClearSelection();
+            var t = Rect(50, 50, 10, 10);
+            Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { Group = true, RectCorner = 0, RectRadius = 2 }));
+            Near(12 * 12, t.ParentGroup.Shapes.Cast<Shape>().ToList().Single(x => x != t).Curve.SubPaths[1].Area); // 直角: no radius
         }
 
         [Fact]
@@ -297,6 +303,7 @@ namespace Start.Tests
             Assert.Null(ObjectFrameService.Apply(_app, new FrameOptions { RectMode = false, ContourOffset = -2 }));
             var contour = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList().Single(x => x != s);
             Near(8, contour.LeftX); Near(32, contour.RightX); Near(22, contour.TopY); Near(8, contour.BottomY);
+            Near(24 * 14 - (4 - Math.PI) * 4, contour.Curve.SubPaths[1].Area, 0.05); // 圆角 (ContourCorner 0): round corners
         }
 
         // ---- mark points ----
@@ -305,18 +312,20 @@ namespace Start.Tests
         public void MarkPoints_puts_corner_marks_and_a_note_on_their_layer_and_clear_removes_them()
         {
             Rect(0, 0, 100, 50);
-            var o = new MarkPointOptions { L = 5, R = 5, T = 5, B = 5, Note = "A" };
+            var o = new MarkPointOptions { Type = 4, L = 5, R = 5, T = 5, B = 5, Note = "A" };
             Assert.Null(MarkPointService.Apply(_app, o, out int n));
-            Assert.Equal(4, n);
+            Assert.Equal(1, n);
             var layer = _doc.ActivePage.Layers.Find("定位点");
             var all = layer.Shapes.FindShapes().Cast<Shape>().ToList();
             var points = all.Where(s => s.Name.StartsWith("定位点_")).ToList();
             Assert.Equal(4, points.Count);
             Assert.Contains(points, p => Math.Abs(p.CenterX + 5) < 1e-6 && Math.Abs(p.CenterY - 55) < 1e-6);
+            Assert.All(points, p => { Assert.Equal(cdrShapeType.cdrRectangleShape, p.Type); Assert.Equal(cdrOutlineType.cdrNoOutline, p.Outline.Type); });
             Assert.Single(all, s => s.Name == "定位点备注" && s.Text.Story.Text == "A");
 
             Assert.Null(MarkPointService.ClearPoints(_app, "定位点", o));
             Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name.StartsWith("定位点_"));
+            Assert.Equal("没有可清除的定位点", MarkPointService.ClearPoints(_app, "定位点", o));
             Assert.Null(MarkPointService.ClearNotes(_app, "定位点", o));
             Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name == "定位点备注");
         }
