@@ -50,14 +50,15 @@ namespace Start
             if (items.Count == 0) return 0;
 
             int successCount = 0;
+            int itemCount = 0;
 
             BatchRunner.SuspendRedraw((Corel.Interop.VGCore.Application)_app, () =>
             {
                 foreach (ExportItem item in items)
                 {
-                    // The number passed in is the count of files written so far plus one, not the
-                    // item's Index.
-                    string fileName = BuildFileName(item, o, successCount + 1);
+                    // The number passed in is the item's place in the export order, not its Index;
+                    // the full file and its preview share it.
+                    string fileName = BuildFileName(item, o, ++itemCount);
                     string extension = GetExtension(o.Format);
                     string fullPath = Path.Combine(outputDirectory, fileName + extension);
                     string previewPath = Path.Combine(outputDirectory, fileName + "_预览" + extension);
@@ -102,9 +103,8 @@ namespace Start
                         throw new Exception("导出失败：\n" + fullPath + "\n" + ex.Message, ex);
                     }
 
-                    // Progress counts files written, not items. With ExportBoth the first value
-                    // can reach twice items.Count.
-                    progress?.Invoke(successCount, items.Count);
+                    // Progress counts items done, not files written.
+                    progress?.Invoke(itemCount, items.Count);
                 }
             });
 
@@ -213,7 +213,7 @@ namespace Start
                             foreach (int pageNum in pageNumbers)
                             {
                                 // Page numbers outside 1 to Count are skipped. Pages follow the
-                                // order of the parsed range.
+                                // order of the parsed range: the position sort below skips them.
                                 if (pageNum >= 1 && pageNum <= (int)pages.Count)
                                 {
                                     dynamic page = pages[pageNum];
@@ -231,8 +231,8 @@ namespace Start
                     }
             }
 
-            // Sort by position
-            if (items.Count > 1)
+            // Sort by position (shape items only)
+            if (items.Count > 1 && items[0].Shape != null)
             {
                 // Order value 0 sorts into rows, top first. Any other value sorts into columns,
                 // left first.
@@ -702,8 +702,8 @@ namespace Start
         }
 
         /// <summary>
-        /// Returns 0 for items without a shape, or when the position cannot be read. Such items all
-        /// compare as equal.
+        /// Returns 0 when the position cannot be read. Only shape items are sorted by position, so
+        /// page items never reach here.
         /// </summary>
         private double GetX(ExportItem it)
         {
