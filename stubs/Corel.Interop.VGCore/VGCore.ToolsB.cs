@@ -108,10 +108,11 @@ namespace Corel.Interop.VGCore
         public FountainFill Fountain => Type == cdrFillType.cdrFountainFill ? FountainData : null;
         internal FountainFill FountainData;
 
-        public void ApplyFountainFill(Color StartColor = null, Color EndColor = null)
+        /// <summary>The colours come as object, as in ApplyUniformFill.</summary>
+        public void ApplyFountainFill(object StartColor = null, object EndColor = null)
         {
             Type = cdrFillType.cdrFountainFill;
-            FountainData = new FountainFill { StartColor = (StartColor ?? new Color()).Clone(), EndColor = (EndColor ?? new Color()).Clone() };
+            FountainData = new FountainFill { StartColor = ((Color)StartColor ?? new Color()).Clone(), EndColor = ((Color)EndColor ?? new Color()).Clone() };
         }
     }
 

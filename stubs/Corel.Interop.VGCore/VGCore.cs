@@ -494,7 +494,8 @@ namespace Corel.Interop.VGCore
         public cdrFillType Type { get; set; } = cdrFillType.cdrNoFill;
         public Color UniformColor { get; set; } = new Color();
         public void ApplyNoFill() => Type = cdrFillType.cdrNoFill;
-        public void ApplyUniformFill(Color Color) { Type = cdrFillType.cdrUniformFill; UniformColor = Color.Clone(); }
+        /// <summary>The colour comes as object, as the host's late binding takes it from an object variable.</summary>
+        public void ApplyUniformFill(object Color) { Type = cdrFillType.cdrUniformFill; UniformColor = ((Color)Color).Clone(); }
         public void CopyAssign(Fill Source) { Type = Source.Type; UniformColor = Source.UniformColor.Clone(); }
     }
 
