@@ -48,19 +48,13 @@ namespace Start
             // collections are.
             int n = sel.Count;
             Corel.Interop.VGCore.cdrImageType imageType;
-            int bitDepth;
             switch (color)
             {
-                case "RGB": imageType = Corel.Interop.VGCore.cdrImageType.cdrRGBColorImage;
-                            bitDepth = 24; break;
-                case "灰度": imageType = Corel.Interop.VGCore.cdrImageType.cdrGrayscaleImage;
-                            bitDepth = 8; break;
-                case "黑白": imageType = Corel.Interop.VGCore.cdrImageType.cdrBlackAndWhiteImage;
-                            bitDepth = 1; break;
-                // Any value other than the three above, including "CMYK", gives a 32-bit CMYK
-                // image.
-                default: imageType = Corel.Interop.VGCore.cdrImageType.cdrCMYKColorImage;
-                            bitDepth = 32; break;
+                case "RGB": imageType = Corel.Interop.VGCore.cdrImageType.cdrRGBColorImage; break;
+                case "灰度": imageType = Corel.Interop.VGCore.cdrImageType.cdrGrayscaleImage; break;
+                case "黑白": imageType = Corel.Interop.VGCore.cdrImageType.cdrBlackAndWhiteImage; break;
+                // Any value other than the three above, including "CMYK", gives a CMYK image.
+                default: imageType = Corel.Interop.VGCore.cdrImageType.cdrCMYKColorImage; break;
             }
             BatchRunner.Run(AppTyped, "转换为位图", () =>
             {
@@ -74,7 +68,7 @@ namespace Start
                     src.ConvertToBitmapEx(imageType, false,
                         transparent && color == "RGB", dpi,
                         smooth ? Corel.Interop.VGCore.cdrAntiAliasingType.cdrNormalAntiAliasing : Corel.Interop.VGCore.cdrAntiAliasingType.cdrNoAntiAliasing,
-                        false, true, bitDepth);
+                        false, overprint, 95);
                 }
             });
         }
