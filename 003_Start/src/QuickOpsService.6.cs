@@ -35,21 +35,11 @@ namespace Start
             }
         }
 
-        // Minimal rotation-aware bbox: get AABB and RotationAngle; if angle ~0, use as-is.
+        // The host's GetBoundingBox already gives the box of the rotated shape: use it as returned.
         private void GetBBox(dynamic sh, out double l, out double b, out double r, out double t)
         {
             sh.GetBoundingBox(out double L, out double B, out double W, out double H, false);
-            double angle = 0;
-            try { angle = (double)sh.RotationAngle; } catch { }
-            if (Math.Abs(angle) < 1e-6) { l = L; b = B; r = L + W; t = B + H; return; }
-            double rad = angle * Math.PI / 180.0;
-            double cosA = Math.Abs(Math.Cos(rad)), sinA = Math.Abs(Math.Sin(rad));
-            // The box grows to the extents of the rotated rectangle about the same centre, e.g.
-            // W=10, H=4 at 30°: fw = 10·0.866 + 4·0.5 ≈ 10.66 and fh = 10·0.5 + 4·0.866 ≈ 8.46.
-            double fw = W * cosA + H * sinA, fh = W * sinA + H * cosA;
-            double cx = L + W / 2, cy = B + H / 2;
-            l = cx - fw / 2; r = cx + fw / 2;
-            b = cy - fh / 2; t = cy + fh / 2;
+            l = L; b = B; r = L + W; t = B + H;
         }
 
         private bool BBoxOverlap(double l1, double b1, double r1, double t1,
@@ -140,6 +130,7 @@ namespace Start
             Action<int,int> union = (a,b) => { int ra=find(a), rb=find(b); if(ra!=rb) parent[ra]=rb; };
             var doc = Doc();
             var result = new GroupResult();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
             BatchRunner.Run(AppTyped, useShapeIntersect ? "按形状智能群组" : "按外框智能群组", () =>
             {
                 for (int i = 0; i < n; i++) { shapes[i] = sel[i + 1]; if (onTick!=null) onTick(); }
@@ -191,6 +182,7 @@ namespace Start
                     result.Groups += 1; result.Objects += comp.Count;
                 }
             });
+            result.ElapsedSec = sw.Elapsed.TotalSeconds;
             return result;
         }
 
@@ -209,6 +201,7 @@ namespace Start
             var bb = new double[n][];
             var doc = Doc();
             var result = new GroupResult();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
             BatchRunner.Run(AppTyped, "按外框智能群组", () =>
             {
                 for (int i = 0; i < n; i++) { shapes[i] = (Shape)sel[i + 1]; if (onTick!=null) onTick(); }
@@ -259,6 +252,7 @@ namespace Start
                     result.Groups += 1; result.Objects += childIdxs.Count;
                 }
             });
+            result.ElapsedSec = sw.Elapsed.TotalSeconds;
             return result;
         }
     }
