@@ -568,9 +568,9 @@ namespace Start
             try
             {
                 if (QuickGrid == null || string.IsNullOrEmpty(_modeTag)) return;
-                // Tags are joined with commas, so a tag containing a comma would load back as two
-                // entries. Order and duplicates are kept.
-                string payload = string.Join(",", QuickGrid.Children.OfType<Button>().Where(b => b.Tag != null && b.Tag.ToString() != "__add__").Select(b => b.Tag.ToString()));
+                // Button names are joined with commas, so a name containing a comma would load back
+                // as two entries. Order and duplicates are kept.
+                string payload = string.Join(",", QuickGrid.Children.OfType<Button>().Where(b => b.Tag != null && b.Tag.ToString() != "__add__").Select(b => b.Content.ToString()));
                 PanelSettingsStore.Save(_modeTag, new Dictionary<string, string> { { "quick", payload } });
             }
             catch { }
@@ -584,8 +584,8 @@ namespace Start
                 var d = PanelSettingsStore.Load(_modeTag);
                 if (!d.ContainsKey("quick")) return;
                 var addBtns = QuickGrid.Children.OfType<Button>().Where(b => b.Tag != null && b.Tag.ToString() == "__add__").ToList();
-                // Only the "+" buttons survive, so the seeded defaults are dropped. An empty saved
-                // payload leaves the strip with "+" alone.
+                // Only the "+" buttons survive; the saved names below bring back the strip, seeded
+                // defaults included. An empty saved payload leaves the strip with "+" alone.
                 QuickGrid.Children.Clear();
                 foreach (var ab in addBtns) QuickGrid.Children.Add(ab);
                 var tags = d["quick"].Split(',');
@@ -593,9 +593,9 @@ namespace Start
                 {
                     var t = tags[i];
                     if (string.IsNullOrEmpty(t)) continue;
-                    // A saved tag is restored only if FunctionCatalog.All has an entry with
-                    // exactly that Tag; others are skipped silently.
-                    var def = System.Linq.Enumerable.FirstOrDefault<FunctionDef>(FunctionCatalog.All, x => x.Tag == t);
+                    // A saved name is restored only if FunctionCatalog.All has an entry with
+                    // exactly that Name; others are skipped silently.
+                    var def = System.Linq.Enumerable.FirstOrDefault<FunctionDef>(FunctionCatalog.All, x => x.Name == t);
                     if (def != null) AddQuickButton(def.Name, def.Tag);
                 }
             }
