@@ -21,6 +21,7 @@ namespace Corel.Interop.VGCore
             Type = type;
             CurveStore = curve;
             StaticID = ++_nextId;
+            Outline.Owner = this;
             if (type == cdrShapeType.cdrTextShape) Fill.ApplyUniformFill(new Color());
         }
 
@@ -223,7 +224,7 @@ namespace Corel.Interop.VGCore
 
         partial void CloneExtra(Shape copy);
 
-        void SetOwner(Layer layer, Shape parent)
+        internal void SetOwner(Layer layer, Shape parent)
         {
             LayerData = layer; ParentData = parent;
             foreach (var ch in Children) ch.SetOwner(layer, this);

@@ -2,7 +2,7 @@
 // quick fill, quick fillet, contour trace, text processor, tube pierce, output tools and CDR cleanup.
 // Export writes the shapes out as SVG path data (bitmap export is VGCore.Cdr.cs's); bitmap
 // conversion paints the shape's fill at the asked resolution; SmartFill takes the innermost closed
-// outline around the point.
+// outline around the point; an outline becomes an object by offsetting its stroke with Clipper2.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -485,6 +485,39 @@ namespace Corel.Interop.VGCore
 
     public partial class Outline
     {
+        internal Shape Owner;
+
+        /// <summary>
+        /// A new curve shape just above the owner covering the stroke at its width, filled with the
+        /// outline's colour; the owner keeps its fill and loses its outline.
+        /// </summary>
+        public Shape ConvertToObject()
+        {
+            var doc = Owner.Document;
+            double half = doc.Mm(Width) / 2;
+            var closed = new Clipper2Lib.PathsD(); var open = new Clipper2Lib.PathsD();
+            foreach (var sp in Owner.CurveData().SubPathList)
+                (sp.Closed ? closed : open).Add(new Clipper2Lib.PathD(sp.Sample(16).Select(p => new Clipper2Lib.PointD(p.x, p.y))));
+            var stroke = Clipper2Lib.Clipper.Union(
+                Clipper2Lib.Clipper.InflatePaths(closed, half, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Joined, 2, 4),
+                Clipper2Lib.Clipper.InflatePaths(open, half, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Butt, 2, 4), Clipper2Lib.FillRule.NonZero, 4);
+            var c = new Curve { Doc = doc };
+            foreach (var path in stroke)
+            {
+                var sp = new SubPath(c) { Closed = true };
+                sp.NodeList.AddRange(path.Select(p => new Node(sp, p.x, p.y)));
+                c.SubPathList.Add(sp);
+            }
+            var obj = new Shape(cdrShapeType.cdrCurveShape, c);
+            obj.Fill.ApplyUniformFill(Color);
+            obj.Outline.SetNoOutline();
+            var list = Owner.ParentData != null ? Owner.ParentData.Children : Owner.LayerData.ShapeList;
+            list.Insert(list.IndexOf(Owner) + 1, obj);
+            obj.SetOwner(Owner.LayerData, Owner.ParentData);
+            SetNoOutline();
+            return obj;
+        }
+
         /// <summary>The least distance between the outlines of this outline's shape and another (document units).</summary>
         public double GetDistance(Shape Shape)
         {
