@@ -142,8 +142,8 @@ namespace Start
             }
             else if (pat != null)
             {
-                // 矢量剖面线。
-                string hatchErr = HatchVectorBuilder.Build(app, sh, pat, o.Scale, fillCol);
+                // 矢量剖面线；矢量图案（砖、草、碎石、砂）没有线族，走 ApplyVectorFill。
+                string hatchErr = pat.IsVector ? ApplyVectorFill(app, sh, o, pat.Vector, fillCol) : HatchVectorBuilder.Build(app, sh, pat, o.Scale, fillCol);
                 if (hatchErr != null)
                 {
                     Log("矢量剖面线失败：" + hatchErr + "（区域保持无填充）");
@@ -244,7 +244,7 @@ namespace Start
                             double bw = Mm(19)*s, bh = Mm(7.6)*s;
                             // Odd rows are shifted by half a brick to stagger the joints.
                             double bx = (j % 2==0) ? x : x + bw/2;
-                            Shape rect = layer.CreateRectangle(bx, y, bw, bh, 0,0,0,0);
+                            Shape rect = layer.CreateRectangle2(bx, y, bw, bh, 0,0,0,0);
                             try { rect.Fill.ApplyNoFill(); } catch { }
                             try { rect.Outline.Color = col; } catch { }
                             try { rect.Outline.Width = Mm(0.08); } catch { }
@@ -257,7 +257,7 @@ namespace Start
                             double er2 = er * (0.55 + rnd.NextDouble()*1.1);
                             double cx = x + (rnd.NextDouble()-0.5)*jit;
                             double cy = y + (rnd.NextDouble()-0.5)*jit;
-                            Shape el = layer.CreateEllipse(cx, cy, er1, er2, 0, 0, false);
+                            Shape el = layer.CreateEllipse2(cx, cy, er1, er2, 0, 0, false);
                             try { el.Fill.ApplyUniformFill(col); } catch { }
                             try { el.Outline.SetNoOutline(); } catch { }
                             prims.Add(el); made++;
