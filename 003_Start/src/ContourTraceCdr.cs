@@ -100,10 +100,10 @@ namespace Start
             //   Rotation 不等于 0 → 包围盒是旋转后的外接矩形，按不旋转对象映射会把轮廓放偏
             //   HorizontalScale 与 VerticalScale 明显不同 → 对象被不等比拉伸过
             t.Transformed = false;
-            // A missing Rotation property is ignored, leaving Transformed false.
+            // An unreadable RotationAngle is ignored, leaving Transformed false.
             try
             {
-                if (Math.Abs((double)shape.Rotation) > 0.01) t.Transformed = true;
+                if (Math.Abs((double)shape.RotationAngle) > 0.01) t.Transformed = true;
             }
             catch { }
             // Once rotation has set the flag, the scale check adds nothing.
