@@ -407,7 +407,7 @@ namespace Start
                 if (Clipper.IsPositive(sol[i]) != shouldBeSolid)
                     sol[i] = Clipper.ReversePath(sol[i]);
             }
-            double compensate = opt.EdgeCompensatePx + opt.KerfOffsetPx;
+            double compensate = opt.EdgeCompensatePx + opt.KerfOffsetPx * r.WorkScale;
             if (Math.Abs(compensate) > 1e-6)
             {
                 var jt = opt.KeepSharpCorners ? JoinType.Miter : JoinType.Round;
