@@ -2,10 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using Corel.Interop.VGCore;
 using Start;
 using Xunit;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
 
 namespace Start.Tests
 {
@@ -17,6 +25,27 @@ namespace Start.Tests
             if (RuntimeInformation.ProcessArchitecture != Architecture.X64)
                 Skip = "OpenCvSharp's native runtime is served for linux-x64 only; this machine is not x64";
         }
+    }
+
+    /// <summary>
+    /// WPF does not load under Mono. The quick-ops panel's grouping methods name MessageBox (shown
+    /// for a selection of one): from the start of the run, an assembly made here gives just that
+    /// class and its result type, since Mono does not ask again for an assembly it once missed.
+    /// </summary>
+    static class WpfMessageBox
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Register() => AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+        {
+            if (!e.Name.StartsWith("PresentationFramework,")) return null;
+            var mod = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run).DefineDynamicModule("PresentationFramework");
+            var result = mod.DefineEnum("System.Windows.MessageBoxResult", TypeAttributes.Public, typeof(int)).CreateType();
+            var box = mod.DefineType("System.Windows.MessageBox", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+            var il = box.DefineMethod("Show", MethodAttributes.Public | MethodAttributes.Static, result, new[] { typeof(string) }).GetILGenerator();
+            il.Emit(OpCodes.Ldc_I4_0); il.Emit(OpCodes.Ret);
+            box.CreateType();
+            return mod.Assembly;
+        };
     }
 
     public class ToolsBTests : IDisposable
@@ -60,6 +89,14 @@ namespace Start.Tests
             var names = Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "1_件_25X51mm.png", "2_件_25X25mm.png", "3_件_51X25mm.png" }, names);
             using (var png = new System.Drawing.Bitmap(Path.Combine(_dir, names[2]))) Assert.Equal(new[] { 100, 50 }, new[] { png.Width, png.Height });
+
+            // with previews the full file and its preview share the item's number; progress counts items
+            foreach (Shape s in _doc.ActiveLayer.Shapes) s.AddToSelection();
+            o.ExportBoth = true;
+            int done = 0;
+            new BatchExportService(_app).Run(o, false, (d, t) => done = d);
+            Assert.Equal(3, done);
+            Assert.True(File.Exists(Path.Combine(_dir, "3_件_51X25mm_预览.png")));
         }
 
         [Fact]
@@ -80,6 +117,14 @@ namespace Start.Tests
             Assert.Equal(2, new BatchExportService(_app).Run(o, false));
             Assert.DoesNotContain("<path", File.ReadAllText(Path.Combine(_dir, "P1_Export.dxf")));   // page 3 is empty
             Assert.Equal(4, File.ReadAllText(Path.Combine(_dir, "P2_Export.dxf")).Split(new[] { "<path" }, StringSplitOptions.None).Length - 1);
+
+            // 40 pages (past the 16 that sort in place): each file carries its page, page k being k mm wide
+            _doc.Unit = cdrUnit.cdrMillimeter;
+            _doc.AddPages(37);
+            foreach (Page p in _doc.Pages) p.SizeWidth = p.Index;
+            o = new BatchExportOptions { OutputPath = _dir, Format = ExportFormat.DXF, Scope = ExportScope.Pages, PageRange = "1-40", SizeEnabled = true, SizeDecimals = 0 };
+            Assert.Equal(40, new BatchExportService(_app).Run(o, false));
+            for (int k = 1; k <= 40; k++) Assert.True(File.Exists(Path.Combine(_dir, k + "_Export_" + k + "X297mm.dxf")), "page " + k);
         }
 
         [Fact]
@@ -97,6 +142,11 @@ namespace Start.Tests
 
             svc.ConvertColorMode("richblack");
             Assert.Equal(new[] { 100, 100, 100, 100 }, new[] { a.Fill.UniformColor.CMYKCyan, a.Fill.UniformColor.CMYKMagenta, a.Fill.UniformColor.CMYKYellow, a.Fill.UniformColor.CMYKBlack });
+
+            svc.RandomColor(false, true);
+            Assert.Equal(cdrColorType.cdrColorRGB, a.Fill.UniformColor.Type);
+            svc.RandomColor(true, true);
+            Assert.Equal(cdrFillType.cdrFountainFill, a.Fill.Type);
         }
 
         [Fact]
@@ -111,28 +161,36 @@ namespace Start.Tests
             Assert.Equal(new[] { 200, 100 }, new[] { s.Bitmap.Image.Width, s.Bitmap.Image.Height });
         }
 
-        // GroupByBBox/GroupByShape show a WPF MessageBox in the same method, which Mono cannot load:
-        // the overlap grouping of QuickOpsService.9 runs here.
         [Fact]
-        public void QuickOps_grouping_by_overlap_groups_overlapping_shapes_and_leaves_lone_ones()
+        public void QuickOps_rectangle_grouping_groups_each_frame_with_the_shapes_inside_its_box()
         {
-            Rect(0, 0, 10, 10); Rect(5, 5, 10, 10); Rect(10.3, 0, 5, 5); Rect(50, 0, 10, 10);
-            var r = new QuickOpsService(_app).GroupOverlappingObjects(0.5);
+            var frame = Rect(0, 0, 12, 10);
+            var tilted = Rect(1, 3, 10, 4);
+            tilted.RotationAngle = 30;          // its box is 10.66 × 8.46 about the frame's centre
+            Rect(50, 0, 5, 5);
+            var r = new QuickOpsService(_app).GroupByBBox(0);
             Assert.Equal(1, r.Groups);
-            Assert.Equal(3, r.Objects);
-            var top = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList();
-            Assert.Equal(2, top.Count);
-            Assert.Equal(3, top.Single(s => s.Type == cdrShapeType.cdrGroupShape).Shapes.Count);
-            Assert.Equal(0, _doc.SelectionRange.Count);
+            Assert.Equal(2, r.Objects);
+            Assert.True(r.ElapsedSec > 0);
+            Assert.NotNull(frame.ParentGroup);
+            Assert.Equal(frame.ParentGroup, tilted.ParentGroup);
         }
 
         [Fact]
-        public void QuickOps_grouping_by_region_merges_regions_whose_seed_boxes_overlap()
+        public void QuickOps_shape_and_intersect_grouping_join_shapes_whose_outlines_meet_or_nest()
         {
-            Rect(0, 0, 20, 20); Rect(1, 1, 2, 2); Rect(18, 18, 20, 20); Rect(100, 0, 5, 5); Rect(100.2, 5.2, 3, 3);
-            var r = new QuickOpsService(_app).GroupOverlappingObjectsByRegion(0.5);
-            Assert.Equal(2, r.Groups);
-            Assert.Equal(5, r.Objects);
+            Rect(0, 0, 10, 10); Rect(5, 5, 10, 10);      // outlines cross
+            Rect(30, 0, 10, 10); Rect(32, 2, 2, 2);      // one inside the other
+            Rect(50, 0, 10, 10);
+            var svc = new QuickOpsService(_app);
+            var r = svc.GroupByShape(0);
+            Assert.Equal(new[] { 1, 2 }, new[] { r.Groups, r.Objects });
+
+            _doc.ClearSelection();
+            foreach (Shape s in _doc.ActiveLayer.Shapes) s.AddToSelection();
+            r = svc.GroupByIntersect();
+            Assert.Equal(new[] { 1, 2 }, new[] { r.Groups, r.Objects });
+            Assert.Equal(3, _doc.ActiveLayer.Shapes.Count);
         }
 
         [Fact]
@@ -187,6 +245,11 @@ namespace Start.Tests
             traced.GetBoundingBox(out double x, out double y, out double w, out double h);
             Assert.InRange(x, 9.5, 10.5); Assert.InRange(y, 9.5, 10.5);
             Assert.InRange(w, 19, 21); Assert.InRange(h, 19, 21);
+
+            // a rotated bitmap is refused before anything is drawn
+            bmp.RotationAngle = 30;
+            var ex = Assert.Throws<TargetInvocationException>(() => svc.GetMethod("ApplyToDocument").Invoke(null, new[] { _app, _doc, bmp, result, opt, false, 0.01 }));
+            Assert.StartsWith("位图被旋转", ex.InnerException.Message);
         }
 
         [Fact]
@@ -206,6 +269,13 @@ namespace Start.Tests
             var offsets = lines.Select(sp => Math.Round((sp.StartNode.PositionY - sp.StartNode.PositionX) / Math.Sqrt(2) * 25.4, 3)).Distinct().OrderBy(d => d).ToList();
             for (int i = 1; i < offsets.Count; i++) Assert.InRange(offsets[i] - offsets[i - 1], 3.17, 3.18);
             Assert.Equal("该位置没有可填充的闭合区域", QuickFillService.FillAtPoint(_app, new QuickFillOptions(), 5, 5, out count));
+
+            // a vector pattern: staggered 19 × 7.6 mm bricks
+            Rect(3, 0, 2, 1, false);
+            Assert.Null(QuickFillService.FillAtPoint(_app, new QuickFillOptions { Pattern = "BRICK" }, 4, 0.5, out count));
+            var bricks = _doc.ActiveLayer.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.08 / 25.4) < 1e-9).ToList();
+            Assert.True(bricks.Count > 10);
+            Assert.All(bricks, b => { Assert.Equal(19, b.SizeWidth * 25.4, 6); Assert.Equal(7.6, b.SizeHeight * 25.4, 6); });
         }
 
         [Fact]
