@@ -227,11 +227,17 @@ namespace Corel.Interop.VGCore
         public Shape Duplicate(double OffsetX = 0, double OffsetY = 0)
         {
             var copy = Clone();
-            var list = ParentData != null ? ParentData.Children : LayerData.ShapeList;
-            list.Insert(list.IndexOf(this) + 1, copy);
-            copy.SetOwner(LayerData, ParentData);
+            PlaceAbove(copy);
             copy.Move(OffsetX, OffsetY);
             return copy;
+        }
+
+        /// <summary>Puts a new shape just above this one, in the same layer or group.</summary>
+        internal void PlaceAbove(Shape s)
+        {
+            var list = ParentData != null ? ParentData.Children : LayerData.ShapeList;
+            list.Insert(list.IndexOf(this) + 1, s);
+            s.SetOwner(LayerData, ParentData);
         }
 
         internal Shape Clone()

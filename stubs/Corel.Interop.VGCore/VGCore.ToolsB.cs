@@ -236,9 +236,7 @@ namespace Corel.Interop.VGCore
             sp.NodeList.AddRange(new[] { new Node(sp, x1, y1), new Node(sp, x2, y1), new Node(sp, x2, y2), new Node(sp, x1, y2) });
             c.SubPathList.Add(sp);
             var bmp = new Shape(cdrShapeType.cdrBitmapShape, c) { BitmapData = new Bitmap(img), Name = Name };
-            var list = ParentData != null ? ParentData.Children : LayerData.ShapeList;
-            list.Insert(list.IndexOf(this) + 1, bmp);
-            bmp.LayerData = LayerData; bmp.ParentData = ParentData;
+            PlaceAbove(bmp);
             bool sel = Selected;
             Delete();
             if (sel) bmp.AddToSelection();
@@ -511,9 +509,7 @@ namespace Corel.Interop.VGCore
             var obj = new Shape(cdrShapeType.cdrCurveShape, c);
             obj.Fill.ApplyUniformFill(Color);
             obj.Outline.SetNoOutline();
-            var list = Owner.ParentData != null ? Owner.ParentData.Children : Owner.LayerData.ShapeList;
-            list.Insert(list.IndexOf(Owner) + 1, obj);
-            obj.SetOwner(Owner.LayerData, Owner.ParentData);
+            Owner.PlaceAbove(obj);
             SetNoOutline();
             return obj;
         }
