@@ -193,7 +193,7 @@ namespace StartUpdater
                         WriteState("dll", version, backup, dst, "replace-failed", e.Message);
                     }
                     NotifyError(ui, "更新替换失败：\n" + e.Message
-                        + "\n\n" + (rolled ? "已回滚旧版本。" : hadOld && !File.Exists(backup) ? "备份旧版本失败，未执行替换，旧版本未改动。" : "回滚未完成，旧版本备份仍保留。")
+                        + "\n\n" + (rolled ? "已回滚旧版本。" : !hadOld ? "此前未安装旧版本，无需回滚。" : !File.Exists(backup) ? "备份旧版本失败，未执行替换，旧版本未改动。" : "回滚未完成，旧版本备份仍保留。")
                         + "日志：" + _log);
                     return 7;
                 }

@@ -9,9 +9,9 @@ namespace Start
         private double RayV(double[] p1, double[] p2, double x0)
         {
             double x1 = p1[0], y1 = p1[1], x2 = p2[0], y2 = p2[1];
-            // Only strict straddles count, so a vertical segment or one ending exactly on x0 gives
-            // NaN; this also keeps x2 - x1 from being zero below.
-            if ((x1 <= x0 && x2 <= x0) || (x1 >= x0 && x2 >= x0))
+            // A crossing counts once: an end exactly on x0 counts on the greater side only, and a
+            // vertical segment gives NaN; this also keeps x2 - x1 from being zero below.
+            if ((x1 <= x0) == (x2 <= x0))
                 return double.NaN;
             // E.g. (0,0)-(4,8) at x0=1: t=0.25, y=2.
             double t = (x0 - x1) / (x2 - x1);
@@ -21,7 +21,7 @@ namespace Start
         private double RayH(double[] p1, double[] p2, double y0)
         {
             double x1 = p1[0], y1 = p1[1], x2 = p2[0], y2 = p2[1];
-            if ((y1 <= y0 && y2 <= y0) || (y1 >= y0 && y2 >= y0))
+            if ((y1 <= y0) == (y2 <= y0))
                 return double.NaN;
             double t = (y0 - y1) / (y2 - y1);
             return x1 + t * (x2 - x1);

@@ -180,11 +180,12 @@ namespace Start
             }
             else
             {
-                delStart = forward ? caret : caret - 1; delLen = forward && caret >= cur.Length ? 0 : 1;
+                delStart = forward ? caret : caret - 1; delLen = (forward ? caret >= cur.Length : caret <= 0) ? 0 : 1;
                 if (delStart < 0) delStart = 0;
             }
             // Example: text "abcd", caret 2, no selection gives delStart 1, result "acd", caret 1
-            // (Delete: delStart 2, result "abd", caret 2; at the end it removes nothing).
+            // (Delete: delStart 2, result "abd", caret 2; at the end, like Backspace at the start, it
+            // removes nothing).
             // With a selection, exactly the selected span is removed. Text is set before the caret
             // because assigning Text resets the selection.
             sb.Text = cur.Remove(delStart, delLen);

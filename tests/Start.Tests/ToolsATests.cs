@@ -50,6 +50,14 @@ namespace Start.Tests
             _doc.ClearSelection(); a.AddToSelection();
             Assert.Equal(1, svc.Run(AlignMode.StepRight, new AlignDistributeOptions { HGap = 5 }));
             Near(45, a.RightX);
+
+            // Level neighbours of the same size: a sample point of their outline lies on the scan line.
+            var b = Rect(100, 0, 10, 10, false); Rect(130, 0, 10, 10, false); Rect(115, 30, 10, 10, false);
+            _doc.ClearSelection(); b.AddToSelection();
+            svc.Run(AlignMode.StepRight, new AlignDistributeOptions { HGap = 5 });
+            Near(115, b.LeftX);
+            svc.Run(AlignMode.StepUp, new AlignDistributeOptions { VGap = 5 });
+            Near(15, b.BottomY);
         }
 
         [Fact]
@@ -328,6 +336,12 @@ namespace Start.Tests
             Assert.Equal("没有可清除的定位点", MarkPointService.ClearPoints(_app, "定位点", o));
             Assert.Null(MarkPointService.ClearNotes(_app, "定位点", o));
             Assert.DoesNotContain(layer.Shapes.FindShapes().Cast<Shape>().ToList(), s => s.Name == "定位点备注");
+
+            // 位置 左 (index 2): the note sits at the middle of the mark box's left edge.
+            o.NotePos = 2;
+            Assert.Null(MarkPointService.Apply(_app, o, out n));
+            var note = layer.Shapes.FindShapes().Cast<Shape>().Single(s => s.Name == "定位点备注");
+            Near(-5, note.CenterX); Near(25, note.CenterY);
         }
 
         // ---- spray colour ----
