@@ -49,7 +49,7 @@ namespace Corel.Interop.VGCore
         /// <summary>The fill colour of the topmost filled shape whose box holds the point, converted to the type asked for.</summary>
         public Color SampleColorAtPoint(double x, double y, cdrColorType Type = cdrColorType.cdrColorRGB)
         {
-            var s = ActivePage?.Shapes.Items.SelectMany(t => t.SelfAndDescendants()).FirstOrDefault(t => t.IsSimpleShape && t.Fill.Type == cdrFillType.cdrUniformFill && t.Contains(x, y));
+            var s = ActivePage?.Shapes.Items.SelectMany(t => t.SelfAndDescendants().Reverse()).FirstOrDefault(t => t.IsSimpleShape && t.Fill.Type == cdrFillType.cdrUniformFill && t.Contains(x, y));
             if (s == null) return null;
             var c = s.Fill.UniformColor.Clone();
             if (Type == cdrColorType.cdrColorCMYK) c.ConvertToCMYK(); else if (Type == cdrColorType.cdrColorRGB) c.ConvertToRGB();

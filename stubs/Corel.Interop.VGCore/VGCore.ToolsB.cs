@@ -325,8 +325,8 @@ namespace Corel.Interop.VGCore
 
     public partial class Curve
     {
-        /// <summary>The selected nodes: the stand-in has no node selection, so none.</summary>
-        public NodeRange Selection() => new NodeRange(new List<Node>());
+        /// <summary>The selected nodes.</summary>
+        public NodeRange Selection() => new NodeRange(SubPathList.SelectMany(sp => sp.NodeList).Where(n => n.Selected).ToList());
     }
 
     public partial class NodeRange : IEnumerable
@@ -344,6 +344,7 @@ namespace Corel.Interop.VGCore
     public partial class Node
     {
         public int AbsoluteIndex => Index;
+        public bool Selected { get; set; }
 
         /// <summary>Joins this end node with another: both meet at their midpoint as one node.</summary>
         public void JoinWith(Node Target)
@@ -414,11 +415,11 @@ namespace Corel.Interop.VGCore
             {
                 if (merge)
                 {
-                    // The end node takes the start node's place.
-                    var first = a.StartNode; var last = a.EndNode;
-                    a.NodeList.Remove(first);
+                    // This node stays and the other goes; kept as start, it takes the end's incoming segment.
+                    if (this == a.StartNode) { IsCurve = target.IsCurve; C1 = target.C1; C2 = target.C2; }
+                    a.NodeList.Remove(target);
                     a.Closed = true;
-                    return last;
+                    return this;
                 }
                 a.Closed = true;
                 return this;

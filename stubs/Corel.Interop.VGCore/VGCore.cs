@@ -361,10 +361,12 @@ namespace Corel.Interop.VGCore
             if (Items.Count == 0) return null;
             var layer = Items[0].LayerData;
             var g = new Shape(cdrShapeType.cdrGroupShape, null);
-            int at = layer.ShapeList.IndexOf(Items.Last(s => s.LayerData == layer && s.ParentData == null));
+            // The members keep their stacking order; the group takes the topmost one's place.
+            var members = Items.OrderBy(s => layer.ShapeList.IndexOf(s)).ToList();
+            int at = layer.ShapeList.IndexOf(members.Last(s => s.LayerData == layer && s.ParentData == null));
             layer.ShapeList.Insert(Math.Max(0, at + 1), g);
             g.LayerData = layer;
-            foreach (var s in Items) { s.Detach(); s.ParentData = g; s.LayerData = layer; g.Children.Add(s); }
+            foreach (var s in members) { s.Detach(); s.ParentData = g; s.LayerData = layer; g.Children.Add(s); }
             return g;
         }
 
@@ -447,16 +449,21 @@ namespace Corel.Interop.VGCore
         public int CMYKBlack { get; set; }
         public int Gray { get; set; }
         public string Name { get; set; } = "";
+        /// <summary>The fill whose uniform colour this is: assigning the colour makes that fill uniform.</summary>
+        internal Fill Owner;
 
-        public void RGBAssign(int Red, int Green, int Blue) { Type = cdrColorType.cdrColorRGB; RGBRed = Red; RGBGreen = Green; RGBBlue = Blue; }
-        public void CMYKAssign(int Cyan, int Magenta, int Yellow, int Black) { Type = cdrColorType.cdrColorCMYK; CMYKCyan = Cyan; CMYKMagenta = Magenta; CMYKYellow = Yellow; CMYKBlack = Black; }
+        public void RGBAssign(int Red, int Green, int Blue) { Type = cdrColorType.cdrColorRGB; RGBRed = Red; RGBGreen = Green; RGBBlue = Blue; Assigned(); }
+        public void CMYKAssign(int Cyan, int Magenta, int Yellow, int Black) { Type = cdrColorType.cdrColorCMYK; CMYKCyan = Cyan; CMYKMagenta = Magenta; CMYKYellow = Yellow; CMYKBlack = Black; Assigned(); }
         public void GrayAssign(int GrayValue) { Type = cdrColorType.cdrColorGray; Gray = GrayValue; }
         public void CopyAssign(Color Source)
         {
             Type = Source.Type; RGBRed = Source.RGBRed; RGBGreen = Source.RGBGreen; RGBBlue = Source.RGBBlue;
             CMYKCyan = Source.CMYKCyan; CMYKMagenta = Source.CMYKMagenta; CMYKYellow = Source.CMYKYellow; CMYKBlack = Source.CMYKBlack;
             Gray = Source.Gray; Name = Source.Name;
+            Assigned();
         }
+
+        void Assigned() { if (Owner != null) Owner.Type = cdrFillType.cdrUniformFill; }
 
         public void ConvertToRGB()
         {
@@ -469,6 +476,7 @@ namespace Corel.Interop.VGCore
 
         public void ConvertToCMYK()
         {
+            if (Type == cdrColorType.cdrColorCMYK) return;
             ConvertToRGB();
             double r = RGBRed / 255.0, g = RGBGreen / 255.0, b = RGBBlue / 255.0, k = 1 - Math.Max(r, Math.Max(g, b));
             if (k >= 1) { CMYKAssign(0, 0, 0, 100); return; }
@@ -492,7 +500,8 @@ namespace Corel.Interop.VGCore
     public partial class Fill
     {
         public cdrFillType Type { get; set; } = cdrFillType.cdrNoFill;
-        public Color UniformColor { get; set; } = new Color();
+        internal Color UniformColorData = new Color();
+        public Color UniformColor { get { UniformColorData.Owner = this; return UniformColorData; } set => UniformColorData = value; }
         public void ApplyNoFill() => Type = cdrFillType.cdrNoFill;
         /// <summary>The colour comes as object, as the host's late binding takes it from an object variable.</summary>
         public void ApplyUniformFill(object Color) { Type = cdrFillType.cdrUniformFill; UniformColor = ((Color)Color).Clone(); }

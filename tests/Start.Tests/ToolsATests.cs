@@ -287,6 +287,7 @@ namespace Start.Tests
             var g = s.ParentGroup;
             Assert.NotNull(g);
             var frame = g.Shapes.Cast<Shape>().ToList().Single(x => x != s);
+            Assert.Same(s, g.Shapes[1]); // the frame stays behind its shape
             Near(9, frame.LeftX); Near(32, frame.RightX); Near(23, frame.TopY); Near(6, frame.BottomY);
             Near(23 * 17 - (4 - Math.PI) * 4, frame.Curve.SubPaths[1].Area, 0.05); // 圆角: quarter circles of radius 2
 
@@ -320,7 +321,7 @@ namespace Start.Tests
             var points = all.Where(s => s.Name.StartsWith("定位点_")).ToList();
             Assert.Equal(4, points.Count);
             Assert.Contains(points, p => Math.Abs(p.CenterX + 5) < 1e-6 && Math.Abs(p.CenterY - 55) < 1e-6);
-            Assert.All(points, p => { Assert.Equal(cdrShapeType.cdrRectangleShape, p.Type); Assert.Equal(cdrOutlineType.cdrNoOutline, p.Outline.Type); });
+            Assert.All(points, p => { Assert.Equal(cdrShapeType.cdrRectangleShape, p.Type); Assert.Equal(cdrOutlineType.cdrNoOutline, p.Outline.Type); Assert.Equal(cdrFillType.cdrUniformFill, p.Fill.Type); });
             Assert.Single(all, s => s.Name == "定位点备注" && s.Text.Story.Text == "A");
 
             Assert.Null(MarkPointService.ClearPoints(_app, "定位点", o));
