@@ -43,8 +43,37 @@ namespace Corel.Interop.VGCore
         // Late-bound callers pass the unit as its number (cdrMillimeter = 3).
         public double ToUnits(double Value, int FromUnit) => ToUnits(Value, (cdrUnit)FromUnit);
 
-        /// <summary>The stand-in keeps no undo history.</summary>
-        public void Undo(int Levels = 1) => throw new NotSupportedException("撤销记录不可用");
+        /// <summary>The snapshots kept as outermost command groups begin, the latest last.</summary>
+        internal readonly List<Action> UndoSnapshots = new List<Action>();
+
+        /// <summary>Takes back the last Levels command groups (0 or 1: the last one): restores the snapshot kept as the earliest of them began.</summary>
+        public void Undo(int Levels = 1)
+        {
+            int n = Math.Min(Math.Max(1, Levels), UndoSnapshots.Count);
+            if (n == 0) return;
+            var restore = UndoSnapshots[UndoSnapshots.Count - n];
+            UndoSnapshots.RemoveRange(UndoSnapshots.Count - n, n);
+            restore();
+        }
+
+        /// <summary>
+        /// The layers' shapes as they are now, with their members and PowerClip contents. Calling
+        /// the result puts them back; shapes made since are deleted.
+        /// </summary>
+        internal Action Snapshot()
+        {
+            IEnumerable<Shape> Tree(Shape s) => new[] { s }.Concat(s.Children.Concat(s.ClipShapes).SelectMany(Tree));
+            var layers = PageList.SelectMany(p => p.LayerList).Select(l => (l, shapes: l.ShapeList.ToList())).ToList();
+            var kept = layers.SelectMany(x => x.shapes).SelectMany(Tree).ToList();
+            var states = kept.Select(s => s.Keep()).ToList();
+            return () =>
+            {
+                var made = AllShapes().Except(kept).ToList();
+                foreach (var (l, shapes) in layers) { l.ShapeList.Clear(); l.ShapeList.AddRange(shapes); }
+                foreach (var put in states) put();
+                foreach (var s in made) s.Deleted = true;
+            };
+        }
 
         /// <summary>The fill colour of the topmost filled shape whose box holds the point, converted to the type asked for.</summary>
         public Color SampleColorAtPoint(double x, double y, cdrColorType Type = cdrColorType.cdrColorRGB)
@@ -158,7 +187,7 @@ namespace Corel.Interop.VGCore
         /// Offset on each side, exact for rectangles. Direction as CorelDRAW numbers it: 1 outside,
         /// 0 inside and 2 to the centre both shrink it. Growing, the outward corners of straight
         /// paths are cut by Offset as CornerType says: round (2), bevel (0), others mitered. It is
-        /// held in a group placed behind the shape.
+        /// held in a group placed behind the shape, and the effect is listed in the shape's Effects.
         /// </summary>
         public Effect CreateContour(object Direction, double Offset, int Steps, object BlendType, Color OutlineColor, Color FillColor, Color FillColor2,
             int SpacingAccel, int ColorAccel, object EndCapType, object CornerType, double MiterLimit)
@@ -188,7 +217,31 @@ namespace Corel.Interop.VGCore
             l.Insert(l.IndexOf(this), g);
             g.SetOwner(LayerData, ParentData);
             contour.ParentData = g; contour.LayerData = LayerData; g.Children.Add(contour);
-            return new Effect { Contour = new EffectContour { ContourGroup = g } };
+            var fx = new Effect { Owner = this, Contour = new EffectContour { ContourGroup = g } };
+            EffectList.Add(fx);
+            return fx;
+        }
+
+        /// <summary>
+        /// What a command group may change on the shape: its place, members, PowerClip contents,
+        /// effects, geometry, name, fill, outline and text. Calling the result puts them back.
+        /// </summary>
+        internal Action Keep()
+        {
+            var (layer, parent, deleted, kids, clip, fx) = (LayerData, ParentData, Deleted, Children.ToList(), ClipShapes.ToList(), EffectList.ToList());
+            var (curve, putCurve, type, name, rotation, linear, text, bitmap) = (CurveStore, CurveStore?.Keep(), Type, Name, RotationData, LinearData, Text?.CloneFor(this), BitmapData);
+            var fill = new Fill(); fill.CopyAssign(Fill); fill.FountainData = Fill.FountainData;
+            var outline = new Outline(); outline.CopyAssign(Outline);
+            return () =>
+            {
+                (LayerData, ParentData, Deleted, CurveStore, Type, Name, RotationData, LinearData, Text, BitmapData) = (layer, parent, deleted, curve, type, name, rotation, linear, text, bitmap);
+                putCurve?.Invoke();
+                Children.Clear(); Children.AddRange(kids);
+                ClipShapes.Clear(); ClipShapes.AddRange(clip);
+                EffectList.Clear(); EffectList.AddRange(fx);
+                Fill.CopyAssign(fill); Fill.FountainData = fill.FountainData;
+                Outline.CopyAssign(outline);
+            };
         }
 
         /// <summary>Splits a contour group: its shape takes the group's place and name.</summary>
@@ -200,12 +253,35 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public partial class Effect { public EffectContour Contour { get; internal set; } }
+    public partial class Effect
+    {
+        internal Shape Owner;
+        public EffectContour Contour { get; internal set; }
+
+        /// <summary>Deletes the contour group and drops the effect from its shape.</summary>
+        public void Clear() { Contour.ContourGroup.Delete(); Owner.EffectList.Remove(this); }
+    }
+
     public partial class EffectContour { public Shape ContourGroup { get; internal set; } }
 
     public partial class Curve
     {
         public SubPaths Subpaths => SubPaths;
+
+        /// <summary>The subpaths and nodes as they are now; calling the result puts them back, the same objects.</summary>
+        internal Action Keep()
+        {
+            var paths = SubPathList.Select(sp => (sp, sp.Closed, nodes: sp.NodeList.Select(n => (n, n.X, n.Y, n.Type, n.IsCurve, n.C1, n.C2)).ToList())).ToList();
+            return () =>
+            {
+                SubPathList.Clear();
+                foreach (var (sp, closed, nodes) in paths)
+                {
+                    SubPathList.Add(sp); sp.Closed = closed; sp.NodeList.Clear();
+                    foreach (var (n, x, y, type, isCurve, c1, c2) in nodes) { (n.X, n.Y, n.Type, n.IsCurve, n.C1, n.C2) = (x, y, type, isCurve, c1, c2); sp.NodeList.Add(n); }
+                }
+            };
+        }
 
         public bool IsPointInside(double x, double y) => SubPathList.Count(sp => sp.Closed && sp.Inside(Mm(x), Mm(y))) % 2 == 1;
 

@@ -55,8 +55,8 @@ namespace Corel.Interop.VGCore
     {
         public SymbolLibrary SymbolLibrary { get; } = new SymbolLibrary();
 
-        /// <summary>The stand-in keeps no undo history, so there is nothing to clear.</summary>
-        public void ClearUndoList() { }
+        /// <summary>Drops the snapshots that Undo would restore.</summary>
+        public void ClearUndoList() => UndoSnapshots.Clear();
 
         /// <summary>The shapes an export range covers and the area (millimetres) it spans.</summary>
         internal List<Shape> RangeShapes(cdrExportRange range, out double x1, out double y1, out double x2, out double y2)
@@ -215,8 +215,11 @@ namespace Corel.Interop.VGCore
     {
         internal Bitmap BitmapData;
         public Bitmap Bitmap => BitmapData;
-        public Effects Effects => new Effects();
-        public PowerClip PowerClip => null;
+        internal readonly List<Effect> EffectList = new List<Effect>();
+        public Effects Effects => new Effects(EffectList);
+        /// <summary>The shapes inside the shape, bottom first; the shape has no PowerClip while it holds none.</summary>
+        internal readonly List<Shape> ClipShapes = new List<Shape>();
+        public PowerClip PowerClip => ClipShapes.Count > 0 ? new PowerClip { Container = this } : null;
 
         partial void CloneExtra(Shape copy) { if (BitmapData != null) copy.BitmapData = new Bitmap(BitmapData.Image.Clone()); }
 
@@ -251,11 +254,27 @@ namespace Corel.Interop.VGCore
 
     public partial class Effects : IEnumerable
     {
-        public int Count => 0;
-        public IEnumerator GetEnumerator() { yield break; }
+        readonly List<Effect> _items;
+        internal Effects(List<Effect> items) { _items = items; }
+        public int Count => _items.Count;
+        public Effect this[int Index] => _items[Index - 1];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public partial class PowerClip { }
+    public partial class PowerClip
+    {
+        internal Shape Container;
+        public Shapes Shapes => new Shapes(() => Container.ClipShapes.AsEnumerable().Reverse().ToList());
+
+        /// <summary>Puts the contents back on the container's layer, just above it, and returns them.</summary>
+        public ShapeRange ExtractShapes()
+        {
+            var kids = Container.ClipShapes.ToList();
+            Container.ClipShapes.Clear();
+            foreach (var s in kids.AsEnumerable().Reverse()) Container.PlaceAbove(s);
+            return new ShapeRange(kids);
+        }
+    }
 
     /// <summary>A bitmap shape's image.</summary>
     public partial class Bitmap
@@ -531,6 +550,8 @@ namespace Corel.Interop.VGCore
 
     public partial class Curve
     {
+        public Curve GetCopy() => CopyTo(Doc);
+
         /// <summary>Replaces the curve with the elements given: each cdrElementStart opens a subpath.</summary>
         public int PutCurveInfo(ref CurveElement[] Source, int NumElements = -1)
         {

@@ -120,7 +120,7 @@ namespace Corel.Interop.VGCore
         public Shape Selection() => Shape.SelectionOf(this);
         public void ClearSelection() => SelectionRangeData.Items.Clear();
         public void Activate() => Application.ActiveDocument = this;
-        public void BeginCommandGroup(string CommandName = "") => CommandGroupDepth++;
+        public void BeginCommandGroup(string CommandName = "") { if (CommandGroupDepth++ == 0) UndoSnapshots.Add(Snapshot()); }
         public void EndCommandGroup() => CommandGroupDepth = Math.Max(0, CommandGroupDepth - 1);
         public double ToUnits(double Value, cdrUnit FromUnit) => Value * Units.PerUnit(FromUnit) / Units.PerUnit(Unit);
         public double FromUnits(double Value, cdrUnit ToUnit) => Value * Units.PerUnit(Unit) / Units.PerUnit(ToUnit);
@@ -354,7 +354,11 @@ namespace Corel.Interop.VGCore
         public ShapeRange Duplicate(double OffsetX = 0, double OffsetY = 0) => new ShapeRange(Items.Select(s => s.Duplicate(OffsetX, OffsetY)).ToList());
         public void Ungroup() { foreach (var s in Items.ToList()) s.Ungroup(); }
         public void UngroupAll() { foreach (var s in Items.ToList()) s.UngroupAll(); }
-        public void AddToPowerClip(Shape Shape, cdrTriState CenterInContainer = cdrTriState.cdrUndefined) { }
+        /// <summary>Moves the shapes off their layer, and out of the selection, into the container's PowerClip; they keep their place.</summary>
+        public void AddToPowerClip(Shape Shape, cdrTriState CenterInContainer = cdrTriState.cdrUndefined)
+        {
+            foreach (var s in Items) { s.Detach(); s.RemoveFromSelection(); s.SetOwner(Shape.LayerData, null); Shape.ClipShapes.Add(s); }
+        }
 
         public Shape Group()
         {

@@ -152,6 +152,16 @@ namespace Start.Tests
             Near(100, copy.CenterX, 1e-3); Near(10, src.CenterX, 1e-3);
         }
 
+        [Fact]
+        public void ReplaceShapes_is_taken_back_by_the_panel_undo()
+        {
+            var t = Rect(0, 0, 20, 10); var src = _doc.ActiveLayer.CreateEllipse2(100, 100, 5); src.AddToSelection();
+            new SelectSameService(_app).ReplaceShapes(true, false, false, 4);
+            _app.ActiveDocument.Undo(0);                        // 撤销, as the select-same panel calls it
+            Assert.Equal(new[] { src, t }, _doc.ActiveLayer.Shapes.Cast<Shape>());
+            Near(10, t.CenterX); Near(5, t.CenterY);
+        }
+
         // ---- dimension ----
 
         [Fact]

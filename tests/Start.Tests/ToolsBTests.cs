@@ -194,6 +194,37 @@ namespace Start.Tests
         }
 
         [Fact]
+        public void QuickOps_PowerClip_extracts_the_contents_and_clearing_leaves_them_with_a_curve_of_the_frame()
+        {
+            var frame = Rect(0, 0, 20, 10);
+            var inner = Rect(5, 2, 4, 4, false);
+            _app.CreateShapeRangeFromArray(inner).AddToPowerClip(frame);
+            var svc = new QuickOpsService(_app);
+            svc.ExtractPowerClip();
+            Assert.Null(frame.PowerClip);
+            Assert.Equal(new[] { inner, frame }, _doc.ActiveLayer.Shapes.Cast<Shape>());
+
+            _app.CreateShapeRangeFromArray(inner).AddToPowerClip(frame);
+            svc.ClearPowerClip();                               // right-click 清除图框属性
+            var left = _doc.ActiveLayer.Shapes.Cast<Shape>().ToList();
+            Assert.Equal(2, left.Count);
+            Assert.Contains(inner, left);
+            var curve = left.Single(s => s != inner);
+            Assert.Equal(cdrShapeType.cdrCurveShape, curve.Type);
+            Assert.Equal(new[] { 0.0, 0, 20, 10 }, new[] { curve.LeftX, curve.BottomY, curve.RightX, curve.TopY });
+        }
+
+        [Fact]
+        public void QuickOps_RemoveEffects_deletes_a_contour()
+        {
+            var s = Rect(0, 0, 10, 10);
+            s.CreateContour(1, 2, 1, 0, null, null, null, 0, 0, 0, 2, 10);
+            new QuickOpsService(_app).RemoveEffects();
+            Assert.Equal(new[] { s }, _doc.ActiveLayer.Shapes.Cast<Shape>());
+            Assert.Equal(0, s.Effects.Count);
+        }
+
+        [Fact]
         public void ClosePath_joins_ends_within_tolerance_and_leaves_those_beyond()
         {
             _doc.Unit = cdrUnit.cdrInch;
@@ -260,7 +291,9 @@ namespace Start.Tests
             Assert.Null(QuickFillService.FillAtPoint(_app, new QuickFillOptions { Pattern = "ANSI31" }, 1, 0.5, out int count));
             Assert.Equal(1, count);
 
-            var lines = _doc.ActiveLayer.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.06 / 25.4) < 1e-9)
+            // the pattern sits inside the region's PowerClip: on the layer only the frame and the region
+            Assert.Equal(2, _doc.ActiveLayer.Shapes.Count);
+            var lines = _doc.ActiveLayer.Shapes[1].PowerClip.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.06 / 25.4) < 1e-9)
                 .SelectMany(s => s.Curve.SubPaths.Cast<SubPath>()).ToList();
             Assert.True(lines.Count > 10);
             foreach (var sp in lines)
@@ -273,7 +306,7 @@ namespace Start.Tests
             // a vector pattern: staggered 19 × 7.6 mm bricks
             Rect(3, 0, 2, 1, false);
             Assert.Null(QuickFillService.FillAtPoint(_app, new QuickFillOptions { Pattern = "BRICK" }, 4, 0.5, out count));
-            var bricks = _doc.ActiveLayer.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.08 / 25.4) < 1e-9).ToList();
+            var bricks = _doc.ActiveLayer.Shapes[1].PowerClip.Shapes.Cast<Shape>().Where(s => Math.Abs(s.Outline.Width - 0.08 / 25.4) < 1e-9).ToList();
             Assert.True(bricks.Count > 10);
             Assert.All(bricks, b => { Assert.Equal(19, b.SizeWidth * 25.4, 6); Assert.Equal(7.6, b.SizeHeight * 25.4, 6); });
         }
