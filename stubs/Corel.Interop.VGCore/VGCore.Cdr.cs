@@ -113,12 +113,9 @@ namespace Corel.Interop.VGCore
     }
 
     /// <summary>The installed arrowheads, numbered from 1 as CorelDRAW numbers its list.</summary>
-    public partial class ArrowHeads : IEnumerable
+    public partial class ArrowHeads : OneBasedList<ArrowHead>
     {
-        readonly List<ArrowHead> _items = Enumerable.Range(1, 30).Select(i => new ArrowHead { Index = i }).ToList();
-        public int Count => _items.Count;
-        public ArrowHead this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public ArrowHeads() : base(Enumerable.Range(1, 30).Select(i => new ArrowHead { Index = i }).ToList()) { }
     }
 
     public partial class ArrowHead
@@ -183,13 +180,9 @@ namespace Corel.Interop.VGCore
     }
 
     /// <summary>A shape's data: one item for each field of its document.</summary>
-    public partial class DataItems : IEnumerable
+    public partial class DataItems : OneBasedList<DataItem>
     {
-        readonly List<DataItem> _items;
-        internal DataItems(Shape s) { _items = (s.Document?.DataFieldList ?? new List<DataField>()).Select(f => new DataItem(s, f)).ToList(); }
-        public int Count => _items.Count;
-        public DataItem this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal DataItems(Shape s) : base((s.Document?.DataFieldList ?? new List<DataField>()).Select(f => new DataItem(s, f)).ToList()) { }
     }
 
     public partial class DataItem

@@ -361,13 +361,9 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public partial class SubPaths : IEnumerable
+    public partial class SubPaths : OneBasedList<SubPath>
     {
-        readonly List<SubPath> _items;
-        internal SubPaths(List<SubPath> items) { _items = items; }
-        public int Count => _items.Count;
-        public SubPath this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal SubPaths(List<SubPath> items) : base(items) { }
     }
 
     public partial class SubPath : IVGSubPath
@@ -483,15 +479,11 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public partial class Nodes : IEnumerable
+    public partial class Nodes : OneBasedList<Node>
     {
-        readonly List<Node> _items;
-        internal Nodes(List<Node> items) { _items = items; }
-        public int Count => _items.Count;
-        public Node this[int Index] => _items[Index - 1];
+        internal Nodes(List<Node> items) : base(items) { }
         public Node First => _items.FirstOrDefault();
         public Node Last => _items.LastOrDefault();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public partial class Segment
@@ -520,13 +512,9 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public partial class Segments : IEnumerable
+    public partial class Segments : OneBasedList<Segment>
     {
-        readonly List<Segment> _items;
-        internal Segments(List<Segment> items) { _items = items; }
-        public int Count => _items.Count;
-        public Segment this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal Segments(List<Segment> items) : base(items) { }
     }
 
     /// <summary>A text shape's text: one story placed from its baseline origin; its box is 0.6 em a character.</summary>

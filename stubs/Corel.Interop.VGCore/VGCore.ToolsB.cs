@@ -252,13 +252,9 @@ namespace Corel.Interop.VGCore
         void Corners(int kind, double d) { foreach (var n in CurveData().SubPathList.SelectMany(sp => sp.NodeList).ToList()) n.Corner(kind, d); }
     }
 
-    public partial class Effects : IEnumerable
+    public partial class Effects : OneBasedList<Effect>
     {
-        readonly List<Effect> _items;
-        internal Effects(List<Effect> items) { _items = items; }
-        public int Count => _items.Count;
-        public Effect this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal Effects(List<Effect> items) : base(items) { }
     }
 
     public partial class PowerClip
@@ -348,13 +344,9 @@ namespace Corel.Interop.VGCore
         public NodeRange Selection() => new NodeRange(SubPathList.SelectMany(sp => sp.NodeList).Where(n => n.Selected).ToList());
     }
 
-    public partial class NodeRange : IEnumerable
+    public partial class NodeRange : OneBasedList<Node>
     {
-        readonly List<Node> _items;
-        internal NodeRange(List<Node> items) { _items = items; }
-        public int Count => _items.Count;
-        public Node this[int Index] => _items[Index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal NodeRange(List<Node> items) : base(items) { }
         public void Fillet(double Radius, bool CombineSmoothSegments = true) { foreach (var n in _items.ToList()) n.Corner(0, Radius); }
         public void Chamfer(double DistanceA, double DistanceB, bool CombineSmoothSegments = true) { foreach (var n in _items.ToList()) n.Corner(1, DistanceA); }
         public void Scallop(double Radius, bool CombineSmoothSegments = true) { foreach (var n in _items.ToList()) n.Corner(2, Radius); }

@@ -329,6 +329,16 @@ namespace Corel.Interop.VGCore
         }
     }
 
+    /// <summary>A 1-based list over the stand-in's own list, as the host's collections are.</summary>
+    public class OneBasedList<T> : IEnumerable
+    {
+        protected readonly List<T> _items;
+        internal OneBasedList(List<T> items) { _items = items; }
+        public int Count => _items.Count;
+        public T this[int Index] => _items[Index - 1];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
     public partial class ShapeRange : IVGShapeRange
     {
         internal readonly List<Shape> Items = new List<Shape>();
