@@ -230,7 +230,7 @@ namespace Corel.Interop.VGCore
         {
             var (layer, parent, deleted, kids, clip, fx) = (LayerData, ParentData, Deleted, Children.ToList(), ClipShapes.ToList(), EffectList.ToList());
             var (curve, putCurve, type, name, rotation, linear, text, bitmap) = (CurveStore, CurveStore?.Keep(), Type, Name, RotationData, LinearData, Text?.CloneFor(this), BitmapData);
-            var fill = new Fill(); fill.CopyAssign(Fill); fill.FountainData = Fill.FountainData;
+            var fill = new Fill(); fill.CopyAssign(Fill);
             var outline = new Outline(); outline.CopyAssign(Outline);
             return () =>
             {
@@ -239,7 +239,7 @@ namespace Corel.Interop.VGCore
                 Children.Clear(); Children.AddRange(kids);
                 ClipShapes.Clear(); ClipShapes.AddRange(clip);
                 EffectList.Clear(); EffectList.AddRange(fx);
-                Fill.CopyAssign(fill); Fill.FountainData = fill.FountainData;
+                Fill.CopyAssign(fill);
                 Outline.CopyAssign(outline);
             };
         }

@@ -120,6 +120,7 @@ namespace Corel.Interop.VGCore
     {
         public Color StartColor { get; set; }
         public Color EndColor { get; set; }
+        internal FountainFill Clone() => new FountainFill { StartColor = StartColor.Clone(), EndColor = EndColor.Clone() };
     }
 
     public partial class FontList

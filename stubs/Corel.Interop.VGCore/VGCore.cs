@@ -519,7 +519,7 @@ namespace Corel.Interop.VGCore
         public void ApplyNoFill() => Type = cdrFillType.cdrNoFill;
         /// <summary>The colour comes as object, as the host's late binding takes it from an object variable.</summary>
         public void ApplyUniformFill(object Color) { Type = cdrFillType.cdrUniformFill; UniformColor = ((Color)Color).Clone(); }
-        public void CopyAssign(Fill Source) { Type = Source.Type; UniformColor = Source.UniformColor.Clone(); }
+        public void CopyAssign(Fill Source) { Type = Source.Type; UniformColor = Source.UniformColor.Clone(); FountainData = Source.FountainData?.Clone(); }
     }
 
     public partial class Outline
