@@ -109,7 +109,7 @@ namespace Start
             public IntPtr[] ExceptionInformation;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         private struct MINIDUMP_EXCEPTION_INFORMATION
         {
             public uint ThreadId;
@@ -141,6 +141,8 @@ namespace Start
         private static int _nativeCrashWriting;
         // 保留委托对象，以防被 SetUnhandledExceptionFilter 底层 GC 回收
         private static NativeExceptionFilter _nativeFilter;
+        // 安装前已存在的顶层过滤器（宿主自身的崩溃上报），崩溃时继续调用
+        private static IntPtr _previousNativeFilter;
 
         public static string LogDirectory
         {
@@ -660,7 +662,7 @@ namespace Start
             try
             {
                 _nativeFilter = OnNativeCrash;
-                SetUnhandledExceptionFilter(_nativeFilter);
+                _previousNativeFilter = SetUnhandledExceptionFilter(_nativeFilter);
             }
             catch { }
 
@@ -849,7 +851,17 @@ namespace Start
                 _nativeCrashWriting = 0;
             }
 
-            // 交由系统继续处理（WER 等），进程随后终止。
+            // 先交给之前已安装的过滤器；没有时交由系统继续处理（WER 等），进程随后终止。
+            IntPtr previous = _previousNativeFilter;
+            if (previous != IntPtr.Zero)
+            {
+                try
+                {
+                    NativeExceptionFilter prev = (NativeExceptionFilter)Marshal.GetDelegateForFunctionPointer(previous, typeof(NativeExceptionFilter));
+                    return prev(exceptionPointers);
+                }
+                catch { }
+            }
             return 0; // EXCEPTION_CONTINUE_SEARCH
         }
 
