@@ -41,12 +41,11 @@ namespace Start
         private static void EnsureDataLoaded()
         {
             if (_dataLoaded) return;
-            // The flag is set before loading, so a failed load is not retried and the lists simply
-            // start empty.
-            _dataLoaded = true;
+            // The flag is set only after a complete load, so a failed load is retried on the next
+            // call.
             try
             {
-                var s = PanelSettingsStore.Load(DataPanel);
+                var s = PanelSettingsStore.Load(DataPanel, true);
                 foreach (var kv in s)
                 {
                     // Only "v:" entries hold lists. Any other key in the store is skipped.
@@ -57,6 +56,7 @@ namespace Start
                         if (!string.IsNullOrWhiteSpace(item)) { try { list.Add(Uri.UnescapeDataString(item)); } catch { list.Add(item); } }
                     _data[key] = list;
                 }
+                _dataLoaded = true;
             }
             catch { }
         }
@@ -65,6 +65,8 @@ namespace Start
 
         internal static void SaveData()
         {
+            EnsureDataLoaded();
+            if (!_dataLoaded) return;
             try
             {
                 var s = new Dictionary<string, string>();

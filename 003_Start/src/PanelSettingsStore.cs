@@ -19,7 +19,7 @@ namespace Start
         {
             try
             {
-                var all = ReadAll();
+                var all = ReadAll(false);
                 var sb = new StringBuilder();
                 foreach (var kvp in kv) sb.Append(kvp.Key).Append('=').Append(kvp.Value).Append('\n');
                 // Replaces this panel's whole section, so keys not in kv are lost. An empty kv
@@ -31,10 +31,10 @@ namespace Start
         }
 
         /// <summary>读单个面板的键值对，读不到就返回空字典，
-        /// 所以调用方不必再判「有没有」。</summary>
-        public static Dictionary<string, string> Load(string panel)
+        /// 所以调用方不必再判「有没有」。throwOnError 时文件在却读不出则抛出。</summary>
+        public static Dictionary<string, string> Load(string panel, bool throwOnError = false)
         {
-            var all = ReadAll();
+            var all = ReadAll(throwOnError);
             var dict = new Dictionary<string, string>();
             string sec;
             if (!all.TryGetValue(panel, out sec) || string.IsNullOrWhiteSpace(sec)) return dict;
@@ -55,7 +55,7 @@ namespace Start
             return Load(panel).TryGetValue(key, out v) ? v : def;
         }
 
-        static Dictionary<string, string> ReadAll()
+        static Dictionary<string, string> ReadAll(bool throwOnError)
         {
             var d = new Dictionary<string, string>();
             try
@@ -79,7 +79,7 @@ namespace Start
                 }
                 if (cur != null) d[cur] = sb.ToString();
             }
-            catch { }
+            catch { if (throwOnError) throw; }
             return d;
         }
 
