@@ -1372,7 +1372,9 @@ namespace Start
             Task.Run(() => ChatService.RequestFriend(no))
                 .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CloudClient.Resp r = t.Result;
+                    CloudClient.Resp r;
+                    try { r = t.Result; }
+                    catch (Exception ex) { FriendActionStatus.Text = "申请发送失败：" + ex.Message; return; }
                     if (!r.Ok)
                     {
                         FriendActionStatus.Text = r.Message ?? "申请发送失败";
@@ -1407,7 +1409,9 @@ namespace Start
             Task.Run(() => ChatService.AcceptFriend(q.Id))
                 .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CloudClient.Resp r = t.Result;
+                    CloudClient.Resp r;
+                    try { r = t.Result; }
+                    catch (Exception ex) { FriendActionStatus.Text = "操作失败：" + ex.Message; return; }
                     if (!r.Ok) { FriendActionStatus.Text = r.Message ?? "操作失败"; return; }
                     FriendActionPopup.IsOpen = false;
                     // The popup closes before the reload, which then opens the private chat.
@@ -1422,7 +1426,9 @@ namespace Start
             Task.Run(() => ChatService.RejectFriend(q.Id))
                 .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CloudClient.Resp r = t.Result;
+                    CloudClient.Resp r;
+                    try { r = t.Result; }
+                    catch (Exception ex) { FriendActionStatus.Text = "操作失败：" + ex.Message; return; }
                     if (!r.Ok) { FriendActionStatus.Text = r.Message ?? "操作失败"; return; }
                     FriendActionPopup.IsOpen = false;
                     LoadFriends(false);
@@ -1707,7 +1713,9 @@ namespace Start
             Task.Run(() => ChatService.SendPrivate(pairId, text))
                 .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CloudClient.Resp r = t.Result;
+                    CloudClient.Resp r;
+                    try { r = t.Result; }
+                    catch (Exception ex) { PrivateStatus.Text = "发送失败：" + ex.Message; PrivateInput.Text = text; return; }
                     if (!r.Ok)
                     {
                         PrivateStatus.Text = "发送失败：" + (r.Message ?? "网络不可达");
@@ -1773,7 +1781,9 @@ namespace Start
             Task.Run(() => ChatService.SetRemark(id, remark))
                 .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CloudClient.Resp r = t.Result;
+                    CloudClient.Resp r;
+                    try { r = t.Result; }
+                    catch (Exception ex) { PrivateStatus.Text = "备注保存失败：" + ex.Message; return; }
                     if (!r.Ok)
                     {
                         PrivateStatus.Text = "备注保存失败：" + (r.Message ?? "网络不可达");
