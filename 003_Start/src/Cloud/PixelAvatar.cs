@@ -61,9 +61,10 @@ namespace Start.Cloud
                 // Embedded colour profiles are skipped while decoding.
                 img.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                 img.EndInit();
-                // Frozen so the shared instance is read-only and can be used from threads other
-                // than the one that created it.
-                img.Freeze();
+                // Frozen when possible so the shared instance is read-only and can be used from
+                // threads other than the one that created it. An image still downloading cannot
+                // be frozen and stays tied to the thread that created it.
+                if (img.CanFreeze) img.Freeze();
                 lock (_lock)
                 {
                     // Checked again because another caller may have stored this URL meanwhile.
