@@ -274,10 +274,10 @@ namespace Start
                         // kept.
                         if (Cv2.CountNonZero(ring) < 8) continue;
                         double outMean = Cv2.Mean(grayRoi, ring).Val0;
-                        // The interior must be at least minDelta grey levels darker than the
+                        // The interior must differ by at least minDelta grey levels from the
                         // surrounding ring to stay. For example, a ring mean of 200 and an inside
                         // mean of 185 gives 15 < 20, so the blob is erased.
-                        if (outMean - inMean < minDelta)
+                        if (Math.Abs(outMean - inMean) < minDelta)
                             Cv2.DrawContours(mask, new[] { ct }, -1, Scalar.All(0), -1);
                     }
                 }
@@ -373,8 +373,8 @@ namespace Start
                 return;
             }
 
-            // 多块重叠几何走 Clipper2 做并集与清理；这里只把“非零/奇偶”规则统一到奇偶
-            var paths = Clipper.Union(new PathsD(input), FillRule.EvenOdd);
+            // 多块重叠几何走 Clipper2 做并集与清理；这里按非零规则统一
+            var paths = Clipper.Union(new PathsD(input), FillRule.NonZero);
             if (paths.Count == 0) { r.Warnings.Add("几何清理后没有有效轮廓。"); return; }
 
             double simplifyPx = Math.Max(0.1, opt.SimplifyPx);
