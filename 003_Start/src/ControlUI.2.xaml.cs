@@ -427,6 +427,7 @@ namespace Start
                     return;
                 }
 
+                _floatingProbeCount = 0;
                 if (_floatingNow) return;   // 悬浮态：放手，宽度由 CDR 自决
 
                 // === 吸附态：维持 MinWidth 约束 + 独占补偿 ===
