@@ -442,11 +442,14 @@ namespace Start
         private double LayoutXOf(FrameworkElement el)
         {
             double acc = 0;
+            int start = QuickBarRowStart();
             for (int i = 0; i < MainRow.Children.Count; i++)
             {
                 var fe = MainRow.Children[i] as FrameworkElement;
                 if (fe == null) continue;
                 if (fe == el) return acc;
+                // Lead columns count only when Visible, as in LeadWidth.
+                if (i < start && fe.Visibility != Visibility.Visible) continue;
                 acc += GetBtnWidth(fe);
             }
             return acc;
