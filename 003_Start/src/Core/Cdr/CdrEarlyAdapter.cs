@@ -463,8 +463,8 @@ namespace Start.Core.Cdr
                           kind == CdrDimensionKind.Horizontal ? 0 : 2;
 
                 // Use SnapPoints (document units) for dimension endpoints
-                var start = _app.CreateSnapPoint(x1, y1 + h / 2.0);
-                var end = _app.CreateSnapPoint(x1 + w, y1 + h / 2.0);
+                var start = dir == 1 ? _app.CreateSnapPoint(x1 + w / 2.0, y1) : _app.CreateSnapPoint(x1, y1 + h / 2.0);
+                var end = dir == 1 ? _app.CreateSnapPoint(x1 + w / 2.0, y1 + h) : _app.CreateSnapPoint(x1 + w, y1 + h / 2.0);
 
                 // NOTE: signature takes start/end snap Points, not explicit coord pairs.
                 return ((dynamic)_app.ActiveLayer).CreateLinearDimension(
