@@ -12,16 +12,9 @@ namespace Start.Core.Cdr
             {
                 if (opts.UseSelection)
                 {
-                    try
-                    {
-                        // A failed selection is ignored, so the export goes ahead with whatever
-                        // the document already has selected.
-                        doc.CreateSelection(rangeOrShape);
-                    }
-                    catch
-                    {
-                        // ignore
-                    }
+                    // A failed selection stops the export, so it never goes ahead with whatever
+                    // the document already has selected.
+                    doc.CreateSelection(rangeOrShape);
                 }
 
                 // This value must follow UseSelection, or the exported range won't match the
