@@ -208,9 +208,12 @@ namespace Start {
                                 try { ncount = merged.Curve.Nodes.Count; } catch { ncount = 0; }
                                 // Each segment should give two nodes, so 800 segments expect 1600.
                                 // Below 85% (1360), Combine has joined touching ends or shapes
-                                // were dropped, so the separate shapes are kept instead.
+                                // were dropped, so the combined curve is deleted and the chunk is
+                                // built again as separate shapes.
                                 if (ncount > 0 && ncount < cnt * 2 * 0.85) {
                                     QuickFillService.Log("块合并掉节点：" + ncount + "/" + (cnt * 2) + "，改为逐条保留");
+                                    try { merged.Delete(); } catch { }
+                                    one = BuildChunk(app, lyr, segs, off, cnt) ?? app.CreateShapeRange();
                                     merged = null;
                                 }
                             }
