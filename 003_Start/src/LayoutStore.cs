@@ -18,7 +18,9 @@ namespace Start
         /// </summary>
         public static void Save(char slot, List<FavGroup> groups)
         {
-            Dictionary<char, string> dict = ReadAll();
+            bool readOk;
+            Dictionary<char, string> dict = ReadAll(out readOk);
+            if (!readOk) return;
             dict[char.ToUpper(slot)] = FavoritesStore.Serialize(groups);
             // Only A, B and C are written back, so a section for any other letter is dropped here.
             WriteAll(dict);
@@ -50,6 +52,13 @@ namespace Start
         // 文件格式：分段，每段 "[A]" 标记起头，后面是 Serialize 文本。
         private static Dictionary<char, string> ReadAll()
         {
+            bool ok;
+            return ReadAll(out ok);
+        }
+
+        private static Dictionary<char, string> ReadAll(out bool ok)
+        {
+            ok = true;
             var dict = new Dictionary<char, string>();
             try
             {
@@ -71,7 +80,7 @@ namespace Start
                 }
                 if (cur != '\0') dict[cur] = buf.ToString();
             }
-            catch { }
+            catch { ok = false; }
             return dict;
         }
 
