@@ -377,7 +377,7 @@ namespace Start
                 // If nothing was placed, the new empty layer is removed.
                 if (applied == 0)
                 {
-                    try { lay.Delete(); } catch { }
+                    try { if (lay.Shapes.Count == 0) lay.Delete(); } catch { }
                     error = "没有可应用的结果";
                 }
                 else if (failed > 0) { error = "有 " + failed + " 件写入失败，其余已放到「" + layerName + "」"; }
