@@ -202,6 +202,7 @@ namespace Start
             if (Names.Count <= 1 || index < 0 || index >= Names.Count) return false;
             Values.Remove(Names[index]);
             Names.RemoveAt(index);
+            if (index < SelectedIndex) SelectedIndex--;
             if (SelectedIndex >= Names.Count) SelectedIndex = Names.Count - 1;
             return true;
         }
@@ -210,6 +211,8 @@ namespace Start
         {
             name = (name ?? "").Trim();
             if (index < 0 || index >= Names.Count || name.Length == 0) return false;
+            for (int i = 0; i < Names.Count; i++)
+                if (i != index && string.Equals(Names[i], name, StringComparison.OrdinalIgnoreCase)) return false;
             string oldName = Names[index];
             var values = Values[oldName];
             Names[index] = name;
