@@ -64,7 +64,7 @@ namespace Start.Nesting.Cns
                 states.Add(first);
                 return first;
             }
-            int sheetCursor = 0;
+            int sheetCursor = 1;
             int unplaced = 0;
             int sincePartial = 0;
             for (int i = 0; i < instances.Count; i++)
@@ -78,8 +78,8 @@ namespace Start.Nesting.Cns
                 placed = TryAllAngles(ctx, cur, vars, angleOffset, anyAngle);
                 if (!placed)
                 {
-                    // sheetCursor starts at 0, so the first sheet opened on demand takes Sheets[0]
-                    // again. The fresh sheet is kept only if the part fits on it.
+                    // sheetCursor starts at 1, since the first sheet already took Sheets[0]. The
+                    // fresh sheet is kept only if the part fits on it.
                     var fresh = NewState(NextSheet(ctx.Problem, ref sheetCursor, template), states.Count);
                     // the current sheet did not take this part: report it as closed
                     if (states[states.Count - 1].Pieces.Count > 0) Report(ctx, states, states.Count);
@@ -663,7 +663,7 @@ namespace Start.Nesting.Cns
             {
                 bool open = false;
                 for (int s = 0; s < pool.Count; s++)
-                    if (pool[s].Remaining.Count > 0) { open = true; break; }
+                    if (pool[s].Remaining.Count > 0 && pool[s].Sheets.Count < sheetCap) { open = true; break; }
                 if (!open) break;
                 var next = new List<SBState>();
                 for (int s = 0; s < pool.Count; s++)
