@@ -22,7 +22,8 @@ namespace Start.Nesting.Cns
         {
             score = double.MaxValue;
             if (v.BoundsW > sheet.UsableW || v.BoundsH > sheet.UsableH) return null;
-            List<(long x, long y)> cands = Candidates(sheet, v, cache);
+            List<(long x, long y)> cands = Candidates(sheet, v, cache,
+                !BboxPriority && (origin == CnsOrigin.TopLeft || origin == CnsOrigin.TopRight));
             var scored = new List<(long x, long y, double pen, double s)>(cands.Count);
             for (int i = 0; i < cands.Count; i++)
             {
@@ -113,7 +114,7 @@ namespace Start.Nesting.Cns
 
         /// <summary>Candidate points: the 4 sheet corners, a few points sampled from each
         /// complement boundary, plus contact points toward recently-placed pieces. ≤ 500.</summary>
-        public static List<(long x, long y)> Candidates(CnsSheetState sheet, CnsVariant v, CnsNfpCache cache)
+        public static List<(long x, long y)> Candidates(CnsSheetState sheet, CnsVariant v, CnsNfpCache cache, bool preferHighY)
         {
             var list = new List<(long, long)>(MaxCandidates);
             var set = new HashSet<long>();
@@ -128,7 +129,7 @@ namespace Start.Nesting.Cns
                 list.Add((x, y));
             };
             // The four corners go in first, but the final trim can still drop corners with a large
-            // y.
+            // y (a small y when preferHighY is set).
             add(0, 0);
             add(sheet.UsableW - v.BoundsW, 0);
             add(0, sheet.UsableH - v.BoundsH);
@@ -167,8 +168,11 @@ namespace Start.Nesting.Cns
             }
             if (list.Count > MaxCandidates)
             {
-                // The trim keeps the 500 points with the lowest y, then the lowest x.
-                list.Sort((a, b) => a.Item2 != b.Item2 ? a.Item2.CompareTo(b.Item2) : a.Item1.CompareTo(b.Item1));
+                // The trim keeps the 500 points with the lowest y (the highest y when preferHighY is
+                // set), then the lowest x.
+                list.Sort((a, b) => a.Item2 != b.Item2
+                    ? (preferHighY ? b.Item2.CompareTo(a.Item2) : a.Item2.CompareTo(b.Item2))
+                    : a.Item1.CompareTo(b.Item1));
                 list.RemoveRange(MaxCandidates, list.Count - MaxCandidates);
             }
             return list;
