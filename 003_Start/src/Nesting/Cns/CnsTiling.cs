@@ -329,8 +329,8 @@ namespace Start.Nesting.Cns
             // Score counts all of cnt, but only cnt rounded down to a multiple of 4 is requested
             // for placement.
             long cellsNeeded = (long)Math.Ceiling(cnt / 4.0);
-            long gridRows = (long)Math.Ceiling((double)cellsNeeded / wmRows);
-            long gridCols = (long)Math.Ceiling((double)cellsNeeded / wmCols);
+            long gridRows = Math.Min(wmCols, cellsNeeded);
+            long gridCols = (long)Math.Ceiling((double)cellsNeeded / gridRows);
             long wmW = Math.Max(0, gridRows * (m + gapU) - gapU);
             long wmH = Math.Max(0, gridCols * (m + gapU) - gapU);
             double wmScore = cnt * v.AreaMm2;
