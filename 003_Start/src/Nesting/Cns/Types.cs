@@ -59,7 +59,7 @@ namespace Start.Nesting.Cns
         /// Multiplier for relative comparisons: for positive values, x * Eps &lt; y holds only when
         /// y exceeds x by more than about one part in 10^7.
         /// </summary>
-        public const double Eps = 0.9999999;
+        public const double Eps = 1.0000001;
 
         public static double Evaluate(CnsProblem problem, CnsSolution sol)
         {
@@ -77,7 +77,7 @@ namespace Start.Nesting.Cns
             }
             if (profit <= 0) return 0;
             double cost = problem.CutCostPerSheet * sol.SheetCount;
-            for (int i = 0; i < problem.Sheets.Count; i++)
+            for (int i = 0; i < sol.SheetCount && i < problem.Sheets.Count; i++)
                 cost += problem.MaterialCostPerArea * problem.Sheets[i].AreaMm2 / 1e6;
             // Keeps the divisor positive. A profit of 300 with cutting cost 2 on 3 sheets and no
             // material cost gives 300 / 6 = 50.
