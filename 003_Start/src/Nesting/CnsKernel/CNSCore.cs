@@ -451,7 +451,7 @@ namespace Start.Nesting.CnsKernel
         {
             // ShapeIds are non-negative ints, so the first id fills the high 32 bits and the
             // second the low 32 bits, giving each ordered pair its own key. Ids come from a
-            // counter that only grows, and this static cache keeps its entries across Solve calls.
+            // counter that only grows, and this static cache is emptied at the start of each Solve.
             long key = ((long)a.ShapeId << 32) ^ (uint)b.ShapeId;
             Paths64 r;
             if (!_nfpCache.TryGetValue(key, out r))
@@ -1573,19 +1573,22 @@ namespace Start.Nesting.CnsKernel
                 // orientation.
                 bool fits = (pc.W + spacing <= usableW && pc.H + spacing <= usableH) || (pc.H + spacing <= usableW && pc.W + spacing <= usableH);
                 if (fits) continue;
-                // An oversize piece gets a board of its own, grown to hold it plus two spacings
+                // Each copy of an oversize piece gets a board of its own, grown to hold it plus two spacings
                 // and two margins. A 1300×1300 piece on a 2440×1220 board with margin 10 and
                 // spacing 6 gets a 2440×1332 board.
-                var sh = new SheetResult
+                for (int c = pc.Placed; c < pc.Qty; c++)
                 {
-                    Sid = sol.Sheets.Count,
-                    BoardW = Math.Max(sheetW, pc.W + spacing * 2.0 + margin * 2.0),
-                    BoardH = Math.Max(sheetH, pc.H + spacing * 2.0 + margin * 2.0)
-                };
-                sh.Items.Add(new P { Pid = pc.Pid, Sid = sh.Sid, X = margin + spacing * 0.5, Y = margin + spacing * 0.5, W = pc.W, H = pc.H, Rot = 0 });
+                    var sh = new SheetResult
+                    {
+                        Sid = sol.Sheets.Count,
+                        BoardW = Math.Max(sheetW, pc.W + spacing * 2.0 + margin * 2.0),
+                        BoardH = Math.Max(sheetH, pc.H + spacing * 2.0 + margin * 2.0)
+                    };
+                    sh.Items.Add(new P { Pid = pc.Pid, Sid = sh.Sid, X = margin + spacing * 0.5, Y = margin + spacing * 0.5, W = pc.W, H = pc.H, Rot = 0 });
+                    sol.Sheets.Add(sh);
+                }
                 // The whole quantity is counted as placed.
                 pc.Placed += pc.Qty;
-                sol.Sheets.Add(sh);
             }
 
             int sheetNo = 0;
@@ -1896,6 +1899,7 @@ namespace Start.Nesting.CnsKernel
 
             Solution best = null;
             var stampCache = new Dictionary<string, Stamp>();
+            _nfpCache.Clear();
             // The wrapper passes on each grown solution and turns cancellation into the stop
             // signal for the sheet loop.
             Func<Solution, bool> boardCb = onSheet == null ? (Func<Solution, bool>)null : delegate(Solution s)
