@@ -966,7 +966,34 @@ namespace Start
                 FillGaps = source.FillGaps,
                 SequentialSheets = source.SequentialSheets,
                 OneSheetMaxFill = source.OneSheetMaxFill,
-                RunCount = source.RunCount
+                RunCount = source.RunCount,
+                OriginMode = source.OriginMode,
+                ObjectiveMode = source.ObjectiveMode,
+                NestingDirection = source.NestingDirection,
+                RepeatPreference = source.RepeatPreference,
+                LocalEngine = source.LocalEngine,
+                BestResultMode = source.BestResultMode,
+                MaximumIterations = source.MaximumIterations,
+                LocalMaximumIterations = source.LocalMaximumIterations,
+                RunDurationSeconds = source.RunDurationSeconds,
+                HighConsumption = source.HighConsumption,
+                FloatingMode = source.FloatingMode,
+                SheetGrainDirection = source.SheetGrainDirection,
+                ShearNestingGap = source.ShearNestingGap,
+                ShearNestingMode = source.ShearNestingMode,
+                ShearNestingSheetEdgeRepulse = source.ShearNestingSheetEdgeRepulse,
+                ReorganizeLongestPartNearOrigin = source.ReorganizeLongestPartNearOrigin,
+                ReorganizeBiggestPartNearOrigin = source.ReorganizeBiggestPartNearOrigin,
+                NoMixPreference = source.NoMixPreference,
+                NoSheetMixPreference = source.NoSheetMixPreference,
+                FillLastNestingStrategy = source.FillLastNestingStrategy,
+                StrictPrioritiesOnParts = source.StrictPrioritiesOnParts,
+                PriorityInterpenetration = source.PriorityInterpenetration,
+                PriorityInterpenetrationStrength = source.PriorityInterpenetrationStrength,
+                MoveObjects = source.MoveObjects,
+                OutputLog = source.OutputLog,
+                AddLegend = source.AddLegend,
+                LegendSuffix = source.LegendSuffix
             };
         }
 
@@ -1184,6 +1211,8 @@ namespace Start
             // After removal the same index points at the following result, or at the new last one
             // when the removed result was last.
             _results.RemoveAt(_resultIndex);
+            if (_appliedIndex == _resultIndex) _appliedIndex = -1;
+            else if (_appliedIndex > _resultIndex) _appliedIndex--;
             if (_results.Count == 0) { ButtonNestingResultClear_Click(sender, e); return; }
             ShowResultIndex(Math.Min(_resultIndex, _results.Count - 1));
         }
