@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Corel.Interop.VGCore;
 
@@ -198,12 +199,26 @@ namespace Start
                 if (d is Stream s) { using (var m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); } }
                 if (d is System.Drawing.Imaging.Metafile mf)
                 {
-                    using (var m = new MemoryStream()) { mf.Save(m, System.Drawing.Imaging.ImageFormat.Emf); return m.ToArray(); }
+                    IntPtr h = mf.GetHenhmetafile();
+                    try
+                    {
+                        uint n = GetEnhMetaFileBits(h, 0, null);
+                        byte[] buf = new byte[n];
+                        GetEnhMetaFileBits(h, n, buf);
+                        return buf;
+                    }
+                    finally { DeleteEnhMetaFile(h); }
                 }
             }
             catch { }
             return null;
         }
+
+        [DllImport("gdi32.dll")]
+        private static extern uint GetEnhMetaFileBits(IntPtr hemf, uint cbBuffer, byte[] lpbBuffer);
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteEnhMetaFile(IntPtr hemf);
 
         private static string WriteTemp(byte[] bytes, string ext)
         {
