@@ -27,6 +27,7 @@ namespace Start
         private readonly bool _nameOnly;                     // true=材质选择
         private readonly Action<string> _onPick;             // 选中回调，拿到材质名
         private bool _picked;
+        private int _loadSeq;
 
         private readonly List<NodeUi> _roots = new List<NodeUi>();
         private readonly List<Leaf> _allLeaves = new List<Leaf>();
@@ -357,8 +358,9 @@ namespace Start
             // table.
             BtnSave.IsEnabled = false;
 
+            int seq = ++_loadSeq;
             Task.Run(() => CloudClient.Get("/price/list", CloudSession.Token, 10000))
-                .ContinueWith(t => Dispatcher.BeginInvoke((Action)(() => ApplyLoaded(t))));
+                .ContinueWith(t => Dispatcher.BeginInvoke((Action)(() => { if (seq == _loadSeq) ApplyLoaded(t); })));
         }
 
         private void LoadLookupTargets()
