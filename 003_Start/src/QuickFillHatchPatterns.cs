@@ -58,10 +58,9 @@ namespace Start
         // 由 pat 文件参数建（解析加载器用此构造器），保留完整虚线序列。
         public HatchLineDef(double angle, double x0, double y0, double dx, double dy, double[] dashes)
         {
-            Angle = angle; OriginX = x0; OriginY = y0; DeltaX = dx; DeltaY = dy;
-            double rad = angle * Math.PI / 180.0;
-            Spacing = Math.Abs(-Math.Sin(rad) * dx + Math.Cos(rad) * dy);
-            Shift = Math.Cos(rad) * dx + Math.Sin(rad) * dy;
+            OriginX = x0; OriginY = y0;
+            SetBySpacing(angle, dy, dx);
+            Spacing = Math.Abs(dy);
             Dashes = (dashes != null && dashes.Length > 0) ? dashes : null;
             // Dash is taken only from a positive first entry, and Gap only from a negative second
             // entry. Otherwise each stays 0.
