@@ -1111,7 +1111,7 @@ namespace Start
                         CultureInfo.InvariantCulture, out sc) && sc > 0)
                     {
                         _scale = sc;
-                        if (ScaleBox != null) ScaleBox.Text = d["scale"];
+                        if (ScaleBox != null) ScaleBox.Text = sc.ToString(CultureInfo.CurrentCulture);
                     }
                     if (d.ContainsKey("border"))
                     {
