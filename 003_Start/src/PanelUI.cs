@@ -113,7 +113,7 @@ namespace Start
 
     public class PanelQuickOps : QuickOpsPanel
     {
-        public PanelQuickOps(object app) : base(app) { }
+        public PanelQuickOps(object app) : base(app, QuickOpsMode.None) { }
     }
 
     public class PanelClosePath : ClosePathPanel

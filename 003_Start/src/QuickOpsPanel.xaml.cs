@@ -51,6 +51,7 @@ namespace Start
         public static string PendingAction = null;
         private bool _themeDisposed;
         private bool _actionHooked;
+        private readonly HashSet<Button> _rightHooked = new HashSet<Button>();
         public QuickOpsPanel(object app)
         {
             InitializeComponent();
@@ -77,8 +78,8 @@ namespace Start
         }
         private void ApplyMode(QuickOpsMode mode)
         {
-            // With None, nothing is hidden, seeded or loaded, and _modeTag keeps "quick_ops".
-            if (mode == QuickOpsMode.None) return;
+            // With None, nothing is hidden or seeded, _modeTag keeps "quick_ops", and saved quick buttons are loaded.
+            if (mode == QuickOpsMode.None) { LoadQuickPrefs(); return; }
             try
             {
                 SecBitmap.Visibility = mode == QuickOpsMode.Bitmap ? Visibility.Visible : Visibility.Collapsed;
@@ -323,7 +324,7 @@ namespace Start
                 {
                     DependencyObject c = VisualTreeHelper.GetChild(o, i);
                     Button b = c as Button;
-                    if (b != null && (b.Content as string) == content)
+                    if (b != null && (b.Content as string) == content && _rightHooked.Add(b))
                     {
                         // Marking the preview event handled also marks the paired bubbling
                         // MouseRightButtonUp as handled. A quick-strip button with matching text
