@@ -146,7 +146,8 @@ namespace Start
                 catch
                 {
                     // Fallback: try ungroup
-                    try { sel.Ungroup(); } catch { }
+                    try { sel.Ungroup(); Sel().ConvertToCurves(); }
+                    catch (Exception ex) { Log("ConvertToCurves : " + ex.Message); }
                 }
             });
         }
