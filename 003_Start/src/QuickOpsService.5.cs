@@ -46,7 +46,7 @@ namespace Start
                     dynamic shp = sel[i];
                     // There is no per-shape catch here, so one exception ends the loop for the
                     // remaining selected shapes.
-                    shp.PowerClip.ExtractShapes();
+                    if (shp.PowerClip != null) shp.PowerClip.ExtractShapes();
                 }
             });
         }
