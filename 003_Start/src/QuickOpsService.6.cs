@@ -138,8 +138,8 @@ namespace Start
                 {
                     double l,b,r,t;
                     GetBBox((dynamic)shapes[i], out l,out b,out r,out t);
-                    // Temporary rectangles built from the boxes are what ShapesConnected compares
-                    // in intersect-only mode.
+                    // Temporary rectangles are built from the boxes; intersect-only mode compares
+                    // the shapes themselves.
                     bb[i] = new double[]{l,b,r,t}; dcs[i]=doc.ActiveLayer.CreateRectangle(l,t,r,b);
                     if (onTick!=null) onTick();
                 }
@@ -152,7 +152,7 @@ namespace Start
                 else if (intersectOnly)
                 {
                     var pairs = BuildOverlapPairs(bbList, tol);
-                    foreach (var (fi,fj) in pairs) { if (ShapesConnected(dcs[fi], dcs[fj])) union(fi,fj); if (onTick!=null) onTick(); }
+                    foreach (var (fi,fj) in pairs) { if (ShapesConnected(shapes[fi], shapes[fj])) union(fi,fj); if (onTick!=null) onTick(); }
                 }
                 else
                 {
@@ -222,6 +222,9 @@ namespace Start
                         if (pk == i) continue;
                         if (!(l >= bb[pk][0] - tol && r <= bb[pk][2] + tol &&
                               b >= bb[pk][1] - tol && t <= bb[pk][3] + tol)) continue;
+                        // Boxes that contain each other within tol: only the higher index joins the lower.
+                        if (pk > i && bb[pk][0] >= l - tol && bb[pk][2] <= r + tol &&
+                            bb[pk][1] >= b - tol && bb[pk][3] <= t + tol) continue;
                         double area = (bb[pk][2]-bb[pk][0]) * (bb[pk][3]-bb[pk][1]);
                         // Each shape joins the smallest box that contains it within tol. Strict <
                         // keeps the lowest index when areas tie.
