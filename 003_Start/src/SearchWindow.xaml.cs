@@ -31,6 +31,7 @@ namespace Start
             ApplyTheme();
             _theme.ThemeChanged += ApplyTheme;
             Closed += SearchWindow_Closed;
+            FunctionList.PreviewMouseLeftButtonDown += FunctionList_PreviewMouseLeftButtonDown;
             LoadFunctions();
             // 以宿主进程的主窗体为 Owner，使本窗口始终显示在主窗体之上。
             try
@@ -154,6 +155,14 @@ namespace Start
                 FunctionList.SelectedIndex = -1;
                 RunItem(tag, isClick: true);
             }
+        }
+
+        private void FunctionList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            // The second click of a double-click on an item must not select it again, or it would
+            // run twice. Clicks on the scroll bar pass.
+            if (e.ClickCount > 1 && ItemsControl.ContainerFromElement(FunctionList, e.OriginalSource as DependencyObject) != null)
+                e.Handled = true;
         }
 
         private void FunctionList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
