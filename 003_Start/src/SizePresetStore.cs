@@ -22,10 +22,12 @@ namespace Start
     public static class SizePresetStore
     {
         private static string FilePath { get { return Path.Combine(FavoritesStore.Dir, "size_presets.txt"); } }
+        private static bool _loadFailed;
 
         public static List<SizePreset> Load()
         {
             var list = new List<SizePreset>();
+            _loadFailed = false;
             // A missing file gives an empty list. An exception keeps the presets read so far.
             try
             {
@@ -42,7 +44,7 @@ namespace Start
                     list.Add(new SizePreset(w, h, note));
                 }
             }
-            catch { }
+            catch { _loadFailed = true; }
             return list;
         }
 
@@ -60,6 +62,8 @@ namespace Start
                 sb.Append(Escape(s.Note)).Append('\n');
             }
             // Unlike the other stores, exceptions here reach the caller.
+            if (_loadFailed && File.Exists(FilePath))
+                throw new IOException("The preset file could not be read, so it is not overwritten.");
             File.WriteAllText(FilePath, sb.ToString(), Encoding.UTF8);
         }
 
