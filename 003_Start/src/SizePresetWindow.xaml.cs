@@ -59,9 +59,9 @@ namespace Start
             note = TxtNote.Text.Trim();
             // The invariant culture is tried first, then the current culture. "1.5" therefore
             // parses under any culture.
-            bool okW = double.TryParse(TxtW.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out w)
+            bool okW = double.TryParse(TxtW.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out w)
                     || double.TryParse(TxtW.Text.Trim(), out w);
-            bool okH = double.TryParse(TxtH.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out h)
+            bool okH = double.TryParse(TxtH.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out h)
                     || double.TryParse(TxtH.Text.Trim(), out h);
             return okW && okH;
         }
