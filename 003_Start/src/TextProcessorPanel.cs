@@ -96,6 +96,8 @@ namespace Start
                 // Static entries outlive the panel, so a reloaded panel only rebinds the list.
                 if (_allEntries != null)
                     RefreshFontList();
+                if (_scanBusy && _scanTimer != null)
+                    _scanTimer.Start();
             };
 
             // 搜索防抖：快速输入时不频繁刷新
@@ -1004,8 +1006,13 @@ namespace Start
                 nameSource = _allEntries.Select(x => x.Name);
             else if (_fontListSet != null && _fontListSet.Count > 0)
                 nameSource = _fontListSet;
-            else
+            else if (_allEntries != null)
                 nameSource = _allEntries.Select(x => x.Name);
+            else
+            {
+                Hint("字体枚举未完成，请稍后再试。");
+                return;
+            }
 
             List<string> cands;
             // With profile data a candidate needs both CJK and Latin glyphs; without it only the
@@ -1188,6 +1195,7 @@ namespace Start
                 .Select(e => e.Name).ToList();
             // From here the random font button draws from this verified list first.
             _fontsVerified = true;
+            LoadFavorites();
             RefreshFontList();
         }
 
