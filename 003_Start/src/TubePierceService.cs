@@ -242,7 +242,9 @@ namespace Start
                 try { d.Closed = sp.Closed; } catch { d.Closed = false; }
                 // Adds a straight closing segment only when CorelDRAW gave fewer segments than
                 // nodes. Otherwise the last node would have no segment back to node 0.
-                if (d.Closed && d.NodeP.Count >= 2 && d.Segs.Count < d.NodeP.Count) AddClosingLine(d);
+                int cdrSegs = 0;
+                try { cdrSegs = sp.Segments.Count; } catch { cdrSegs = d.Segs.Count; }
+                if (d.Closed && d.NodeP.Count >= 2 && cdrSegs < d.NodeP.Count) AddClosingLine(d);
                 result.Add(d);
             }
             return result;
@@ -441,12 +443,12 @@ namespace Start
                 if ((int)f[2] == (int)last[2] && f[0] <= 1e-6 && last[1] >= d.Len - 1e-6)
                 {
                     // The merged hole runs from last[0] across the seam to f[1], and is stored as
-                    // starting at 0 with the combined length. Example: Len=100, last=[90,100],
-                    // first=[0,5] gives {0, 15}.
-                    double contEnd = d.Len - last[0] + f[1];
+                    // starting at last[0] and ending past Len by f[1]. Example: Len=100,
+                    // last=[90,100], first=[0,5] gives {90, 105}.
+                    double contEnd = d.Len + f[1];
                     merged.RemoveAt(merged.Count - 1);
                     merged.RemoveAt(0);
-                    merged.Insert(0, new[] { 0.0, contEnd, f[2] });
+                    merged.Add(new[] { last[0], contEnd, f[2] });
                 }
             }
             return merged;
@@ -688,7 +690,15 @@ namespace Start
             {
                 var cv = _doc.CreateCurve();
                 bool any = false;
-                foreach (var hh in holes)
+                // A hole ending past the contour length wraps across the seam and is drawn at
+                // both strip ends.
+                var pieces = new List<double[]>();
+                foreach (var h0 in holes)
+                {
+                    if (h0[1] > d.Len + 1e-9) { pieces.Add(new[] { h0[0], d.Len, h0[2] }); pieces.Add(new[] { 0.0, h0[1] - d.Len, h0[2] }); }
+                    else pieces.Add(h0);
+                }
+                foreach (var hh in pieces)
                 {
                     double s0 = hh[0], s1 = hh[1];
                     double w = s1 - s0;
@@ -747,7 +757,7 @@ namespace Start
                     try { sp.Outline.Color = _app.CreateRGBColor(214, 32, 32); sp.Outline.Width = _pen; } catch { }
                     sp.Name = "穿管孔";
                     // All holes of this strip share one curve, so its subpath count is the number
-                    // of holes added.
+                    // of hole pieces added.
                     holeCount += CountSubPaths(cv);
                 }
             }
