@@ -252,7 +252,7 @@ namespace Start
             double v;
             // Invariant culture is tried first, then the current culture; empty or unparsable text
             // gives null.
-            if (double.TryParse(box.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             if (double.TryParse(box.Text.Trim(), out v)) return v;
             return null;
         }
@@ -407,7 +407,7 @@ namespace Start
 
         private void Zoom_Click(object sender, RoutedEventArgs e)
         {
-            double f = double.Parse((string)((Button)sender).Tag);
+            double f = double.Parse((string)((Button)sender).Tag, CultureInfo.InvariantCulture);
             double pct = (f - 1.0) * 100.0;   // 1.25 → +25%，0.8 → -20%
             Run(() => _svc.Scale(pct, pct, _anchor));
         }
@@ -415,7 +415,7 @@ namespace Start
         private void Zoom_RightClick(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
-            double f = double.Parse((string)((Button)sender).Tag);
+            double f = double.Parse((string)((Button)sender).Tag, CultureInfo.InvariantCulture);
             // Undoes the left-click factor: after ×1.25, (1/1.25 − 1)×100 = −20% returns to the
             // start size, and ×2 is undone by −50%.
             double pct = (1.0 / f - 1.0) * 100.0;
