@@ -217,6 +217,7 @@ namespace Start
                 {
                     double w = s.SizeWidth, h = s.SizeHeight;
                     if (w <= 0 || h <= 0) continue;
+                    if (w * fx <= 0 || h * fh <= 0) continue;
                     ApplySize(s, w, h, w * fx, h * fh, anchor);
                 }
             });
@@ -235,6 +236,7 @@ namespace Start
                 {
                     double w = s.SizeWidth, h = s.SizeHeight;
                     if (w <= 0 || h <= 0) continue;
+                    if (w + dw <= 0 || h + dh <= 0) continue;
                     ApplySize(s, w, h, w + dw, h + dh, anchor);
                 }
             });
@@ -266,7 +268,9 @@ namespace Start
                 {
                     double w = s.SizeWidth, h = s.SizeHeight;
                     if (w <= 0 || h <= 0) continue;
-                    ApplySize(s, w, h, R(w), R(h), anchor);
+                    double nw = R(w), nh = R(h);
+                    if (nw <= 0 || nh <= 0) continue;
+                    ApplySize(s, w, h, nw, nh, anchor);
                 }
             });
         }
