@@ -282,6 +282,7 @@ namespace Start
             // The phase keeps advancing for every button, but only enabled filled buttons repaint
             // on each tick.
             _timer.Tick += (s, e) => { _phase = (_phase + 0.018) % 1.0; if (!_ghost && IsEnabled) InvalidateVisual(); };
+            IsEnabledChanged += (s, e) => InvalidateVisual();
 
             // A filled button is repainted once on load so it shows its gradient before the first
             // tick.
