@@ -1616,8 +1616,10 @@ namespace Start
                     if (items.Count == 0) { empty.Add(f.Name); continue; }
 
                     // Folder and file names are the account name plus "_phone" when a phone is
-                    // present, with invalid path characters replaced.
-                    string safe = SafeFileName(f.Name + (string.IsNullOrEmpty(f.Phone) ? "" : "_" + f.Phone));
+                    // present, plus "_attribute" when the account appears under several
+                    // attributes, with invalid path characters replaced.
+                    string safe = SafeFileName(f.Name + (string.IsNullOrEmpty(f.Phone) ? "" : "_" + f.Phone)
+                        + (_data.Count(x => x.Id == f.Id) > 1 ? "_" + (string.IsNullOrEmpty(f.AttrName) ? f.Attr : f.AttrName) : ""));
                     string dir = Path.Combine(root, safe);
                     Directory.CreateDirectory(dir);
                     string path = Path.Combine(dir, safe + "_报价表.xls");
