@@ -386,7 +386,7 @@ namespace StartCloudAgent
                 try
                 {
                     HttpWebResponse eres = wex.Response as HttpWebResponse;
-                    if (eres != null) status = (int)eres.StatusCode;
+                    if (eres != null) { status = (int)eres.StatusCode; eres.Close(); }
                 }
                 catch { status = -1; }
             }
