@@ -19,7 +19,9 @@ namespace Start
         {
             try
             {
-                var all = ReadAll(false);
+                // A file that exists but cannot be read throws here, so the save is skipped
+                // rather than rewriting the file without the other panels.
+                var all = ReadAll(true);
                 var sb = new StringBuilder();
                 foreach (var kvp in kv) sb.Append(kvp.Key).Append('=').Append(kvp.Value).Append('\n');
                 // Replaces this panel's whole section, so keys not in kv are lost. An empty kv
