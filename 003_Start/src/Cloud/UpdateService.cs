@@ -371,7 +371,12 @@ namespace Start.Cloud
                     last = ex;
                     // Stops after the fifth attempt, or at once on an error judged permanent.
                     if (attempt >= 5 || !IsRetryable(ex)) break;
-                    Thread.Sleep(RetryDelayMs(ex, attempt));
+                    int delay = RetryDelayMs(ex, attempt);
+                    // An error response is closed before the next attempt, so it no longer holds
+                    // a connection to the host.
+                    WebException wex = ex as WebException;
+                    if (wex != null && wex.Response != null) wex.Response.Close();
+                    Thread.Sleep(delay);
                 }
             }
 
