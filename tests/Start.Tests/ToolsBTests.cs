@@ -281,6 +281,16 @@ namespace Start.Tests
             bmp.RotationAngle = 30;
             var ex = Assert.Throws<TargetInvocationException>(() => svc.GetMethod("ApplyToDocument").Invoke(null, new[] { _app, _doc, bmp, result, opt, false, 0.01 }));
             Assert.StartsWith("位图被旋转", ex.InnerException.Message);
+
+            // a dot inside the ring's dropped hole stays solid: one filled outline, no hole cut for the dot
+            traced.Delete(); _doc.ClearSelection();
+            for (int i = 0; i < 4; i++)   // white ground, black ring, white hole, black dot
+                Rect(10 * i, 10 * i, 80 - 20 * i, 80 - 20 * i).Fill.ApplyUniformFill(i % 2 == 0 ? _app.CreateRGBColor(255, 255, 255) : _app.CreateRGBColor(0, 0, 0));
+            bmp = _doc.SelectionRange.Group().ConvertToBitmapEx(cdrImageType.cdrRGBColorImage, false, false, 254);
+            enc = svc.GetMethod("EncodeFromShape", new[] { typeof(object) }).Invoke(null, new object[] { bmp });
+            result = svc.GetMethod("Analyze").Invoke(null, new[] { enc, opt });
+            svc.GetMethod("ApplyToDocument").Invoke(null, new[] { _app, _doc, bmp, result, opt, false, 0.01 });
+            Assert.Equal(1, _doc.ActiveLayer.Shapes.Cast<Shape>().Single(s => s.Name == "轮廓描摹").Curve.SubPaths.Count);
         }
 
         [Fact]
