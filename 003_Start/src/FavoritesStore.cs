@@ -43,20 +43,22 @@ namespace Start
             }
         }
         private static string FilePath { get { return Path.Combine(Dir, "favorites.txt"); } }
+        private static bool _loadFailed;
 
         /// <summary>读取分组；文件不存在则返回一个空的"常用功能"默认组。</summary>
         public static List<FavGroup> Load()
         {
             List<FavGroup> groups;
-            // Any read or parse failure falls back to an empty list, so a damaged file only loses
-            // its groups and never stops loading.
+            // Any read or parse failure falls back to an empty list and never stops loading. Save
+            // then leaves the file as it is, so its groups are not lost.
+            _loadFailed = false;
             try
             {
                 groups = File.Exists(FilePath)
                     ? Parse(File.ReadAllText(FilePath, Encoding.UTF8))
                     : new List<FavGroup>();
             }
-            catch { groups = new List<FavGroup>(); }
+            catch { groups = new List<FavGroup>(); _loadFailed = true; }
 
             // The result always contains the default group. It is put first only when missing; an
             // existing one keeps its position.
@@ -69,6 +71,7 @@ namespace Start
         {
             // Write failures are swallowed, and the caller gets no sign that the file was not
             // written.
+            if (_loadFailed && File.Exists(FilePath)) return;
             try { File.WriteAllText(FilePath, Serialize(groups), Encoding.UTF8); }
             catch { }
         }
