@@ -169,7 +169,7 @@ namespace Start
             double v;
             // Invariant culture makes the dot the decimal separator whatever the system locale.
             // Unparsable text yields the fallback, e.g. an empty box gives 0.2.
-            if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             return fallback;
         }
 
