@@ -232,6 +232,14 @@ namespace Demo
             Assert.Equal(80, again[0].H);
             Assert.Equal("门头|灯箱\n第二行 C:\\pic", again[0].Note);
             Assert.Equal("", again[1].Note);
+
+            // a file that is locked when loaded is not overwritten by the next save
+            List<SizePreset> partial;
+            using (new FileStream(Path.Combine(FavoritesStore.Dir, "size_presets.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                partial = SizePresetStore.Load();
+            partial.Add(new SizePreset(100, 50, null));
+            Assert.Throws<IOException>(() => SizePresetStore.Save(partial));
+            Assert.Equal(2, SizePresetStore.Load().Count);
         });
     }
 }
