@@ -210,5 +210,17 @@ namespace Start.Tests
             Assert.True(res.Canceled);
             Assert.True(res.PlacedInstances > 0 && res.PlacedInstances < 8);
         }
+
+        [Fact]
+        public void PresetRenamedToAnotherPresetsName_KeepsThatPresetsValues()
+        {
+            var presets = new NestPresetStore();
+            presets.Set("Distance", "1");
+            presets.AddProfile("B");
+            presets.Set("Distance", "2");
+            Assert.False(presets.RenameProfile(1, presets.Names[0].ToUpper()));
+            presets.SelectedIndex = 0;
+            Assert.Equal("1", presets.Get("Distance", ""));
+        }
     }
 }
