@@ -117,6 +117,19 @@ namespace Start.Tests
         }
 
         [Fact]
+        public void Uniform_size_leaves_a_shape_that_would_shrink_to_nothing()
+        {
+            var a = Rect(0, 0, 0.6, 5);
+            var svc = new UniformSizeService(_app);
+            svc.Adjust(-1, 0, new Anchor(0, 0));
+            Near(0.6, a.SizeWidth); Near(0, a.LeftX);
+            svc.Round(SizeRoundMode.Floor, new Anchor(0, 0));
+            Near(0.6, a.SizeWidth); Near(0, a.LeftX);
+            svc.Scale(-150, 0, new Anchor(0, 0));
+            Near(0.6, a.SizeWidth); Near(0, a.LeftX);
+        }
+
+        [Fact]
         public void Uniform_size_needs_a_selection()
         {
             var ex = Assert.Throws<InvalidOperationException>(() => new UniformSizeService(_app).Scale(10, 10, Anchor.Center));
