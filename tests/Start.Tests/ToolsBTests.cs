@@ -194,6 +194,23 @@ namespace Start.Tests
         }
 
         [Fact]
+        public void QuickOps_rectangle_grouping_puts_two_equal_boxes_in_one_group()
+        {
+            Rect(0, 0, 10, 10); Rect(0, 0, 10, 10);
+            var r = new QuickOpsService(_app).GroupByBBox(0);
+            Assert.Equal(new[] { 1, 2 }, new[] { r.Groups, r.Objects });
+            Assert.Equal(1, _doc.ActiveLayer.Shapes.Count);
+        }
+
+        [Fact]
+        public void QuickOps_intersect_grouping_leaves_shapes_whose_boxes_overlap_but_outlines_do_not()
+        {
+            Line(0, 0, 10, 10);
+            Rect(8, 0, 2, 2);                            // in the line's box, clear of the line
+            Assert.Equal(0, new QuickOpsService(_app).GroupByIntersect().Groups);
+        }
+
+        [Fact]
         public void QuickOps_PowerClip_extracts_the_contents_and_clearing_leaves_them_with_a_curve_of_the_frame()
         {
             var frame = Rect(0, 0, 20, 10);
