@@ -232,6 +232,16 @@ namespace Start.Tests
         }
 
         [Fact]
+        public void QuickOps_PowerClip_extract_passes_over_a_selected_shape_without_contents()
+        {
+            Rect(30, 0, 5, 5);
+            var frame = Rect(0, 0, 20, 10);
+            _app.CreateShapeRangeFromArray(Rect(5, 2, 4, 4, false)).AddToPowerClip(frame);
+            new QuickOpsService(_app).ExtractPowerClip();
+            Assert.Null(frame.PowerClip);
+        }
+
+        [Fact]
         public void QuickOps_RemoveEffects_deletes_a_contour()
         {
             var s = Rect(0, 0, 10, 10);
