@@ -362,6 +362,33 @@ namespace Start.Tests
         }
 
         [Fact]
+        public void TubePierce_adds_no_second_closing_line_to_an_outline_with_a_zero_length_segment()
+        {
+            var c = _app.CreateCurve(_doc);
+            var sp = c.CreateSubPath(0, 0);
+            sp.AppendLineSegment(40, 0); sp.AppendLineSegment(40, 0); sp.AppendLineSegment(40, 20); sp.AppendLineSegment(0, 20);
+            sp.Closed = true;
+            var outline = _doc.ActiveLayer.CreateCurve(c);
+            new TubePierceService(_app).Execute(new List<Shape> { outline }, new List<Shape> { Rect(15, 15, 5, 10, false) }, new TubePierceOptions { ThicknessMm = 10 });
+            var strips = _doc.ActivePage.Layers.Find("字体穿管_展开").Shapes.Cast<Shape>().Where(s => s.Name == "穿管展开条");
+            Assert.Equal(120, strips.Sum(s => s.SizeWidth), 3);
+        }
+
+        [Fact]
+        public void TubePierce_draws_a_hole_across_the_start_node_at_both_strip_ends()
+        {
+            var outline = Rect(0, 0, 40, 20, false);      // starts at (0, 0)
+            var tube = Rect(-2, -2, 6, 4, false);         // holds 0–4 and 118–120 of the 120 mm outline
+            new TubePierceService(_app).Execute(new List<Shape> { outline }, new List<Shape> { tube }, new TubePierceOptions { ThicknessMm = 10 });
+            var layer = _doc.ActivePage.Layers.Find("字体穿管_展开").Shapes.Cast<Shape>().ToList();
+            var strip = layer.Single(s => s.Name == "穿管展开条");
+            var holes = layer.Single(s => s.Name == "穿管孔");
+            Assert.Equal(2, holes.Curve.SubPaths.Count);
+            Assert.Equal(strip.LeftX, holes.LeftX, 3);
+            Assert.Equal(strip.RightX, holes.RightX, 3);
+        }
+
+        [Fact]
         public void TextProcessor_changes_case_punctuation_and_alignment_of_selected_text()
         {
             var a = _doc.ActiveLayer.CreateArtisticText(0, 0, "hello world, 3.5 mm.");
