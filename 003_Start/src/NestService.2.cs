@@ -122,8 +122,8 @@ namespace Start
                             // If conversion leaves no pieces, the converted shape is removed and
                             // the part fails.
                             if (flatPieces.Count == 0) { try { shape.Delete(); } catch { } failed++; continue; }
-                            double wMm = doc.ToUnits(part.Width, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
-                            double hMm = doc.ToUnits(part.Height, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
+                            double wDoc = doc.ToUnits(part.Width, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
+                            double hDoc = doc.ToUnits(part.Height, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
                             double wantLeft = doc.ToUnits(part.OriginX, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
                             double wantBottom = doc.ToUnits(part.OriginY, Corel.Interop.VGCore.cdrUnit.cdrMillimeter);
                             int bestIdx = -1; double bestScore = double.MaxValue; double bw = 0; double bh = 0;
@@ -139,7 +139,7 @@ namespace Start
                                     // Position error counts four times as much as size error. A
                                     // piece 1 off in both left and bottom, with an exact size,
                                     // scores (1+1)*4 = 8. All values here are in document units.
-                                    double score = (Math.Abs(fL - wantLeft) + Math.Abs(fB - wantBottom)) * 4.0 + Math.Abs(fw - wMm) + Math.Abs(fh - hMm);
+                                    double score = (Math.Abs(fL - wantLeft) + Math.Abs(fB - wantBottom)) * 4.0 + Math.Abs(fw - wDoc) + Math.Abs(fh - hDoc);
                                     if (score < bestScore) { bestScore = score; bestIdx = fp; bw = fw; bh = fh; }
                                 }
                                 catch { }
@@ -147,12 +147,12 @@ namespace Start
                             // Each tolerance is the larger of 1.5 mm in document units and 12% of
                             // the part size. In a millimetre document, a 100-wide part allows 12
                             // and a 10-wide part allows 1.5 rather than 1.2.
-                            double wTol = Math.Max(doc.ToUnits(1.5, Corel.Interop.VGCore.cdrUnit.cdrMillimeter), wMm * 0.12); double hTol = Math.Max(doc.ToUnits(1.5, Corel.Interop.VGCore.cdrUnit.cdrMillimeter), hMm * 0.12);
+                            double wTol = Math.Max(doc.ToUnits(1.5, Corel.Interop.VGCore.cdrUnit.cdrMillimeter), wDoc * 0.12); double hTol = Math.Max(doc.ToUnits(1.5, Corel.Interop.VGCore.cdrUnit.cdrMillimeter), hDoc * 0.12);
                             // If no piece could be measured, or the best one is the wrong size,
                             // every piece and the converted copy are deleted and the part counts
                             // as failed. The reference check keeps the source shape from ever
                             // being deleted.
-                            if (bestIdx < 0 || Math.Abs(bw - wMm) > wTol || Math.Abs(bh - hMm) > hTol)
+                            if (bestIdx < 0 || Math.Abs(bw - wDoc) > wTol || Math.Abs(bh - hDoc) > hTol)
                             {
                                 for (int fp = 0; fp < flatPieces.Count; fp++) { try { ((dynamic)flatPieces[fp]).Delete(); } catch { } }
                                 try { if (!object.ReferenceEquals(shape, src)) shape.Delete(); } catch { }

@@ -79,7 +79,7 @@ namespace Start
             });
             return count;
         }
-        private void AddOverlapPair(int a, int z, ref od b)
+        private void AddOverlapPair(int a, int z, ref OverlapPairState b)
         {
             // A shape is never paired with itself.
             if (a == z) return;
@@ -91,7 +91,7 @@ namespace Start
                             b.bb[hi][0], b.bb[hi][1], b.bb[hi][2], b.bb[hi][3], b.tol)) return;
             b.pairs.Add((lo, hi));
         }
-        private struct od
+        private struct OverlapPairState
         {
             public HashSet<(int, int)> seen;
             public double[][] bb;

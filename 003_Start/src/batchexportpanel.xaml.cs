@@ -264,7 +264,7 @@ namespace Start
 
         private void DoExport(bool preview)
         {
-            var __sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 double res = 230;
@@ -336,7 +336,7 @@ namespace Start
                 SetBusy(false);
                 MessageBox.Show("导出失败: " + ex.Message);
             }
-            finally { try { UiRuntime.OperationCompleted(this, "批量导出", __sw.ElapsedMilliseconds, true); } catch { } }
+            finally { try { UiRuntime.OperationCompleted(this, "批量导出", sw.ElapsedMilliseconds, true); } catch { } }
         }
 
         private void ShowAutoCloseTip(string text)
@@ -618,7 +618,7 @@ namespace Start
                     // window. On a 1920x1040 area it lands at (817, 464).
                     f.Left = wa.Left + (wa.Width - f.Width) / 2; f.Top = wa.Top + (wa.Height - f.Height) / 2;
 
-                    f.Paint += (s, e) => { using (var pen = new System.Drawing.Pen(_border, 1f)) e.Graphics.DrawRectangle(pen, 0, 0, (int)(f.Width - 1), (int)(f.Height - 1)); };
+                    f.Paint += (s, e) => { using (var pen = new System.Drawing.Pen(_border, 1f)) e.Graphics.DrawRectangle(pen, 0, 0, f.Width - 1, f.Height - 1); };
 
                     _spinner = new OrbitSparkSpinner { Left = 16, Top = 20, Width = 32, Height = 32, DotColor = _accent };
                     _tb = new System.Windows.Forms.Label
