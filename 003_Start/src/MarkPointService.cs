@@ -15,14 +15,14 @@ namespace Start
         // 毫米 → 文档单位（按文档实际单位换算）
         private static double ToDoc(dynamic app, double mm)
         {
-            // The third argument selects millimetres as the source unit, so every option value
+            // The second argument selects millimetres as the source unit, so every option value
             // below is read as millimetres and returned in the document's own unit.
             return (double)app.ActiveDocument.ToUnits(mm, 3); // cdrMillimeter = 3
         }
 
         private static Color Rgb(dynamic app, System.Drawing.Color c)
         {
-            return (Color)app.CreateRGBColor((byte)c.R, (byte)c.G, (byte)c.B);
+            return (Color)app.CreateRGBColor(c.R, c.G, c.B);
         }
 
         // 按名在当前页查找图层

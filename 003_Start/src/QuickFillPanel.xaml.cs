@@ -801,7 +801,7 @@ namespace Start
             // 兜底：ScreenToDocument
             if (!converted)
             {
-                try { cwin.ScreenToDocument((int)pt.X, (int)pt.Y, out dx, out dy); }
+                try { cwin.ScreenToDocument(pt.X, pt.Y, out dx, out dy); }
                 catch (Exception cex)
                 {
                     LogD("坐标转换异常：" + cex.Message);

@@ -687,7 +687,7 @@ namespace Start.Nesting.CnsKernel
         }
 
         // ---------- 双"Path64" Minkowski和 (标准CCW算法) ----------
-        private static long Cross64(Point64 o, Point64 a, Point64 b) { return (long)(a.X - o.X) * (b.Y - o.Y) - (long)(a.Y - o.Y) * (b.X - o.X); }
+        private static long Cross64(Point64 o, Point64 a, Point64 b) { return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X); }
 
         // 凸多边形Minkowski和：A、B均统一为CCW，边角度合并法产出A⊕B的CCW凸多边形。
         private static Path64 MinkowskiConvex64(Path64 a, Path64 b)
