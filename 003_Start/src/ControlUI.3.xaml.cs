@@ -846,7 +846,7 @@ namespace Start
             {
                 var src = PresentationSource.FromVisual(this) as HwndSource;
                 if (src != null && src.Handle != IntPtr.Zero)
-                    RedrawWindow(src.Handle, IntPtr.Zero, IntPtr.Zero, 0x0181); // RDW_INVALIDATE | RDW_ALLCHILDREN | RDW_UPDATENOW
+                    RedrawWindow(src.Handle, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_ALLCHILDREN | RDW_UPDATENOW);
             }
             catch { }
         }

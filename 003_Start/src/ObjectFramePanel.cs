@@ -9,10 +9,7 @@ namespace Start
 {
     public partial class ObjectFramePanel
     {
-        /// <summary>
-        /// Holds the same hook id that InstallPickHook passes to SetWindowsHookEx as the literal
-        /// 14.
-        /// </summary>
+        /// <summary>The low-level mouse hook id that InstallPickHook passes to SetWindowsHookEx.</summary>
         private const int WH_MOUSE_LL = 14;
         /// <summary>
         /// Maps quick-action tags to docker GUID strings. RunQuickAction uses this table only as
@@ -351,8 +348,8 @@ namespace Start
         {
             try
             {
-                this.OutlineSwatch.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)this._outline.R, (byte)this._outline.G, (byte)this._outline.B));
-                this.FillSwatch.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)this._fill.R, (byte)this._fill.G, (byte)this._fill.B));
+                this.OutlineSwatch.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(this._outline.R, this._outline.G, this._outline.B));
+                this.FillSwatch.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(this._fill.R, this._fill.G, this._fill.B));
                 SetSwatchMark(this.OutlineSwatch, this._outlineNo);
                 SetSwatchMark(this.FillSwatch, this._fillNo);
             }
@@ -1226,7 +1223,7 @@ namespace Start
                 if (ObjectFramePanel._mouseHook == IntPtr.Zero)
                 {
                     ObjectFramePanel._mouseHookProc = new MouseHookProc(ObjectFramePanel.MouseHookCallback);
-                    ObjectFramePanel._mouseHook = SetWindowsHookEx(14, ObjectFramePanel._mouseHookProc, GetModuleHandle(null), 0U);
+                    ObjectFramePanel._mouseHook = SetWindowsHookEx(WH_MOUSE_LL, ObjectFramePanel._mouseHookProc, GetModuleHandle(null), 0U);
                     Log("取色钩子安装: hook=" + ObjectFramePanel._mouseHook.ToString());
                 }
             }

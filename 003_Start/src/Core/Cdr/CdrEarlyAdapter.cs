@@ -214,14 +214,14 @@ namespace Start.Core.Cdr
                 int type = (int)s.Fill.Type;
                 // Type code 1 is read as uniform and 0 as none. Every other code maps to Other
                 // with no colour. The uniform colour is read through its CMYK components.
-                if (type == 1) // cdrUniformFill
+                if (type == (int)cdrFillType.cdrUniformFill)
                 {
                     info.Kind = CdrFillKind.Uniform;
                     dynamic uc = s.Fill.UniformColor;
                     int c = (int)uc.CMYKC; int m = (int)uc.CMYKM; int y = (int)uc.CMYKY;
                     info.Color = CdrColor.FromCmyk(c, m, y, (int)uc.CMYKK);
                 }
-                else if (type != 0) // any fill other than none
+                else if (type != (int)cdrFillType.cdrNoFill) // any fill other than none
                 {
                     info.Kind = CdrFillKind.Other;
                 }
