@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Start.Tests
 {
-    /// <summary>The tools of the tools-a issue, run on the CorelDRAW stand-in (millimetre documents).</summary>
+    /// <summary>The align/distribute, uniform-size, select-same, dimension, advanced-props, object-frame, mark-point and spray-colour tools, run on the CorelDRAW stand-in (millimetre documents).</summary>
     public class ToolsATests
     {
         readonly Application _app = new Application();
