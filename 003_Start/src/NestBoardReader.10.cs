@@ -1,6 +1,0 @@
-namespace Start
-{
-    internal static partial class NestBoardReader
-    {
-    }
-}
