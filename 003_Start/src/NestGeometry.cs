@@ -290,8 +290,8 @@ namespace Start
             Clipper64 clipper = new Clipper64();
             clipper.AddSubject(subject);
             Paths64 union = new Paths64();
-            // NonZero merges overlapping rings whatever their winding. A failed Execute returns an
-            // empty list.
+            // NonZero merges overlapping rings wound the same way; a ring wound the other way inside
+            // another cuts a hole. A failed Execute returns an empty list.
             if (!clipper.Execute(ClipType.Union, FillRule.NonZero, union)) return result;
             // Outers and holes come back as flat rings, so Classify is needed to pair them.
             // Slivers under 0.01 area are dropped.
