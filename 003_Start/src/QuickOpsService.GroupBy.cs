@@ -122,7 +122,6 @@ namespace Start
             if (n < 2) { MessageBox.Show("至少选中两个对象"); return new GroupResult(); }
             var shapes = new object[n];
             var bb = new double[n][];
-            var dcs = new object[n];
             var parent = Enumerable.Range(0, n).ToArray();
             Func<int,int> find = null;
             // Union-find with path compression: each shape ends under one root per connected set.
@@ -138,9 +137,7 @@ namespace Start
                 {
                     double l,b,r,t;
                     GetBBox((dynamic)shapes[i], out l,out b,out r,out t);
-                    // Temporary rectangles are built from the boxes; intersect-only mode compares
-                    // the shapes themselves.
-                    bb[i] = new double[]{l,b,r,t}; dcs[i]=doc.ActiveLayer.CreateRectangle(l,t,r,b);
+                    bb[i] = new double[]{l,b,r,t};
                     if (onTick!=null) onTick();
                 }
                 var bbList = bb.ToList();
@@ -161,10 +158,6 @@ namespace Start
                     // aborting the batch.
                     foreach (var (fi,fj) in pairs) { try { if (shapes[fi] is Shape && shapes[fj] is Shape && Math.Abs(((Shape)shapes[fi]).Outline.GetDistance((Shape)shapes[fj]))<=tol) union(fi,fj); } catch { continue; } if (onTick!=null) onTick(); }
                 }
-                // The temporary rectangles are deleted before grouping so none of them ends up
-                // inside a group.
-                for (int i = 0; i < n; i++) { try { ((dynamic)dcs[i]).Delete(); } catch { } }
-
                 var comps = new Dictionary<int, List<int>>();
                 for (int i = 0; i < n; i++)
                 {
