@@ -25,7 +25,7 @@ namespace Start
     /// </summary>
     public partial class ControlUI : UserControl
     {
-        private void AnZh(System.Threading.Tasks.Task<int> t)
+        private void ApplyFunctionSyncCount(System.Threading.Tasks.Task<int> t)
         {
             // 注意：是无参数的 Action，直接 BeginInvoke 不需要传参数
             Dispatcher.BeginInvoke((Action)(() =>
