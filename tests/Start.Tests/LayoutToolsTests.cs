@@ -7,12 +7,12 @@ using Xunit;
 namespace Start.Tests
 {
     /// <summary>The align/distribute, uniform-size, select-same, dimension, advanced-props, object-frame, mark-point and spray-colour tools, run on the CorelDRAW stand-in (millimetre documents).</summary>
-    public class ToolsATests
+    public class LayoutToolsTests
     {
         readonly Application _app = new Application();
         readonly Document _doc;
 
-        public ToolsATests() { _doc = _app.CreateDocument(); }
+        public LayoutToolsTests() { _doc = _app.CreateDocument(); }
 
         Shape Rect(double x, double y, double w, double h, bool select = true)
         {

@@ -48,13 +48,13 @@ namespace Start.Tests
         };
     }
 
-    public class ToolsBTests : IDisposable
+    public class ShapeToolsTests : IDisposable
     {
         readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "toolsb_" + Guid.NewGuid().ToString("N"))).FullName;
         readonly Application _app = new Application();
         readonly Document _doc;
 
-        public ToolsBTests() { _doc = _app.CreateDocument(); }
+        public ShapeToolsTests() { _doc = _app.CreateDocument(); }
 
         public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
