@@ -10,7 +10,7 @@ namespace Start
     public static partial class ObjectFrameService
     {
         // ── COM 객체가 동일 인스턴스인지 IUnknown 기준으로 비교 ─────────
-        private static bool IsSameCom(object a, object b)
+        internal static bool IsSameCom(object a, object b)
         {
             try
             {

@@ -242,7 +242,7 @@ namespace Start
                 {
                     // The reference was already added above. This stops it from being added a
                     // second time when enumeration yields the same object.
-                    if (SameComObject(s, refShape)) continue;
+                    if (ObjectFrameService.IsSameCom(s, refShape)) continue;
                     if (cqlAlreadyFilteredSize)
                     {
                         if (hasViewport && !IntersectsViewport(s, vx1, vy1, vx2, vy2)) continue;
@@ -861,7 +861,7 @@ namespace Start
             for (int i = 1; i <= sel.Count; i++)
             {
                 var sh = sel[i];
-                if (!SameComObject(sh, source)) targets.Add(sh);
+                if (!ObjectFrameService.IsSameCom(sh, source)) targets.Add(sh);
             }
             if (targets.Count == 0) throw new InvalidOperationException("没有可替换的目标对象。");
 
@@ -1176,24 +1176,6 @@ namespace Start
         private static bool IsGroupShape(Corel.Interop.VGCore.Shape s)
         {
             try { return s.Type == cdrShapeType.cdrGroupShape; } catch { return false; }
-        }
-
-        private static bool SameComObject(object a, object b)
-        {
-            if (ReferenceEquals(a, b)) return true;
-            System.IntPtr pa = System.IntPtr.Zero, pb = System.IntPtr.Zero;
-            try
-            {
-                pa = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(a);
-                pb = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(b);
-                return pa == pb;
-            }
-            catch { return false; }
-            finally
-            {
-                if (pa != System.IntPtr.Zero) { try { System.Runtime.InteropServices.Marshal.Release(pa); } catch { } }
-                if (pb != System.IntPtr.Zero) { try { System.Runtime.InteropServices.Marshal.Release(pb); } catch { } }
-            }
         }
 
         /// <summary>
