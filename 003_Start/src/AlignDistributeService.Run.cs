@@ -12,12 +12,12 @@ namespace Start
             try
             {
                 bool isBez = false;
-                // If the type can't be read, the segment counts as non-curve and is sampled.
+                // If the type can't be read, the segment counts as non-curve and is not sampled.
                 try { isBez = (int)seg.Type == (int)cdrSegmentType.cdrCurveSegment; } catch { }
                 dynamic start = (dynamic)seg.StartNode; arr.Add(new double[] { (double)(dynamic)start.PositionX, (double)(dynamic)start.PositionY });
-                if (!isBez)
+                if (isBez)
                 {
-                    // Only non-curve segments get interior points, at t = 0.1 to 0.9; the first
+                    // Only curve segments get interior points, at t = 0.1 to 0.9; the first
                     // failing GetPointAt stops sampling and keeps the points already taken.
                     for (int k = 1; k <= 9; k++) { double t = k / 10.0; try { dynamic p = seg.GetPointAt(t); arr.Add(new double[] { (double)(dynamic)p.PositionX, (double)(dynamic)p.PositionY }); } catch { break; } }
                 }

@@ -58,6 +58,12 @@ namespace Start.Tests
             Near(115, b.LeftX);
             svc.Run(AlignMode.StepUp, new AlignDistributeOptions { VGap = 5 });
             Near(15, b.BottomY);
+
+            // A round neighbour: the gap is kept to its arc, not to the chord between its nodes.
+            var c = Rect(200, 5, 10, 10, false); _doc.ActiveLayer.CreateEllipse2(260, 0, 20, 20);
+            _doc.ClearSelection(); c.AddToSelection();
+            svc.Run(AlignMode.StepRight, new AlignDistributeOptions { HGap = 5 });
+            Near(260 - Math.Sqrt(300) - 5, c.RightX, 0.1);
         }
 
         [Fact]
