@@ -111,8 +111,9 @@ public sealed partial class CdrLateAdapter : ICdrAdapter, IDisposable
                 return null;
             }
             dynamic doc = ((dynamic)_app).ActiveLayer;
+            // The kind's values are the host's linear dimension types: horizontal 0, vertical 1, slanted 2.
             return doc.CreateLinearDimension(
-                2,
+                (int)kind,
                 (object)start,
                 (object)end,
                 true,
