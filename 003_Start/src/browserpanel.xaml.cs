@@ -805,14 +805,15 @@ namespace Start
                 {
                     var op = t.Op;
                     if (op == null) continue;
-                    // Only downloads still in progress count toward the percentage. Finished or
+                    // Only downloads still in progress count toward the percentage; one whose
+                    // server gave no size adds nothing to the total. Finished or
                     // interrupted ones instead set the path the download button reveals, and the
                     // last one in list order wins.
                     if (op.State == CoreWebView2DownloadState.InProgress)
                     {
                         inProgress = true;
                         done += op.BytesReceived;
-                        total += op.TotalBytesToReceive.Value;
+                        total += op.TotalBytesToReceive ?? 0;
                     }
                     else if (!string.IsNullOrEmpty(t.Path))
                         _lastDownloadPath = t.Path;
@@ -839,8 +840,8 @@ namespace Start
                     BtnDown.FontSize = 14;
                     BtnDown.MinWidth = 28;
                     BtnDown.ToolTip = "下载：点一下打开下载文件夹";
-                    // With nothing in progress, the button returns to its icon and the timer
-                    // stops. The next DownloadStarting restarts it.
+                    // With nothing in progress, or no size known, the button returns to its icon
+                    // and the timer stops. The next DownloadStarting restarts it.
                     if (_dlTimer != null) _dlTimer.Stop();
                 }
             }
