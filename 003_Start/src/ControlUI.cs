@@ -114,12 +114,16 @@ namespace Start
         public static event Action RequestRepair;
         public static event Action QuickBarChanged;
 
+        public ControlUI(object app) : this(app, false) { }
+
         /// <summary>
         /// Each startup step that can fail has its own try, so one failure does not stop the
-        /// others. The unguarded calls below still throw and abort construction.
+        /// others. The unguarded calls below still throw and abort construction. Host mode comes
+        /// in here because the feature registry and custom functions read it during construction.
         /// </summary>
-        public ControlUI(object app)
+        public ControlUI(object app, bool isHostMode)
         {
+            IsHostMode = isHostMode;
             try { AppGuard.Install(); } catch {}
             try { AppGuard.Breadcrumb("代理绕过: " + ProxyBypass.EnsureCorelBypass()); } catch {}
             try { AppGuard.Breadcrumb("ControlUI 构造开始"); } catch {}
