@@ -614,13 +614,13 @@ namespace Start
                 AppTheme t = ReadTheme();
                 if (t != _current)
                 {
-                    // The theme is stored, and this instance's cache updated, before Broadcast.
-                    // OnThemeChangedFromGlobal therefore sees no change here, and this instance's
-                    // own ThemeChanged is not raised. Only other instances and GlobalThemeChanged
-                    // listeners are notified.
+                    // The theme is stored before Broadcast, and this instance's cache only after
+                    // it, so OnThemeChangedFromGlobal sees the change here too: this instance's
+                    // own ThemeChanged is raised along with the other instances and the
+                    // GlobalThemeChanged listeners.
                     _current = t;
-                    _lastDetected = t;
                     Broadcast(t, true);
+                    _lastDetected = t;
                 }
                 else
                 {
@@ -643,8 +643,9 @@ namespace Start
             // instance. No member here clears it, so it lasts for the rest of the process.
             _manualOverride = true;
             _current = theme;
-            _lastDetected = theme;
+            // The cache is updated after Broadcast, so the calling panel's ThemeChanged is raised too.
             Broadcast(theme, true);
+            _lastDetected = theme;
         }
 
         private delegate void AppEventDelegate(string eventName, ref object[] parameters);
